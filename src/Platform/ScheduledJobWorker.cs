@@ -153,7 +153,7 @@ public class ScheduledJobWorker : AsyncPeriodicBackgroundWorkerBase
             // For example, a RetryCount of 2 is recorded as attempt 3.
             var attempt = job.RetryCount + 1;
             var execution = await runner.ExecuteAsync(executor);
-            await runner.RecordAsync(job, execution, ScheduledJobRunTrigger.Scheduled, attempt, updateJob: true);
+            await runner.RecordAsync(job, execution, ScheduledJobRunTrigger.Scheduled, attempt, allowRetry: true);
         }
         catch (Exception ex)
         {

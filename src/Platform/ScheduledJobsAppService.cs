@@ -170,7 +170,7 @@ public class ScheduledJobsAppService : RenraTiaAppService, IScheduledJobsAppServ
         // Passes attempt 1 and updateJob: false, where the worker passes RetryCount + 1 and true.
         // Recording happens before the success check, so failed manual runs still appear in
         // history.
-        await _runner.RecordAsync(job, execution, ScheduledJobRunTrigger.Manual, attempt: 1, updateJob: false);
+        await _runner.RecordAsync(job, execution, ScheduledJobRunTrigger.Manual, attempt: 1, allowRetry: false);
 
         if (!execution.Success)
         {

@@ -1,0 +1,141 @@
+/*
+ * The project's named caches over the distributed cache (Redis in the host). IRenraTiaCache reads
+ * through a loader and records each key it stores in ICacheKeyRegistry, so the cache page can list
+ * the keys and clear one key, one cache or all of them.
+ */
+using System.Collections.Concurrent;
+using System.Text.Json;
+using Microsoft.Extensions.Caching.Distributed;
+using Volo.Abp.DependencyInjection;
+using Volo.Abp.MultiTenancy;
+using Volo.Abp.Timing;
+
+namespace RenraTia.Platform.Caching;
+
+public class CacheEntryInfo
+{
+    public string CacheName { get; set; } = null!;
+    public string Key { get; set; } = null!;
+    public DateTime CreatedAt { get; set; }
+    public DateTime LastAccessAt { get; set; }
+    /// <summary>Time left until the entry expires; null when it has no expiry.</summary>
+    public TimeSpan? ExpiresIn { get; set; }
+}
+
+public interface ICacheKeyRegistry
+{
+    IReadOnlyList<CacheEntryInfo> GetEntries();
+}
+
+public interface IRenraTiaCache
+{
+    Task<T> GetOrAddAsync<T>(string cacheName, string key, Func<Task<T>> factory, TimeSpan? ttl = null);
+    Task RemoveAsync(string cacheName, string key);
+    Task ClearAsync(string cacheName);
+    Task ClearAllAsync();
+}
+
+/// <summary>Keys stored through IRenraTiaCache by this process, with their creation, last access and expiry.</summary>
+public class CacheKeyRegistry : ICacheKeyRegistry, ISingletonDependency
+{
+    private readonly ConcurrentDictionary<(string CacheName, string Key), (DateTime CreatedAt, DateTime LastAccessAt, DateTime? ExpiresAt)> _entries = new();
+    private readonly IClock _clock;
+
+    public CacheKeyRegistry(IClock clock)
+    {
+        _clock = clock;
+    }
+
+    public void Register(string cacheName, string key, TimeSpan? ttl)
+    {
+        var now = _clock.Now;
+        _entries[(cacheName, key)] = (now, now, ttl.HasValue ? now + ttl.Value : null);
+    }
+
+    public void Touch(string cacheName, string key)
+    {
+        if (_entries.TryGetValue((cacheName, key), out var entry))
+        {
+            _entries[(cacheName, key)] = entry with { LastAccessAt = _clock.Now };
+        }
+    }
+
+    public void Remove(string cacheName, string key) => _entries.TryRemove((cacheName, key), out _);
+
+    public IReadOnlyList<CacheEntryInfo> GetEntries()
+    {
+        var now = _clock.Now;
+        foreach (var expired in _entries.Where(e => e.Value.ExpiresAt <= now).Select(e => e.Key).ToList())
+        {
+            _entries.TryRemove(expired, out _);
+        }
+        return _entries
+            .Select(e => new CacheEntryInfo
+            {
+                CacheName = e.Key.CacheName,
+                Key = e.Key.Key,
+                CreatedAt = e.Value.CreatedAt,
+                LastAccessAt = e.Value.LastAccessAt,
+                ExpiresIn = e.Value.ExpiresAt - now
+            })
+            .OrderBy(e => e.CacheName).ThenBy(e => e.Key)
+            .ToList();
+    }
+}
+
+public class RenraTiaCache : IRenraTiaCache, ITransientDependency
+{
+    private readonly IDistributedCache _cache;
+    private readonly CacheKeyRegistry _registry;
+    private readonly ICurrentTenant _currentTenant;
+
+    public RenraTiaCache(IDistributedCache cache, CacheKeyRegistry registry, ICurrentTenant currentTenant)
+    {
+        _cache = cache;
+        _registry = registry;
+        _currentTenant = currentTenant;
+    }
+
+    /// <summary>Registry key: the caller's key, prefixed by the tenant so tenants do not share entries.</summary>
+    private string RegistryKey(string key) => _currentTenant.Id.HasValue ? $"t:{_currentTenant.Id}:{key}" : key;
+
+    private static string StoreKey(string cacheName, string registryKey) => $"RenraTia:{cacheName}:{registryKey}";
+
+    public async Task<T> GetOrAddAsync<T>(string cacheName, string key, Func<Task<T>> factory, TimeSpan? ttl = null)
+    {
+        var registryKey = RegistryKey(key);
+        var bytes = await _cache.GetAsync(StoreKey(cacheName, registryKey));
+        if (bytes != null)
+        {
+            _registry.Touch(cacheName, registryKey);
+            return JsonSerializer.Deserialize<T>(bytes)!;
+        }
+        var value = await factory();
+        var options = new DistributedCacheEntryOptions { AbsoluteExpirationRelativeToNow = ttl };
+        await _cache.SetAsync(StoreKey(cacheName, registryKey), JsonSerializer.SerializeToUtf8Bytes(value), options);
+        _registry.Register(cacheName, registryKey, ttl);
+        return value;
+    }
+
+    public async Task RemoveAsync(string cacheName, string key)
+    {
+        await _cache.RemoveAsync(StoreKey(cacheName, key));
+        _registry.Remove(cacheName, key);
+    }
+
+    public async Task ClearAsync(string cacheName)
+    {
+        foreach (var entry in _registry.GetEntries().Where(e => e.CacheName == cacheName))
+        {
+            await RemoveAsync(entry.CacheName, entry.Key);
+        }
+    }
+
+    public async Task ClearAllAsync()
+    {
+        foreach (var entry in _registry.GetEntries())
+        {
+            await RemoveAsync(entry.CacheName, entry.Key);
+        }
+    }
+}

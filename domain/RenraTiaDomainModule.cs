@@ -1,0 +1,30 @@
+/*
+ * The domain module: registers the RenraTia localization resource (Chinese first) and maps the
+ * "RenraTia" error-code namespace to it, so a BusinessException code is also a text key.
+ */
+using RenraTia.Localization;
+using Volo.Abp.Domain;
+using Volo.Abp.ExceptionHandling.Localization;
+using Volo.Abp.Localization;
+using Volo.Abp.Modularity;
+
+namespace RenraTia;
+
+[DependsOn(typeof(AbpDddDomainModule))]
+public class RenraTiaDomainModule : AbpModule
+{
+    public override void ConfigureServices(ServiceConfigurationContext context)
+    {
+        Configure<AbpLocalizationOptions>(options =>
+        {
+            options.Resources.Add<RenraTiaResource>("zh-Hans").AddVirtualJson("/Localization/RenraTia");
+            options.DefaultResourceType = typeof(RenraTiaResource);
+            options.Languages.Add(new LanguageInfo("zh-Hans", "zh-Hans", "简体中文"));
+            options.Languages.Add(new LanguageInfo("en", "en", "English"));
+        });
+        Configure<AbpExceptionLocalizationOptions>(options =>
+        {
+            options.MapCodeNamespace("RenraTia", typeof(RenraTiaResource));
+        });
+    }
+}

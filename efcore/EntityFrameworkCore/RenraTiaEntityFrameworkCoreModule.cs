@@ -1,0 +1,27 @@
+/*
+ * The EF Core module: RenraTiaDbContext on PostgreSQL (Npgsql, DateTime as timestamp without time
+ * zone as the code's local clock gives it), with the repositories of its entities.
+ */
+using Microsoft.EntityFrameworkCore;
+using Volo.Abp.EntityFrameworkCore;
+using Volo.Abp.Modularity;
+
+namespace RenraTia.EntityFrameworkCore;
+
+[DependsOn(typeof(RenraTiaDomainModule))]
+public class RenraTiaEntityFrameworkCoreModule : AbpModule
+{
+    public override void PreConfigureServices(ServiceConfigurationContext context)
+    {
+        AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
+    }
+
+    public override void ConfigureServices(ServiceConfigurationContext context)
+    {
+        context.Services.AddAbpDbContextWithFramework<RenraTiaDbContext>();
+        Configure<AbpDbContextOptions>(options =>
+        {
+            options.Configure(ctx => ctx.DbContextOptions.UseNpgsql(ctx.ConnectionString));
+        });
+    }
+}

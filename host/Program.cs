@@ -1,0 +1,35 @@
+/*
+ * Starts the RenraTia host: ASP.NET Core with the ABP modules (Volo.Abp.Core), then the request
+ * pipeline: localization (zh-Hans first), authentication, tenant, auditing, authorization, MVC.
+ */
+using System.Globalization;
+using Microsoft.AspNetCore.Localization;
+using RenraTia;
+using Volo.Abp;
+using Volo.Abp.AspNetCore.Mvc;
+
+var builder = WebApplication.CreateBuilder(args);
+var abpApplication = await builder.Services.AddApplicationAsync<RenraTiaHttpApiHostModule>();
+var app = builder.Build();
+
+var cultures = new[] { new CultureInfo("zh-Hans"), new CultureInfo("en") };
+app.UseRequestLocalization(new RequestLocalizationOptions
+{
+    DefaultRequestCulture = new RequestCulture("zh-Hans"),
+    SupportedCultures = cultures,
+    SupportedUICultures = cultures
+});
+app.UseRouting();
+app.UseAuthentication();
+app.UseAbpMultiTenancy();
+app.UseAbpAuditing();
+app.UseAuthorization();
+app.MapControllers();
+
+await abpApplication.InitializeAsync(app.Services);
+app.Lifetime.ApplicationStopping.Register(() => abpApplication.ShutdownAsync().GetAwaiter().GetResult());
+await app.RunAsync();
+
+public partial class Program
+{
+}

@@ -1,0 +1,27 @@
+#!/usr/bin/env bash
+# Installs what is missing (Debian packages, NuGet restore) and starts the services the program
+# needs if they are not running: PostgreSQL (password of user postgres: postgres) and Redis.
+set -euo pipefail
+cd "$(dirname "$0")/.."
+SUDO=""; [ "$(id -u)" -ne 0 ] && SUDO="sudo"
+
+missing=()
+command -v pg_ctlcluster >/dev/null 2>&1 || missing+=(postgresql)
+command -v redis-server >/dev/null 2>&1 || missing+=(redis-server)
+if [ ${#missing[@]} -gt 0 ]; then
+  $SUDO apt-get update -qq
+  DEBIAN_FRONTEND=noninteractive $SUDO apt-get install -y -qq "${missing[@]}" >/dev/null
+fi
+
+if ! pg_isready -h localhost -q 2>/dev/null; then
+  $SUDO service postgresql start >/dev/null
+  for _ in $(seq 1 30); do pg_isready -h localhost -q && break; sleep 1; done
+fi
+$SUDO su postgres -c "psql -q -c \"ALTER USER postgres PASSWORD 'postgres'\"" >/dev/null
+
+if ! redis-cli ping >/dev/null 2>&1; then
+  $SUDO service redis-server start >/dev/null 2>&1 || redis-server --daemonize yes >/dev/null
+  for _ in $(seq 1 30); do redis-cli ping >/dev/null 2>&1 && break; sleep 1; done
+fi
+
+dotnet restore RenraTia.sln --verbosity quiet
