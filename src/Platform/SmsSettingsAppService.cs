@@ -146,7 +146,7 @@ public class SmsSettingsAppService : RenraTiaAppService, ISmsSettingsAppService
 
         Aliyun = new AliyunSmsOptions
         {
-            AccessKeyId = dto.AliyunAccessKeyId?.Trim(),
+            AccessKeyId = MaskedSecretHelper.UnmaskOrKeep(dto.AliyunAccessKeyId, current.Aliyun.AccessKeyId),
             AccessKeySecret = MaskedSecretHelper.UnmaskOrKeep(dto.AliyunAccessKeySecret, current.Aliyun.AccessKeySecret),
             SignName = dto.AliyunSignName?.Trim(),
             TemplateCode = dto.AliyunTemplateCode?.Trim(),
@@ -160,7 +160,7 @@ public class SmsSettingsAppService : RenraTiaAppService, ISmsSettingsAppService
 
         Tencent = new TencentSmsOptions
         {
-            SecretId = dto.TencentSecretId?.Trim(),
+            SecretId = MaskedSecretHelper.UnmaskOrKeep(dto.TencentSecretId, current.Tencent.SecretId),
             SecretKey = MaskedSecretHelper.UnmaskOrKeep(dto.TencentSecretKey, current.Tencent.SecretKey),
             SdkAppId = dto.TencentSdkAppId?.Trim(),
             SignName = dto.TencentSignName?.Trim(),
