@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Installs what is missing (Debian packages, NuGet restore) and starts the services the program
-# needs if they are not running: PostgreSQL (password of user postgres: postgres) and Redis.
+# needs if they are not running: PostgreSQL (password of user postgres: postgres), Redis and the
+# stand-in for outside servers (stubs/ExternalServices).
 set -euo pipefail
 cd "$(dirname "$0")/.."
 SUDO=""; [ "$(id -u)" -ne 0 ] && SUDO="sudo"
@@ -25,3 +26,11 @@ if ! redis-cli ping >/dev/null 2>&1; then
 fi
 
 dotnet restore RenraTia.sln --verbosity quiet
+
+# The stand-in for the outside servers (stubs/ExternalServices: SMS vendors, SMTP, WeCom webhook),
+# built into its own folder and run in the background; HTTP on 5199, SMTP on 2525.
+if ! (echo > /dev/tcp/127.0.0.1/5199) 2>/dev/null; then
+  dotnet build stubs/ExternalServices --no-restore --verbosity quiet --nologo -o stubs/ExternalServices/bin/run >/dev/null
+  (cd stubs/ExternalServices && setsid nohup dotnet bin/run/ExternalServices.dll >bin/run/stand-in.log 2>&1 &)
+  for _ in $(seq 1 30); do (echo > /dev/tcp/127.0.0.1/5199) 2>/dev/null && break; sleep 1; done
+fi
