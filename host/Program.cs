@@ -1,6 +1,7 @@
 /*
  * Starts the RenraTia host: ASP.NET Core with the ABP modules (Volo.Abp.Core), then the request
- * pipeline: localization (zh-Hans first), authentication, tenant, auditing, authorization, MVC.
+ * pipeline: localization (zh-Hans first), authentication, tenant, auditing, authorization, MVC, the
+ * realtime hub.
  */
 using System.Globalization;
 using Microsoft.AspNetCore.Localization;
@@ -25,6 +26,7 @@ app.UseAbpMultiTenancy();
 app.UseAbpAuditing();
 app.UseAuthorization();
 app.MapControllers();
+app.MapHub<RenraTia.Realtime.NotificationHub>(RenraTia.Realtime.NotificationHub.Path);
 
 await abpApplication.InitializeAsync(app.Services);
 app.Lifetime.ApplicationStopping.Register(() => abpApplication.ShutdownAsync().GetAwaiter().GetResult());

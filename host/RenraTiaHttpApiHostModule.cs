@@ -1,5 +1,5 @@
 /*
- * The host module: MVC with the application services as controllers, cookie sign-in, Redis as the
+ * The host module: MVC with the application services as controllers, cookie sign-in, SignalR, Redis as the
  * distributed cache, the background-worker switch, and at start-up the database schema and the
  * host admin seed (before any worker starts).
  */
@@ -51,6 +51,7 @@ public class RenraTiaHttpApiHostModule : AbpModule
                 options.Events.OnValidatePrincipal = ValidateSessionAsync;
             });
         services.AddAuthorization();
+        services.AddSignalR();
 
         var redis = configuration["Redis:Configuration"] ?? "localhost:6379";
         services.AddStackExchangeRedisCache(options => options.Configuration = redis);
