@@ -1,10 +1,12 @@
 /*
  * Messaging: test SMS through each provider read back at the stand-in (stubs/ExternalServices,
  * started by scripts/services.sh), template dispatch to inbox, mail and WeCom, a failed send
- * retried by the outbox job (run now and worker), and the retry budget.
+ * retried by the outbox job (run now and worker), the retry budget, and the realtime push.
  */
 using System.Net.Http.Json;
 using System.Text.Json;
+using Microsoft.AspNetCore.Http.Connections;
+using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
 using RenraTia.Platform.Messaging;
@@ -183,6 +185,28 @@ public class MessagingTests(RenraTiaTestFixture fixture)
         log.MarkFailed("down", now, isRetry: true);
         Assert.Equal(MessageLog.MaxRetryCount, log.RetryCount);
         Assert.Null(log.NextRetryTime);
+    }
+
+    [Fact]
+    public async Task An_export_completed_push_reaches_the_signed_in_user()
+    {
+        using var login = fixture.CreateClient(new() { HandleCookies = false });
+        var response = await login.PostAsJsonAsync("/api/account/login", new { userNameOrEmailAddress = "admin", password = RenraTiaTestFixture.AdminPassword });
+        var cookie = string.Join("; ", response.Headers.GetValues("Set-Cookie").Select(c => c.Split(';')[0]));
+        await using var connection = new HubConnectionBuilder().WithUrl(new Uri(fixture.Server.BaseAddress, "signalr-hubs/notifications"), o =>
+        {
+            o.HttpMessageHandlerFactory = _ => fixture.Server.CreateHandler();
+            o.Transports = HttpTransportType.LongPolling;
+            o.Headers["Cookie"] = cookie;
+        }).Build();
+        var pushed = new TaskCompletionSource<RealtimeExportNotification>();
+        connection.On<RealtimeExportNotification>("ExportCompleted", n => pushed.TrySetResult(n));
+        await connection.StartAsync();
+
+        var jobId = Guid.NewGuid();
+        await fixture.Services.GetRequiredService<IRealtimeNotifier>().NotifyExportCompletedAsync(null, fixture.AdminUserId,
+            new RealtimeExportNotification { JobId = jobId, ProviderName = "审计日志", IsSuccess = true });
+        Assert.Equal(jobId, (await pushed.Task.WaitAsync(TimeSpan.FromSeconds(10))).JobId);
     }
 
     private Task<MessageLog> FindLogAsync(string receiver)
