@@ -20,10 +20,10 @@ namespace RenraTia;
 public class RenraTiaTestFixture : WebApplicationFactory<Program>, IAsyncLifetime
 {
     public const string AdminPassword = "1q2w3E*";
-    private const string Server = "Host=localhost;Port=5432;Username=postgres;Password=postgres";
+    private const string PostgresServer = "Host=localhost;Port=5432;Username=postgres;Password=postgres";
 
     public string DatabaseName { get; } = "renratia_test_" + Guid.NewGuid().ToString("N")[..12];
-    public string ConnectionString => $"{Server};Database={DatabaseName}";
+    public string ConnectionString => $"{PostgresServer};Database={DatabaseName}";
     public Guid AdminUserId { get; private set; }
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
@@ -36,7 +36,7 @@ public class RenraTiaTestFixture : WebApplicationFactory<Program>, IAsyncLifetim
 
     public async Task InitializeAsync()
     {
-        _ = Server; // the host creates the database on start
+        // The host creates the database on start.
         AdminUserId = await WithUnitOfWorkAsync(async sp =>
             (await sp.GetRequiredService<IIdentityUserRepository>().FindByNormalizedUserNameAsync("ADMIN"))!.Id, principal: null);
     }
@@ -45,7 +45,7 @@ public class RenraTiaTestFixture : WebApplicationFactory<Program>, IAsyncLifetim
     {
         await DisposeAsync();
         NpgsqlConnection.ClearAllPools();
-        await using var connection = new NpgsqlConnection(Server + ";Database=postgres");
+        await using var connection = new NpgsqlConnection(PostgresServer + ";Database=postgres");
         await connection.OpenAsync();
         await using var command = new NpgsqlCommand($"DROP DATABASE IF EXISTS \"{DatabaseName}\" WITH (FORCE)", connection);
         await command.ExecuteNonQueryAsync();
