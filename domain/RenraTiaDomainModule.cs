@@ -1,6 +1,7 @@
 /*
  * The domain module: registers the RenraTia localization resource (Chinese first) and maps the
- * "RenraTia" error-code namespace to it, so a BusinessException code is also a text key.
+ * "RenraTia" error-code namespace to it, so a BusinessException code is also a text key; every
+ * resource also reads the texts overridden in the database.
  */
 using RenraTia.Localization;
 using Volo.Abp.Domain;
@@ -21,6 +22,7 @@ public class RenraTiaDomainModule : AbpModule
             options.DefaultResourceType = typeof(RenraTiaResource);
             options.Languages.Add(new LanguageInfo("zh-Hans", "zh-Hans", "简体中文"));
             options.Languages.Add(new LanguageInfo("en", "en", "English"));
+            options.GlobalContributors.Add(typeof(DatabaseLocalizationResourceContributor));
         });
         Configure<AbpExceptionLocalizationOptions>(options =>
         {
