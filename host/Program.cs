@@ -1,8 +1,8 @@
 /*
  * Starts the RenraTia host: ASP.NET Core with the ABP modules (Volo.Abp.Core), then the request
- * pipeline: localization (zh-Hans first), authentication, tenant, auditing, authorization, MVC.
+ * pipeline: localization (the languages of ILanguageProvider, zh-Hans by default), authentication,
+ * tenant, auditing, authorization, MVC.
  */
-using System.Globalization;
 using Microsoft.AspNetCore.Localization;
 using RenraTia;
 using Volo.Abp;
@@ -12,13 +12,7 @@ var builder = WebApplication.CreateBuilder(args);
 var abpApplication = await builder.Services.AddApplicationAsync<RenraTiaHttpApiHostModule>();
 var app = builder.Build();
 
-var cultures = new[] { new CultureInfo("zh-Hans"), new CultureInfo("en") };
-app.UseRequestLocalization(new RequestLocalizationOptions
-{
-    DefaultRequestCulture = new RequestCulture("zh-Hans"),
-    SupportedCultures = cultures,
-    SupportedUICultures = cultures
-});
+app.UseAbpRequestLocalization(options => options.DefaultRequestCulture = new RequestCulture("zh-Hans"));
 app.UseRouting();
 app.UseAuthentication();
 app.UseAbpMultiTenancy();

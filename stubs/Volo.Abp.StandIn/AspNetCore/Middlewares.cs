@@ -1,12 +1,15 @@
 /*
- * Stand-in for ABP's ASP.NET Core multi-tenancy and auditing middlewares: the request's tenant
+ * Stand-in for ABP's ASP.NET Core request localization, multi-tenancy and auditing middlewares: the
+ * request's cultures are those of ILanguageProvider, read on each request; the request's tenant
  * comes from the signed-in user's tenant claim, else from the __tenant header (id or name), else
  * from the registered resolvers (e.g. the request host); every controller action writes an audit
  * log row with its action.
  */
 using System.Diagnostics;
+using System.Globalization;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Localization;
 using Microsoft.AspNetCore.Mvc.Controllers;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -14,6 +17,7 @@ using Microsoft.Extensions.Options;
 using Volo.Abp.AuditLogging;
 using Volo.Abp.Domain.Repositories;
 using Volo.Abp.Guids;
+using Volo.Abp.Localization;
 using Volo.Abp.MultiTenancy;
 using Volo.Abp.Security.Claims;
 using Volo.Abp.Timing;
@@ -31,6 +35,22 @@ namespace Volo.Abp.AspNetCore.Mvc
 
     public static class AbpApplicationBuilderExtensions
     {
+        public static IApplicationBuilder UseAbpRequestLocalization(this IApplicationBuilder app, Action<RequestLocalizationOptions>? optionsAction = null)
+        {
+            return app.Use(async (context, next) =>
+            {
+                var languages = await context.RequestServices.GetRequiredService<ILanguageProvider>().GetLanguagesAsync();
+                var options = new RequestLocalizationOptions
+                {
+                    SupportedCultures = languages.Select(l => CultureInfo.GetCultureInfo(l.CultureName)).ToList(),
+                    SupportedUICultures = languages.Select(l => CultureInfo.GetCultureInfo(l.UiCultureName)).ToList()
+                };
+                optionsAction?.Invoke(options);
+                await new RequestLocalizationMiddleware(_ => next(), Microsoft.Extensions.Options.Options.Create(options), context.RequestServices.GetRequiredService<ILoggerFactory>())
+                    .Invoke(context);
+            });
+        }
+
         public static IApplicationBuilder UseAbpMultiTenancy(this IApplicationBuilder app)
         {
             return app.Use(async (context, next) =>
