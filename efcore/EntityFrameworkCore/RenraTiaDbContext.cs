@@ -28,7 +28,7 @@ public partial class RenraTiaDbContext : AbpDbContext<RenraTiaDbContext>
         {
             if (entityType.BaseType == null && !entityType.IsOwned() &&
                 entityType.ClrType.Namespace?.StartsWith("RenraTia") == true &&
-                entityType.FindAnnotation(RelationalAnnotationNames.TableName) == null)
+                ((IConventionEntityType)entityType).GetTableNameConfigurationSource() is null or ConfigurationSource.Convention)
             {
                 entityType.SetTableName(DbTablePrefix + Pluralize(entityType.ClrType.Name));
             }
