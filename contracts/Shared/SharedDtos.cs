@@ -26,3 +26,17 @@ public class DownloadTokenResultDto
 {
     public string Token { get; set; } = null!;
 }
+
+/// <summary>A stored file as an upload returns it.</summary>
+public class AppFileDescriptorDto : EntityDto<Guid>
+{
+    public string Name { get; set; } = null!;
+    public string MimeType { get; set; } = null!;
+}
+
+/// <summary>Reads one stored file with a download token.</summary>
+public class GetFileInput
+{
+    public string DownloadToken { get; set; } = null!;
+    public Guid FileId { get; set; }
+}
