@@ -9,7 +9,7 @@
  */
 using RenraTia.AppFileDescriptors;
 using RenraTia.Shared;
-using RenraTia.Subjects;
+using RenraTia.Permissions;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.Extensions.Caching.Distributed;
 using MiniExcelLibs;
@@ -52,10 +52,10 @@ public abstract class TextbooksAppServiceBase : RenraTiaAppService
     /// by UploadFileAsync and read by GetFileAsync.
     /// </summary>
     protected IBlobContainer<TextbookFileContainer> _blobContainer;
-    protected IRepository<RenraTia.Subjects.Subject, int> _subjectRepository;
-    protected IRepository<RenraTia.PublishingHouses.PublishingHouse, int> _publishingHouseRepository;
+    protected IRepository<Subject, int> _subjectRepository;
+    protected IRepository<PublishingHouse, int> _publishingHouseRepository;
 
-    public TextbooksAppServiceBase(ITextbookRepository textbookRepository, TextbookManager textbookManager, IDistributedCache<TextbookDownloadTokenCacheItem, string> downloadTokenCache, IRepository<RenraTia.AppFileDescriptors.AppFileDescriptor, Guid> appFileDescriptorRepository, IBlobContainer<TextbookFileContainer> blobContainer, IRepository<RenraTia.Subjects.Subject, int> subjectRepository, IRepository<RenraTia.PublishingHouses.PublishingHouse, int> publishingHouseRepository)
+    public TextbooksAppServiceBase(ITextbookRepository textbookRepository, TextbookManager textbookManager, IDistributedCache<TextbookDownloadTokenCacheItem, string> downloadTokenCache, IRepository<RenraTia.AppFileDescriptors.AppFileDescriptor, Guid> appFileDescriptorRepository, IBlobContainer<TextbookFileContainer> blobContainer, IRepository<Subject, int> subjectRepository, IRepository<PublishingHouse, int> publishingHouseRepository)
     {
         _downloadTokenCache = downloadTokenCache;
         _textbookRepository = textbookRepository;
@@ -101,13 +101,13 @@ public abstract class TextbooksAppServiceBase : RenraTiaAppService
 
         // The page is cut from the filtered query, while the count below runs on the same query
         // without paging, so TotalCount reports every match and not just this page.
-        var lookupData = await query.PageBy(input.SkipCount, input.MaxResultCount).ToDynamicListAsync<RenraTia.Subjects.Subject>();
+        var lookupData = await query.PageBy(input.SkipCount, input.MaxResultCount).ToDynamicListAsync<Subject>();
         var totalCount = await AsyncExecuter.CountAsync(query);
 
         return new PagedResultDto<LookupDto<int>>
         {
             TotalCount = totalCount,
-            Items = ObjectMapper.Map<List<RenraTia.Subjects.Subject>, List<LookupDto<int>>>(lookupData)
+            Items = ObjectMapper.Map<List<Subject>, List<LookupDto<int>>>(lookupData)
         };
     }
 
@@ -118,13 +118,13 @@ public abstract class TextbooksAppServiceBase : RenraTiaAppService
         var query = (await _publishingHouseRepository.GetQueryableAsync()).WhereIf(!string.IsNullOrWhiteSpace(input.Filter),
             x =>x.Name != null && x.Name.Contains(input.Filter));
 
-        var lookupData = await query.PageBy(input.SkipCount, input.MaxResultCount).ToDynamicListAsync<RenraTia.PublishingHouses.PublishingHouse>();
+        var lookupData = await query.PageBy(input.SkipCount, input.MaxResultCount).ToDynamicListAsync<PublishingHouse>();
         var totalCount = await AsyncExecuter.CountAsync(query);
 
         return new PagedResultDto<LookupDto<int>>
         {
             TotalCount = totalCount,
-            Items = ObjectMapper.Map<List<RenraTia.PublishingHouses.PublishingHouse>, List<LookupDto<int>>>(lookupData)
+            Items = ObjectMapper.Map<List<PublishingHouse>, List<LookupDto<int>>>(lookupData)
         };
     }
 

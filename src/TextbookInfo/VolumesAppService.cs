@@ -6,7 +6,6 @@
  * descriptor to blob and returns null at the first missing link.
  */
 using RenraTia.AppFileDescriptors;
-using RenraTia.FileManagement;
 using RenraTia.Permissions;
 using RenraTia.Storage;
 using RenraTia.TextbookInfo;

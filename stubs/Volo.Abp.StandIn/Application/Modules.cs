@@ -45,6 +45,7 @@ namespace Volo.Abp.Domain
             services.AddSingleton<IStringLocalizerFactory>(sp => sp.GetRequiredService<Volo.Abp.Localization.AbpStringLocalizerFactory>());
             services.TryAddSingleton<Microsoft.Extensions.Caching.Distributed.IDistributedCache, Microsoft.Extensions.Caching.Distributed.MemoryDistributedCache>();
             services.AddOptions<Microsoft.Extensions.Caching.Memory.MemoryDistributedCacheOptions>();
+            services.AddMemoryCache();
 
             services.AddAuthorizationCore();
             services.AddSingleton<IAuthorizationPolicyProvider, AbpAuthorizationPolicyProvider>();
