@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Installs what is missing (Debian packages, NuGet restore) and starts the services the program
-# needs if they are not running: PostgreSQL (password of user postgres: postgres) and Redis.
+# needs if they are not running: PostgreSQL (password of user postgres: postgres), Redis, and
+# moto_server on localhost:9000, the S3 stand-in that the S3 file storage provider is tried against.
 set -euo pipefail
 cd "$(dirname "$0")/.."
 SUDO=""; [ "$(id -u)" -ne 0 ] && SUDO="sudo"
@@ -22,6 +23,12 @@ $SUDO su postgres -c "psql -q -c \"ALTER USER postgres PASSWORD 'postgres'\"" >/
 if ! redis-cli ping >/dev/null 2>&1; then
   $SUDO service redis-server start >/dev/null 2>&1 || redis-server --daemonize yes >/dev/null
   for _ in $(seq 1 30); do redis-cli ping >/dev/null 2>&1 && break; sleep 1; done
+fi
+
+if ! (echo >/dev/tcp/localhost/9000) 2>/dev/null; then
+  command -v moto_server >/dev/null 2>&1 || python3 -m pip install -q "moto[server]"
+  nohup moto_server -H localhost -p 9000 >/tmp/moto_server.log 2>&1 &
+  for _ in $(seq 1 30); do (echo >/dev/tcp/localhost/9000) 2>/dev/null && break; sleep 1; done
 fi
 
 dotnet restore RenraTia.sln --verbosity quiet
