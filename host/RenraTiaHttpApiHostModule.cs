@@ -1,13 +1,17 @@
 /*
- * The host module: MVC with the application services as controllers, cookie sign-in, Redis as the
- * distributed cache, the background-worker switch, and at start-up the database schema and the
- * host admin seed (before any worker starts).
+ * The host module: MVC with the application services as controllers, cookie sign-in (each request
+ * refreshes its session's heartbeat) and open API keys, Redis as the distributed cache, the system
+ * log sink, the background-worker switch, and at start-up the database schema and the host admin
+ * seed (before any worker starts).
  */
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using RenraTia.Data;
+using RenraTia.Controllers;
 using RenraTia.EntityFrameworkCore;
+using RenraTia.Platform.Logging;
+using RenraTia.Platform.OpenApi;
 using StackExchange.Redis;
 using Volo.Abp;
 using Volo.Abp.AspNetCore.Mvc;
@@ -49,7 +53,11 @@ public class RenraTiaHttpApiHostModule : AbpModule
                     return Task.CompletedTask;
                 };
                 options.Events.OnValidatePrincipal = ValidateSessionAsync;
-            });
+                options.ForwardDefaultSelector = ctx =>
+                    ctx.Request.Headers.ContainsKey(ApiKeyAuthenticationHandler.HeaderName) ? ApiKeyAuthenticationHandler.SchemeName : null;
+            })
+            .AddScheme<Microsoft.AspNetCore.Authentication.AuthenticationSchemeOptions, ApiKeyAuthenticationHandler>(
+                ApiKeyAuthenticationHandler.SchemeName, null);
         services.AddAuthorization();
 
         var redis = configuration["Redis:Configuration"] ?? "localhost:6379";
@@ -61,13 +69,15 @@ public class RenraTiaHttpApiHostModule : AbpModule
             return ConnectionMultiplexer.Connect(redisOptions);
         });
 
+        services.AddSingleton<Microsoft.Extensions.Logging.ILoggerProvider, AppLogEntryLoggerProvider>();
+
         Configure<AbpBackgroundWorkerOptions>(options =>
         {
             options.IsEnabled = configuration.GetValue("BackgroundWorkers:IsEnabled", true);
         });
     }
 
-    /// <summary>A cookie whose session was removed (signed out or forced out) is no longer accepted.</summary>
+    /// <summary>A cookie whose session was removed (signed out or forced out) is no longer accepted; an accepted one keeps its heartbeat alive.</summary>
     private static async Task ValidateSessionAsync(CookieValidatePrincipalContext context)
     {
         var sessionId = context.Principal?.FindFirst(AbpClaimTypes.SessionId)?.Value;
@@ -84,6 +94,10 @@ public class RenraTiaHttpApiHostModule : AbpModule
             if (!await Volo.Abp.Domain.Repositories.RepositoryAsyncExtensions.AnyAsync(sessions, s => s.SessionId == sessionId))
             {
                 context.RejectPrincipal();
+            }
+            else if (Guid.TryParse(context.Principal.FindFirst(AbpClaimTypes.UserId)?.Value, out var userId))
+            {
+                AccountController.TouchHeartbeat(services.GetRequiredService<IConnectionMultiplexer>(), userId);
             }
         }
     }

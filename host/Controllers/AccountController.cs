@@ -1,12 +1,17 @@
 /*
  * Stand-in for ABP's Account module: sign-in with user name (or e-mail) and password in the
- * request's tenant. A sign-in writes an IdentitySecurityLog row, opens an IdentitySession and sets
- * the auth cookie; sign-out closes the session.
+ * request's tenant, plus the authenticator (or a recovery) code for users with two-factor sign-in.
+ * A sign-in writes an IdentitySecurityLog row and a PortalLoginSession row (failed attempts too),
+ * opens an IdentitySession, marks the session's Redis heartbeat and sets the auth cookie; sign-out
+ * removes the session and closes its login record.
  */
 using System.Security.Claims;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
+using RenraTia.Sessions;
+using StackExchange.Redis;
 using Volo.Abp.Domain.Repositories;
 using Volo.Abp.Guids;
 using Volo.Abp.Identity;
@@ -14,6 +19,7 @@ using Volo.Abp.MultiTenancy;
 using Volo.Abp.Security.Claims;
 using Volo.Abp.Timing;
 using Volo.Abp.Uow;
+using IdentityUser = Volo.Abp.Identity.IdentityUser;
 
 namespace RenraTia.Controllers;
 
@@ -21,6 +27,8 @@ public class UserLoginInfo
 {
     public string UserNameOrEmailAddress { get; set; } = null!;
     public string Password { get; set; } = null!;
+    /// <summary>The authenticator code (or a recovery code) of a user with two-factor sign-in.</summary>
+    public string? TwoFactorCode { get; set; }
 }
 
 public enum LoginResultType : byte
@@ -43,6 +51,10 @@ public class AbpLoginResult
 public class AccountController : ControllerBase
 {
     public const string ClientId = "RenraTia_Web";
+    /// <summary>The portal this sign-in serves (PortalLoginSession.Portal and the heartbeat keys).</summary>
+    public const string Portal = "Web";
+    /// <summary>A session counts as active while a request refreshed its heartbeat within this time.</summary>
+    public static readonly TimeSpan HeartbeatTtl = TimeSpan.FromMinutes(15);
 
     private readonly IdentityUserManager _userManager;
     private readonly IIdentityUserRepository _userRepository;
@@ -52,11 +64,16 @@ public class AccountController : ControllerBase
     private readonly IGuidGenerator _guidGenerator;
     private readonly IClock _clock;
     private readonly IUnitOfWorkManager _unitOfWorkManager;
+    private readonly IRepository<PortalLoginSession, Guid> _loginSessionRepository;
+    private readonly IConnectionMultiplexer _redis;
 
     public AccountController(IdentityUserManager userManager, IIdentityUserRepository userRepository,
         IRepository<IdentitySecurityLog, Guid> securityLogRepository, IRepository<IdentitySession, Guid> sessionRepository,
-        ICurrentTenant currentTenant, IGuidGenerator guidGenerator, IClock clock, IUnitOfWorkManager unitOfWorkManager)
+        ICurrentTenant currentTenant, IGuidGenerator guidGenerator, IClock clock, IUnitOfWorkManager unitOfWorkManager,
+        IRepository<PortalLoginSession, Guid> loginSessionRepository, IConnectionMultiplexer redis)
     {
+        _loginSessionRepository = loginSessionRepository;
+        _redis = redis;
         _userManager = userManager;
         _userRepository = userRepository;
         _securityLogRepository = securityLogRepository;
@@ -77,35 +94,48 @@ public class AccountController : ControllerBase
                    ?? await _userRepository.FindByNormalizedEmailAsync(normalized);
         if (user == null)
         {
-            await WriteSecurityLogAsync(IdentitySecurityLogActionConsts.LoginInvalidUserName, null, login.UserNameOrEmailAddress);
-            await uow.CompleteAsync();
-            return new AbpLoginResult { Result = LoginResultType.InvalidUserNameOrPassword };
+            return await FailAsync(uow, IdentitySecurityLogActionConsts.LoginInvalidUserName, null, login.UserNameOrEmailAddress,
+                LoginResultType.InvalidUserNameOrPassword);
         }
         if (await _userManager.IsLockedOutAsync(user))
         {
-            await WriteSecurityLogAsync(IdentitySecurityLogActionConsts.LoginFailed, user.Id, user.UserName);
-            await uow.CompleteAsync();
-            return new AbpLoginResult { Result = LoginResultType.LockedOut };
+            return await FailAsync(uow, IdentitySecurityLogActionConsts.LoginFailed, user, user.UserName, LoginResultType.LockedOut);
         }
         if (!await _userManager.CheckPasswordAsync(user, login.Password))
         {
             await _userManager.AccessFailedAsync(user);
-            await WriteSecurityLogAsync(IdentitySecurityLogActionConsts.LoginInvalidUserNameOrPassword, user.Id, user.UserName);
-            await uow.CompleteAsync();
-            return new AbpLoginResult { Result = LoginResultType.InvalidUserNameOrPassword };
+            return await FailAsync(uow, IdentitySecurityLogActionConsts.LoginInvalidUserNameOrPassword, user, user.UserName,
+                LoginResultType.InvalidUserNameOrPassword);
         }
         if (!user.IsActive)
         {
-            await WriteSecurityLogAsync(IdentitySecurityLogActionConsts.LoginFailed, user.Id, user.UserName);
-            await uow.CompleteAsync();
-            return new AbpLoginResult { Result = LoginResultType.NotAllowed };
+            return await FailAsync(uow, IdentitySecurityLogActionConsts.LoginFailed, user, user.UserName, LoginResultType.NotAllowed);
+        }
+        if (user.TwoFactorEnabled)
+        {
+            if (string.IsNullOrWhiteSpace(login.TwoFactorCode))
+            {
+                await WriteSecurityLogAsync(IdentitySecurityLogActionConsts.LoginRequiresTwoFactor, user.Id, user.UserName);
+                await uow.CompleteAsync();
+                return new AbpLoginResult { Result = LoginResultType.RequiresTwoFactor };
+            }
+            var code = login.TwoFactorCode.Replace(" ", string.Empty);
+            if (!await _userManager.VerifyTwoFactorTokenAsync(user, TokenOptions.DefaultAuthenticatorProvider, code)
+                && !(await _userManager.RedeemTwoFactorRecoveryCodeAsync(user, code)).Succeeded)
+            {
+                await _userManager.AccessFailedAsync(user);
+                return await FailAsync(uow, IdentitySecurityLogActionConsts.LoginFailed, user, user.UserName, LoginResultType.RequiresTwoFactor);
+            }
         }
         await _userManager.ResetAccessFailedCountAsync(user);
 
-        var sessionId = _guidGenerator.Create().ToString("N");
+        // The login record shares the session's id, so sign-out finds the record to close.
+        var loginSessionId = _guidGenerator.Create();
+        var sessionId = loginSessionId.ToString("N");
         await _sessionRepository.InsertAsync(new IdentitySession(_guidGenerator.Create(), sessionId, IdentitySessionDevices.Web,
             Request.Headers.UserAgent.ToString(), user.Id, user.TenantId, ClientId, HttpContext.Connection.RemoteIpAddress?.ToString(),
             _clock.Now, _clock.Now));
+        await _loginSessionRepository.InsertAsync(NewLoginSession(loginSessionId, user, user.UserName, PortalLoginSession.SuccessResult, null));
         await WriteSecurityLogAsync(IdentitySecurityLogActionConsts.LoginSucceeded, user.Id, user.UserName);
 
         var claims = new List<Claim>
@@ -129,6 +159,7 @@ public class AccountController : ControllerBase
 
         await HttpContext.SignInAsync(RenraTiaHttpApiHostModule.AuthenticationScheme,
             new ClaimsPrincipal(new ClaimsIdentity(claims, RenraTiaHttpApiHostModule.AuthenticationScheme)));
+        TouchHeartbeat(_redis, user.Id);
         return new AbpLoginResult { Result = LoginResultType.Success };
     }
 
@@ -140,12 +171,47 @@ public class AccountController : ControllerBase
         {
             using var uow = _unitOfWorkManager.Begin(requiresNew: true);
             await _sessionRepository.DeleteAsync(s => s.SessionId == sessionId);
+            var loginSession = Guid.TryParse(sessionId, out var loginSessionId) ? await _loginSessionRepository.FindAsync(loginSessionId) : null;
+            if (loginSession is { LogoutTime: null })
+            {
+                loginSession.Close(_clock.Now, "Logout");
+                await _loginSessionRepository.UpdateAsync(loginSession);
+                if (loginSession.UserId.HasValue && _redis.IsConnected)
+                {
+                    await _redis.GetDatabase().KeyDeleteAsync(LoginSessionActivityProbe.BuildActiveKey(Portal, loginSession.UserId.Value));
+                }
+            }
             await WriteSecurityLogAsync(IdentitySecurityLogActionConsts.Logout,
                 Guid.TryParse(User.FindFirst(AbpClaimTypes.UserId)?.Value, out var id) ? id : null, User.FindFirst(AbpClaimTypes.UserName)?.Value);
             await uow.CompleteAsync();
         }
         await HttpContext.SignOutAsync(RenraTiaHttpApiHostModule.AuthenticationScheme);
     }
+
+    /// <summary>Marks the user's session of this portal as alive, in the keys LoginSessionActivityProbe reads.</summary>
+    public static void TouchHeartbeat(IConnectionMultiplexer redis, Guid userId)
+    {
+        if (!redis.IsConnected)
+        {
+            return;
+        }
+        var database = redis.GetDatabase();
+        database.StringSet(LoginSessionActivityProbe.BuildActiveKey(Portal, userId), "1", HeartbeatTtl, flags: CommandFlags.FireAndForget);
+        database.StringSet(LoginSessionActivityProbe.BuildLastActivityKey(Portal, userId), DateTime.UtcNow.ToString("O"), TimeSpan.FromDays(30),
+            flags: CommandFlags.FireAndForget);
+    }
+
+    private async Task<AbpLoginResult> FailAsync(IUnitOfWork uow, string action, IdentityUser? user, string userName, LoginResultType result)
+    {
+        await WriteSecurityLogAsync(action, user?.Id, userName);
+        await _loginSessionRepository.InsertAsync(NewLoginSession(_guidGenerator.Create(), user, userName, PortalLoginSession.FailedResult, result.ToString()));
+        await uow.CompleteAsync();
+        return new AbpLoginResult { Result = result };
+    }
+
+    private PortalLoginSession NewLoginSession(Guid id, IdentityUser? user, string userName, string result, string? failReason)
+        => new(id, user?.TenantId ?? _currentTenant.Id, user?.Id, userName, Portal, result, failReason, _clock.Now,
+            HttpContext.Connection.RemoteIpAddress?.ToString(), Request.Headers.UserAgent.ToString());
 
     private async Task WriteSecurityLogAsync(string action, Guid? userId, string? userName)
     {

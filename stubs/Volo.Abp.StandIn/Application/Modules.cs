@@ -39,6 +39,7 @@ namespace Volo.Abp.Domain
             var services = context.Services;
             services.AddHttpContextAccessor();
             services.AddTransient(typeof(IDistributedCache<>), typeof(DistributedCache<>));
+            services.AddSingleton(typeof(Volo.Abp.Data.IDataFilter<>), typeof(Volo.Abp.Data.DataFilter<>));
             services.AddTransient(typeof(IDistributedCache<,>), typeof(DistributedCache<,>));
             services.AddTransient(typeof(IBlobContainer<>), typeof(BlobContainer<>));
             services.AddTransient(typeof(IStringLocalizer<>), typeof(StringLocalizer<>));

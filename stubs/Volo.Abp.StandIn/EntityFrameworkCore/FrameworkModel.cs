@@ -41,6 +41,7 @@ namespace Volo.Abp.EntityFrameworkCore
             {
                 b.ToTable("AbpUserOrganizationUnits");
                 b.HasKey(o => o.Id);
+                b.Property(o => o.Id).ValueGeneratedNever(); // set by the entity, so a membership added to a loaded user is inserted
             });
             builder.Entity<IdentityUserToken>(b =>
             {

@@ -338,19 +338,15 @@ namespace Volo.Abp.Identity
             _repository = repository;
         }
 
-        /// <summary>Gives the unit the next code under its parent and inserts it.</summary>
+        /// <summary>Gives the unit the next code under its parent and validates it; the caller inserts it.</summary>
         public virtual async Task CreateAsync(OrganizationUnit organizationUnit)
         {
             organizationUnit.Code = await GetNextChildCodeAsync(organizationUnit.ParentId);
             await ValidateOrganizationUnitAsync(organizationUnit);
-            await _repository.InsertAsync(organizationUnit);
         }
 
-        public virtual async Task UpdateAsync(OrganizationUnit organizationUnit)
-        {
-            await ValidateOrganizationUnitAsync(organizationUnit);
-            await _repository.UpdateAsync(organizationUnit);
-        }
+        /// <summary>Validates the changed unit; the caller saves it.</summary>
+        public virtual Task UpdateAsync(OrganizationUnit organizationUnit) => ValidateOrganizationUnitAsync(organizationUnit);
 
         public virtual async Task<string> GetNextChildCodeAsync(Guid? parentId)
         {
