@@ -110,5 +110,16 @@ public class OrganizationTests(RenraTiaTestFixture fixture)
         var names = (await user.GetJsonAsync("/api/app/positions/get-list?filterText=" + suffix)).GetProperty("items").EnumerateArray()
             .Select(x => x.GetProperty("name").GetString()).OrderBy(x => x).ToArray();
         Assert.Equal(["会计", "本人创建"], names);
+
+        var positions = (await admin.GetJsonAsync($"/api/app/positions/get-list?filterText=N{suffix}")).GetProperty("items");
+        var id = positions[0].GetProperty("id").GetGuid();
+        await admin.PutJsonAsync($"/api/app/positions/{id}/update", new { code = "N" + suffix, name = "改名", departmentId = unit, isEnabled = false });
+        var position = await admin.GetJsonAsync($"/api/app/positions/{id}/get");
+        Assert.Equal(("改名", "财务" + suffix, false), (position.GetProperty("name").GetString(), position.GetProperty("departmentName").GetString(),
+            position.GetProperty("isEnabled").GetBoolean()));
+        Assert.Contains((await admin.GetJsonAsync("/api/app/positions/get-departments")).GetProperty("items").EnumerateArray(),
+            d => d.GetProperty("id").GetGuid() == unit);
+        await admin.DeleteJsonAsync($"/api/app/positions/{id}/delete");
+        await admin.GetJsonAsync($"/api/app/positions/{id}/get", HttpStatusCode.NotFound);
     }
 }
