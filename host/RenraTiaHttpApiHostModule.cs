@@ -1,8 +1,8 @@
 /*
  * The host module: MVC with the application services as controllers, cookie sign-in (each request
- * refreshes its session's heartbeat) and open API keys, Redis as the distributed cache, the system
- * log sink, the background-worker switch, and at start-up the database schema and the host admin
- * seed (before any worker starts).
+ * refreshes its session's heartbeat) and open API keys, SignalR, Redis as the distributed cache,
+ * the system log sink, the background-worker switch, and at start-up the database schema and the
+ * host admin seed (before any worker starts).
  */
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Http;
@@ -59,6 +59,7 @@ public class RenraTiaHttpApiHostModule : AbpModule
             .AddScheme<Microsoft.AspNetCore.Authentication.AuthenticationSchemeOptions, ApiKeyAuthenticationHandler>(
                 ApiKeyAuthenticationHandler.SchemeName, null);
         services.AddAuthorization();
+        services.AddSignalR();
 
         var redis = configuration["Redis:Configuration"] ?? "localhost:6379";
         services.AddStackExchangeRedisCache(options => options.Configuration = redis);
