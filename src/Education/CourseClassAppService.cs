@@ -1,6 +1,6 @@
 /*
  * Serves class sections of courses: lists them, returns single sections, and creates, edits,
- * opens, closes and deletes them. The list is first limited by the resolved data scope, then
+ * opens, closes and deletes them, and schedules and lists their lessons. The list is first limited by the resolved data scope, then
  * filtered, sorted and paged, and is then joined in memory with one grouped count of active
  * enrolments. Create and update both resolve the optional teacher and term through the private
  * helpers before the entity is built or changed. Each method that returns a section ends by
@@ -34,6 +34,7 @@ public class CourseClassAppService : RenraTiaAppService, ICourseClassAppService
     private readonly IRepository<ClassEnrollment, Guid> _enrollmentRepository;
     private readonly IRepository<IdentityUser, Guid> _userRepository;
     private readonly IRepository<Term, Guid> _termRepository;
+    private readonly IRepository<Lesson, Guid> _lessonRepository;
     /// <summary>
     /// Called only by CreateAsync, so a section's number is drawn once and never reassigned on
     /// update.
@@ -50,6 +51,7 @@ public class CourseClassAppService : RenraTiaAppService, ICourseClassAppService
         IRepository<ClassEnrollment, Guid> enrollmentRepository,
         IRepository<IdentityUser, Guid> userRepository,
         IRepository<Term, Guid> termRepository,
+        IRepository<Lesson, Guid> lessonRepository,
         INumberingService numberingService,
         EducationDataScopeProvider dataScope)
     {
@@ -58,6 +60,7 @@ public class CourseClassAppService : RenraTiaAppService, ICourseClassAppService
         _enrollmentRepository = enrollmentRepository;
         _userRepository = userRepository;
         _termRepository = termRepository;
+        _lessonRepository = lessonRepository;
         _numberingService = numberingService;
         _dataScope = dataScope;
     }
@@ -265,6 +268,41 @@ public class CourseClassAppService : RenraTiaAppService, ICourseClassAppService
         await _classRepository.DeleteAsync(courseClass);
     }
 
+    /// <summary>班级课次表，按上课日期与开始时间排序。</summary>
+    [Authorize("RenraTia.CourseClasses")]
+    public virtual async Task<ListResultDto<LessonDto>> GetLessonsAsync(Guid id)
+    {
+        await _classRepository.GetAsync(id);
+        var lessons = await AsyncExecuter.ToListAsync((await _lessonRepository.GetQueryableAsync())
+            .Where(x => x.ClassId == id).OrderBy(x => x.LessonDate).ThenBy(x => x.StartTime));
+        return new ListResultDto<LessonDto>(lessons.Select(ToDto).ToList());
+    }
+
+    /// <summary>排课：每个日期一节课，时间相同；未指定教师时沿用班级教师。课次号 = 班级编号-序号。</summary>
+    [Authorize("RenraTia.CourseClasses.Edit")]
+    public virtual async Task<ListResultDto<LessonDto>> AddLessonsAsync(Guid id, AddLessonsInput input)
+    {
+        var courseClass = await _classRepository.GetAsync(id);
+        if (courseClass.Status == ClassStatus.Closed)
+        {
+            throw new UserFriendlyException(L["Classes:ClosedCannotEdit"]);
+        }
+        if (input.EndTime <= input.StartTime)
+        {
+            throw new BusinessException("RenraTia:Education:LessonTimeInvalid");
+        }
+
+        var (teacherId, teacherName) = input.TeacherId.HasValue
+            ? await ResolveTeacherAsync(input.TeacherId)
+            : (courseClass.TeacherId, courseClass.TeacherName);
+        var count = await _lessonRepository.CountAsync(x => x.ClassId == id);
+        var lessons = input.LessonDates.Order().Select(date => new Lesson(
+            GuidGenerator.Create(), CurrentTenant.Id, courseClass, $"{courseClass.ClassNo}-{++count:00}",
+            date, input.StartTime, input.EndTime, teacherId, teacherName)).ToList();
+        await _lessonRepository.InsertManyAsync(lessons, autoSave: true);
+        return new ListResultDto<LessonDto>(lessons.Select(ToDto).ToList());
+    }
+
     /// <summary>按用户 Id 查找教师，返回 Id 与用户名快照；未找到时返回空。</summary>
     private async Task<(Guid? Id, string? Name)> ResolveTeacherAsync(Guid? teacherId)
     {
@@ -323,5 +361,19 @@ public class CourseClassAppService : RenraTiaAppService, ICourseClassAppService
         Remark = x.Remark,
         ActiveEnrollmentCount = activeCount,
         CreationTime = x.CreationTime,
+    };
+
+    private static LessonDto ToDto(Lesson x) => new()
+    {
+        Id = x.Id,
+        ClassId = x.ClassId,
+        LessonNo = x.LessonNo,
+        LessonDate = x.LessonDate,
+        StartTimeText = x.StartTime.ToString("HH:mm"),
+        EndTimeText = x.EndTime.ToString("HH:mm"),
+        TeacherId = x.TeacherId,
+        TeacherName = x.TeacherName,
+        ClassroomName = x.ClassroomName,
+        Status = x.Status,
     };
 }

@@ -41,10 +41,10 @@ public class EnrollmentRefundAppService : RenraTiaAppService, IEnrollmentRefundA
     public virtual async Task<PagedResultDto<EnrollmentRefundDto>> GetListAsync(GetEnrollmentRefundsInput input)
     {
         IQueryable<EnrollmentRefund> query = await _refundRepository.GetQueryableAsync();
-        var scope = await _dataScope.GetCourseDataScopeAsync();
+        var scopedOrderIds = await _dataScope.ScopedOrderIdsAsync(await _dataScope.ResolveAsync());
         IQueryable<EnrollmentOrder> orderQuery = await _orderRepository.GetQueryableAsync();
         var visibleOrderIds = await AsyncExecuter.ToListAsync(orderQuery
-            .Where(o => scope.CanAccess(o.BranchId, o.CreatorUserId))
+            .WhereIf(scopedOrderIds != null, o => scopedOrderIds!.Contains(o.Id))
             .Select(o => o.Id));
         query = query.Where(r => visibleOrderIds.Contains(r.OrderId));
 
@@ -88,11 +88,11 @@ public class EnrollmentRefundAppService : RenraTiaAppService, IEnrollmentRefundA
     public virtual async Task<EnrollmentRefundDto> GetAsync(Guid id)
     {
         var refund = await _refundRepository.GetAsync(id);
-        var scope = await _dataScope.GetCourseDataScopeAsync();
+        var scopedOrderIds = await _dataScope.ScopedOrderIdsAsync(await _dataScope.ResolveAsync());
         IQueryable<EnrollmentOrder> orderQuery = await _orderRepository.GetQueryableAsync();
         var orderVisible = await AsyncExecuter.AnyAsync(orderQuery
             .Where(o => o.Id == refund.OrderId)
-            .Where(o => scope.CanAccess(o.BranchId, o.CreatorUserId)));
+            .WhereIf(scopedOrderIds != null, o => scopedOrderIds!.Contains(o.Id)));
         if (!orderVisible)
         {
             throw new EntityNotFoundException(typeof(EnrollmentRefund), id);

@@ -249,6 +249,6 @@ public class InstructorAppService : RenraTiaAppService, IInstructorAppService
 
         var queryable = await _classRepository.GetQueryableAsync();
         return await AsyncExecuter.CountAsync(
-            queryable.Where(c => c.TeacherId == userId.Value && c.Status == CourseClassStatus.Ongoing));
+            queryable.Where(c => c.TeacherId == userId.Value && c.Status == ClassStatus.Open));
     }
 }

@@ -1,0 +1,54 @@
+/*
+ * A student's place in a class with its purchased and remaining balance (sessions and amount).
+ */
+using Volo.Abp.Domain.Entities.Auditing;
+using Volo.Abp.MultiTenancy;
+
+namespace RenraTia.Education;
+
+public class ClassEnrollment : FullAuditedAggregateRoot<Guid>, IMultiTenant
+{
+    public virtual Guid? TenantId { get; protected set; }
+    public virtual Guid StudentId { get; protected set; }
+    public virtual string StudentName { get; protected set; } = null!;
+    public virtual Guid ClassId { get; protected set; }
+    public virtual string ClassName { get; protected set; } = null!;
+    public virtual Guid? OrderId { get; protected set; }
+    public virtual string? OrderNo { get; protected set; }
+    public virtual EnrollmentStatus Status { get; protected set; }
+    public virtual CourseBillingType BillingType { get; protected set; }
+    public virtual int PurchasedSessions { get; protected set; }
+    public virtual int RemainingSessions { get; protected set; }
+    public virtual decimal PurchasedAmount { get; protected set; }
+    public virtual decimal RemainingAmount { get; protected set; }
+    public virtual DateTime ValidFrom { get; protected set; }
+    public virtual DateTime? ValidTo { get; protected set; }
+    public virtual DateTime? ExitTime { get; protected set; }
+    public virtual string? Remark { get; protected set; }
+
+    protected ClassEnrollment()
+    {
+    }
+
+    public ClassEnrollment(Guid id, Guid? tenantId, Guid studentId, string studentName, Guid classId, string className,
+        Guid? orderId, string? orderNo, CourseBillingType billingType, int purchasedSessions, decimal purchasedAmount,
+        DateTime validFrom, DateTime? validTo, string? remark) : base(id)
+    {
+        TenantId = tenantId;
+        StudentId = studentId;
+        StudentName = studentName;
+        ClassId = classId;
+        ClassName = className;
+        OrderId = orderId;
+        OrderNo = orderNo;
+        BillingType = billingType;
+        PurchasedSessions = RemainingSessions = purchasedSessions;
+        PurchasedAmount = RemainingAmount = purchasedAmount;
+        ValidFrom = validFrom;
+        ValidTo = validTo;
+        Remark = remark;
+        Status = EnrollmentStatus.Active;
+    }
+
+    public virtual void Complete() => Status = EnrollmentStatus.Completed;
+}
