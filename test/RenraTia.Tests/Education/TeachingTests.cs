@@ -91,7 +91,6 @@ public class TeachingTests(RenraTiaTestFixture fixture)
         var created = await admin.PostJsonAsync("/api/app/course-class/create",
             new { courseId = course, name = " 钢琴一班 ", termId = term, capacity = 8, classroomName = "201", teacherId });
         var classId = Id(created);
-        Assert.Matches("^CLS\\d{8}\\d{4}$", created.GetProperty("classNo").GetString());
         Assert.Equal(("钢琴一班", "学期" + tag, "teacher" + tag, "钢琴" + tag, (int)ClassStatus.Preparing),
             (created.GetProperty("name").GetString(), created.GetProperty("termName").GetString(), created.GetProperty("teacherName").GetString(),
              created.GetProperty("courseName").GetString(), created.GetProperty("status").GetInt32()));

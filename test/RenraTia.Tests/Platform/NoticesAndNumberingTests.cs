@@ -103,7 +103,7 @@ public class NoticesAndNumberingTests(RenraTiaTestFixture fixture)
 
         var course = await admin.PostJsonAsync("/api/app/numbering-rule/preview?bizCode=Course");
         Assert.Equal("", course.GetProperty("periodKey").GetString());
-        Assert.Equal("CRS0001", course.GetProperty("samples")[0].GetString());
+        Assert.Matches("^CRS\\d{4}$", course.GetProperty("samples")[0].GetString()); // courses made by other tests draw from it too
         var unknown = await admin.PostJsonAsync("/api/app/numbering-rule/preview?bizCode=Nope", expected: HttpStatusCode.Forbidden);
         Assert.Equal("未知的编号业务：Nope", unknown.GetProperty("error").GetProperty("message").GetString());
     }
