@@ -197,9 +197,9 @@ public class MetricAlertAppService : RenraTiaAppService, IMetricAlertAppService
             throw new BusinessException("RenraTia:InvalidMetricKind")
                 .WithData("Kind", input.MetricKind);
         }
-        // Negative thresholds are always rejected. The 100 cap applies only to CpuUsage, so 120
+        // Negative thresholds are always rejected. The 100 cap applies only to CpuPercent, so 120
         // fails for that kind but passes for any other.
-        if (input.Threshold < 0 || (input.MetricKind == (int)MetricAlertKind.CpuUsage && input.Threshold > 100))
+        if (input.Threshold < 0 || (input.MetricKind == (int)MetricAlertKind.CpuPercent && input.Threshold > 100))
         {
             throw new BusinessException("RenraTia:InvalidThreshold")
                 .WithData("Threshold", input.Threshold);

@@ -15,6 +15,7 @@ public class ScheduledJob : FullAuditedAggregateRoot<Guid>
     public virtual string CronExpression { get; set; } = null!;
     public virtual string? Description { get; set; }
     public virtual bool IsEnabled { get; set; }
+    public virtual bool IsRunning { get; set; }
     public virtual int MaxRetryCount { get; set; }
     public virtual int RetryCount { get; set; }
     public virtual DateTime? NextRunTime { get; set; }

@@ -109,7 +109,7 @@ public class MetricAlertEvaluator : IMetricAlertEvaluator, ITransientDependency
                 if (decision == MetricAlertDecision.Alert)
                 {
                     await SendAsync(rule, level: "告警", kindName: kindName,
-                        titleCore: $"{kindName} 连续 {rule.ConsecutivePoints} 个采样点 ≥ {FormatValue(value, rule.MetricKind)}",
+                        titleCore: $"{kindName} 连续 {rule.ConsecutivePoints} 个采样点 ≥ {FormatValue(rule.Threshold, rule.MetricKind)}",
                         detail: $"最新采样（{now:MM-dd HH:mm:ss}，来源 {latest.Source}）{kindName} = {FormatValue(value, rule.MetricKind)}，" +
                                 $"已连续 {rule.ConsecutiveViolations} 个点达到阈值 {rule.Threshold}，请关注。",
                         cancellationToken: cancellationToken);
