@@ -1,7 +1,7 @@
 /*
  * Starts the RenraTia host: ASP.NET Core with the ABP modules (Volo.Abp.Core), then the request
  * pipeline: localization (the languages of ILanguageProvider, zh-Hans by default), authentication,
- * tenant, auditing, authorization, MVC.
+ * tenant, auditing, authorization, MVC, the realtime hub.
  */
 using Microsoft.AspNetCore.Localization;
 using RenraTia;
@@ -19,6 +19,7 @@ app.UseAbpMultiTenancy();
 app.UseAbpAuditing();
 app.UseAuthorization();
 app.MapControllers();
+app.MapHub<RenraTia.Realtime.NotificationHub>(RenraTia.Realtime.NotificationHub.Path);
 
 await abpApplication.InitializeAsync(app.Services);
 app.Lifetime.ApplicationStopping.Register(() => abpApplication.ShutdownAsync().GetAwaiter().GetResult());
