@@ -3,7 +3,7 @@
  * vendors (Aliyun SendSms, Tencent Cloud SendSms, a generic HTTP gateway), an SMTP server and the
  * WeCom group robot webhook. It checks each request as the vendor would (keys, signatures, phone
  * numbers, message shape), answers in the vendor's format, and keeps what it accepted:
- * GET /received/sms, /received/mail, /received/wecom.
+ * GET /received/sms, /received/mail, /received/wecom; and the AI chat-completions API (/received/ai).
  */
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -187,6 +187,66 @@ app.MapPost("/cgi-bin/webhook/send", async (HttpRequest request, string? key) =>
     return Results.Json(new { errcode = 0, errmsg = "ok" });
 });
 
+// OpenAI-style chat completions (the AI settings test and review drafts): bearer key and model
+// checked, the reply worked out from the last user message (what it asks to be answered with, else
+// an echo of it), characters counted as tokens.
+app.MapPost("/v1/chat/completions", async (HttpRequest request) =>
+{
+    IResult Fail(int status, string message, string? code) => Results.Json(
+        new { error = new { message, type = "invalid_request_error", param = (string?)null, code } }, statusCode: status);
+
+    var key = request.Headers.Authorization.ToString();
+    if (!key.StartsWith("Bearer ") || !config.GetSection("OpenAi:ApiKeys").Get<string[]>()!.Contains(key[7..]))
+    {
+        return Fail(401, "Incorrect API key provided.", "invalid_api_key");
+    }
+    ChatRequest? chat;
+    try
+    {
+        chat = await request.ReadFromJsonAsync<ChatRequest>();
+    }
+    catch (JsonException)
+    {
+        return Fail(400, "We could not parse the JSON body of your request.", null);
+    }
+    if (chat?.Messages is not { Count: > 0 } || chat.Messages.Any(m => m.Role is not ("system" or "user" or "assistant")))
+    {
+        return Fail(400, "Invalid 'messages': expected a non-empty array of system, user or assistant messages.", null);
+    }
+    if (!config.GetSection("OpenAi:Models").Get<string[]>()!.Contains(chat.Model))
+    {
+        return Fail(404, $"The model `{chat.Model}` does not exist or you do not have access to it.", "model_not_found");
+    }
+    if (chat.Temperature is < 0 or > 2)
+    {
+        return Fail(400, "Invalid 'temperature': must be between 0 and 2.", null);
+    }
+
+    var prompt = chat.Messages.LastOrDefault(m => m.Role == "user")?.Content ?? "";
+    var asked = Regex.Match(prompt, @"回复[^：:]*[：:]\s*(.+)$");
+    var reply = asked.Success ? asked.Groups[1].Value.Trim() : $"已收到（{prompt.Length} 字）：{prompt}";
+    var finish = "stop";
+    if (chat.MaxTokens is > 0 && reply.Length > chat.MaxTokens)
+    {
+        reply = reply[..chat.MaxTokens.Value];
+        finish = "length";
+    }
+    var promptTokens = chat.Messages.Sum(m => m.Content?.Length ?? 0);
+    received.Add("ai", new { model = chat.Model, prompt, reply });
+    return Results.Json(new
+    {
+        id = "chatcmpl-" + Guid.NewGuid().ToString("N"),
+        @object = "chat.completion",
+        created = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
+        model = chat.Model,
+        choices = new[] { new { index = 0, message = new { role = "assistant", content = reply }, finish_reason = finish } },
+        usage = new { prompt_tokens = promptTokens, completion_tokens = reply.Length, total_tokens = promptTokens + reply.Length }
+    });
+});
+
 app.Run();
 
+record ChatMessage(string? Role, string? Content);
+record ChatRequest(string? Model, List<ChatMessage>? Messages, double? Temperature,
+    [property: System.Text.Json.Serialization.JsonPropertyName("max_tokens")] int? MaxTokens);
 record GenericSms(string? Phone, string? Content, string? Sign);
