@@ -61,16 +61,23 @@ public class AiChatClient : ITransientDependency
 
             using var response = await Http.SendAsync(request, timeout.Token);
             var body = await response.Content.ReadAsStringAsync(timeout.Token);
-            using var json = JsonDocument.Parse(body);
-            var root = json.RootElement;
             if (!response.IsSuccessStatusCode)
             {
-                result.Error = root.TryGetProperty("error", out var error) && error.TryGetProperty("message", out var message)
-                    ? $"HTTP {(int)response.StatusCode}: {message.GetString()}"
-                    : $"HTTP {(int)response.StatusCode}";
+                string? message;
+                try
+                {
+                    message = JsonDocument.Parse(body).RootElement.GetProperty("error").GetProperty("message").GetString();
+                }
+                catch (Exception)
+                {
+                    message = response.ReasonPhrase;
+                }
+                result.Error = $"HTTP {(int)response.StatusCode}: {message}";
                 return result;
             }
 
+            using var json = JsonDocument.Parse(body);
+            var root = json.RootElement;
             result.Content = root.GetProperty("choices")[0].GetProperty("message").GetProperty("content").GetString();
             result.Model = root.TryGetProperty("model", out var answeredModel) ? answeredModel.GetString() : model;
             if (root.TryGetProperty("usage", out var usage))
