@@ -163,7 +163,7 @@ public class CatalogueTests(RenraTiaTestFixture fixture)
         var admin = await fixture.LoginAsync();
         var error = await admin.PostJsonAsync($"/api/app/tenant-textbook-grant/set-grants?tenantId={Guid.NewGuid()}", new[] { 987654 }, HttpStatusCode.Forbidden);
         Assert.Equal("RenraTia:010001", error.GetProperty("error").GetProperty("code").GetString());
-        Assert.Contains("987654", error.GetProperty("error").GetProperty("message").GetString());
+        Assert.Contains("987654", error.GetProperty("error").GetProperty("data").GetProperty("errors").GetString());
 
         var role = "grant_reader_" + Guid.NewGuid().ToString("N")[..6];
         await admin.PostJsonAsync("/api/identity/roles", new { name = role });
