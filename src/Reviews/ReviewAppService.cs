@@ -153,10 +153,10 @@ public class ReviewAppService : RenraTiaAppService, IReviewAppService
     [Authorize("RenraTia.MyReviews")]
     public virtual async Task<PagedResultDto<ReviewTicketDto>> GetMyListAsync(GetReviewTicketsInput input)
     {
-        // Runs under the caller's normal tenant filter: a tenant caller sees its own tenant's
-        // tickets, and a host caller sees host-level tickets only.
+        // Runs under the caller's normal tenant filter and lists the caller's own submissions.
+        Guid userId = CurrentUser.GetId();
         IQueryable<ReviewTicket> query = (await _ticketRepository.WithDetailsAsync(
-            x => x.Steps, x => x.Actions)).AsQueryable();
+            x => x.Steps, x => x.Actions)).Where(x => x.SubmitterId == userId);
 
         if (input.Status.HasValue)
         {
