@@ -8,8 +8,10 @@ using System.Net.Http.Json;
 using System.Security.Claims;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
+using RenraTia.Reviews;
 using Volo.Abp.Identity;
 using Volo.Abp.MultiTenancy;
 using Volo.Abp.Security.Claims;
@@ -32,6 +34,7 @@ public class RenraTiaTestFixture : WebApplicationFactory<Program>, IAsyncLifetim
         builder.UseSetting("ConnectionStrings:Default", ConnectionString);
         builder.UseSetting("BackgroundWorkers:IsEnabled", "false");
         builder.UseSetting("App:AdminPassword", AdminPassword);
+        builder.ConfigureTestServices(services => services.AddTransient<IReviewHandler, TestReviewHandler>());
     }
 
     public async Task InitializeAsync()
