@@ -1,6 +1,6 @@
 /*
  * Every five seconds, takes a distributed lock so that only one host instance schedules at a time.
- * It then lists the ids of the three oldest Pending export jobs across all tenants in its own unit
+ * It then lists the ids of the three oldest Queued export jobs across all tenants in its own unit
  * of work, and runs each one through IExportJobRunner in a fresh unit of work. The runner handles
  * tenant switching and failure recording; this loop only logs exceptions that escape it, so one
  * job cannot stop the rest of the batch.
@@ -70,9 +70,9 @@ public class ExportJobWorker : AsyncPeriodicBackgroundWorkerBase
             {
                 var queryable = await jobRepository.GetQueryableAsync();
                 // Only ids are loaded here; each runner call reloads its own job, and a job that
-                // is no longer Pending by then is refused by the runner's claim.
+                // is no longer Queued by then is refused by the runner's claim.
                 pendingIds = await asyncExecuter.ToListAsync(queryable
-                    .Where(x => x.Status == ExportJobStatus.Pending)
+                    .Where(x => x.Status == ExportJobStatus.Queued)
                     .OrderBy(x => x.CreationTime)
                     .Take(3)
                     .Select(x => x.Id), cancellationToken: default);

@@ -146,7 +146,7 @@ public class ImportAppService : RenraTiaAppService, IImportAppService
             await using var stream = file.GetStream();
             // 首行列头作键名；值按 Excel 推断类型返回（日期为 DateTime）。
             var raw = MiniExcel.Query(stream, useHeaderRow: true, sheetName: null, excelType: ExcelType.UNKNOWN)
-                .Cast<Dictionary<string, object>>()
+                .Cast<IDictionary<string, object>>()
                 .ToList();
 
             // 业务上限：单文件行数，超限整文件拒绝（标失败，会话留档，避免无限量处理 / DoS）
