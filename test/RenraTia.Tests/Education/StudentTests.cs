@@ -1,9 +1,11 @@
 /*
  * Students and guardians over HTTP: two students with guardians, the guardian rules (one primary,
- * unique phones, bind codes), data scope by department with masked personal data, and deletion.
+ * unique phones, bind codes), data scope by department with masked personal data, deletion, and
+ * the student import with a good and a bad row.
  */
 using System.Net;
 using System.Text.Json;
+using MiniExcelLibs;
 
 namespace RenraTia.Education;
 
@@ -95,5 +97,36 @@ public class StudentTests(RenraTiaTestFixture fixture)
             new[] { "RenraTia.Students", "RenraTia.Students.Edit", "RenraTia.CourseClasses" });
         Assert.Equal("13812345678", (await clerk.GetJsonAsync($"/api/app/student/{eastStudent}/get")).GetProperty("phone").GetString());
         await clerk.PostJsonAsync("/api/app/student/create", new { name = "再" + tag }, HttpStatusCode.Forbidden);
+    }
+
+    [Fact]
+    public async Task The_student_import_inserts_the_good_row_and_reports_the_bad_one()
+    {
+        var admin = await fixture.LoginAsync();
+        var tag = Guid.NewGuid().ToString("N")[..6];
+        var campus = await admin.PostJsonAsync("/api/app/organization-units/create", new { displayName = "南校区" + tag });
+        var template = await admin.PostAsync("/api/app/import/download-template?scene=Student", null);
+        var headers = ((IDictionary<string, object>)MiniExcel.Query(await template.Content.ReadAsStreamAsync(), useHeaderRow: true).First()).Keys;
+        Assert.Equal(["姓名", "性别", "出生日期", "手机号", "邮箱", "来源渠道", "标签", "备注", "部门名称"], headers);
+
+        var phone = "139" + Random.Shared.Next(10000000, 99999999);
+        // Every template column, in order: 姓名 性别 出生日期 手机号 邮箱 来源渠道 标签 备注 部门名称.
+        var rows = new[] { new object[] { "导入" + tag, "女", "2016-05-04", phone, "", "地推", "", "", "南校区" + tag }, ["错号" + tag, "男", "", "12345", "", "", "", "", ""] }
+            .Select(values => headers.Zip(values).ToDictionary(x => x.First, x => x.Second));
+        var file = new MemoryStream();
+        await file.SaveAsAsync(rows);
+        var upload = await admin.PostAsync("/api/app/import/upload?scene=Student",
+            new MultipartFormDataContent { { new ByteArrayContent(file.ToArray()), "file", "students.xlsx" } });
+        var session = JsonDocument.Parse(await upload.Content.ReadAsStringAsync()).RootElement;
+        Assert.Equal((2, 1, 1), (session.GetProperty("totalRows").GetInt32(), session.GetProperty("successRows").GetInt32(), session.GetProperty("failedRows").GetInt32()));
+
+        var results = (await admin.GetJsonAsync($"/api/app/import/get-rows?sessionId={Id(session)}")).GetProperty("items").EnumerateArray()
+            .OrderBy(x => x.GetProperty("rowNumber").GetInt32()).ToList();
+        Assert.EndsWith($"导入{tag}（{phone}）", results[0].GetProperty("summary").GetString());
+        Assert.Equal("手机号格式错误：12345", results[1].GetProperty("error").GetString());
+        var imported = (await admin.GetJsonAsync($"/api/app/student/get-list?filterText={tag}")).GetProperty("items").EnumerateArray().Single();
+        Assert.Equal(("导入" + tag, (int)Gender.Female, "南校区" + tag), (imported.GetProperty("name").GetString(),
+            imported.GetProperty("gender").GetInt32(), imported.GetProperty("departmentName").GetString()));
+        Assert.Equal(campus.GetProperty("id").GetGuid(), imported.GetProperty("departmentId").GetGuid());
     }
 }
