@@ -66,8 +66,8 @@ public class ExportCenterTests(RenraTiaTestFixture fixture)
         Assert.Equal(new[] { "audit-logs", "message-logs", "tenants" },
             providers.EnumerateArray().Select(p => p.GetProperty("key").GetString()).Order());
 
-        var csv = await ExportAsync(admin, "audit-logs", (int)ExportFileFormat.Csv, "get-providers");
-        var xlsx = await ExportAsync(admin, "audit-logs", (int)ExportFileFormat.Xlsx, "get-providers");
+        var csv = await ExportAsync(admin, "audit-logs", (int)ExportFileFormat.Csv, "export/get-providers");
+        var xlsx = await ExportAsync(admin, "audit-logs", (int)ExportFileFormat.Xlsx, "export/get-providers");
         Assert.Equal((int)ExportJobStatus.Queued, csv.GetProperty("status").GetInt32());
         Assert.True(csv.GetProperty("canCancel").GetBoolean());
         await RunExportWorkerAsync();
@@ -88,7 +88,7 @@ public class ExportCenterTests(RenraTiaTestFixture fixture)
         var workbook = await admin.GetByteArrayAsync($"/api/app/export/{xlsx.GetProperty("id")}/get-download");
         var rows = MiniExcel.Query(new MemoryStream(workbook), useHeaderRow: true).Cast<IDictionary<string, object>>().ToList();
         Assert.Equal(xlsxJob.GetProperty("rowCount").GetInt32(), rows.Count);
-        Assert.All(rows, r => Assert.Contains("get-providers", (string)r["URL"]));
+        Assert.All(rows, r => Assert.Contains("export/get-providers", (string)r["URL"]));
 
         var inbox = await admin.GetJsonAsync("/api/app/notices/get-my");
         Assert.Contains(inbox.GetProperty("items").EnumerateArray(), n =>
