@@ -1,9 +1,11 @@
 /*
  * The domain module: registers the RenraTia localization resource (Chinese first) and maps the
  * "RenraTia" error-code namespace to it, so a BusinessException code is also a text key; every
- * resource also reads the texts overridden in the database.
+ * resource also reads the texts overridden in the database. Binds the "TenantDomain" section.
  */
+using Microsoft.Extensions.DependencyInjection;
 using RenraTia.Localization;
+using RenraTia.MultiTenancy;
 using Volo.Abp.Domain;
 using Volo.Abp.ExceptionHandling.Localization;
 using Volo.Abp.Localization;
@@ -28,5 +30,6 @@ public class RenraTiaDomainModule : AbpModule
         {
             options.MapCodeNamespace("RenraTia", typeof(RenraTiaResource));
         });
+        context.Services.Configure<TenantDomainSettings>(context.Services.GetConfiguration().GetSection("TenantDomain"));
     }
 }

@@ -1,8 +1,8 @@
 /*
  * The host module: MVC with the application services as controllers, cookie sign-in (each request
  * refreshes its session's heartbeat) and open API keys, SignalR, Redis as the distributed cache,
- * the system log sink, the background-worker switch, and at start-up the database schema and the
- * host admin seed (before any worker starts).
+ * the system log sink, the background-worker switch, the tenant of a registered entry domain, and
+ * at start-up the database schema and the host admin seed (before any worker starts).
  */
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Http;
@@ -10,6 +10,7 @@ using Microsoft.Extensions.DependencyInjection;
 using RenraTia.Data;
 using RenraTia.Controllers;
 using RenraTia.EntityFrameworkCore;
+using RenraTia.MultiTenancy;
 using RenraTia.Platform.Logging;
 using RenraTia.Platform.OpenApi;
 using StackExchange.Redis;
@@ -72,10 +73,21 @@ public class RenraTiaHttpApiHostModule : AbpModule
 
         services.AddSingleton<Microsoft.Extensions.Logging.ILoggerProvider, AppLogEntryLoggerProvider>();
 
+        Configure<AbpTenantResolveOptions>(options => options.Resolvers.Add(ResolveTenantByDomainAsync));
+
         Configure<AbpBackgroundWorkerOptions>(options =>
         {
             options.IsEnabled = configuration.GetValue("BackgroundWorkers:IsEnabled", true);
         });
+    }
+
+    /// <summary>The tenant whose active entry domain is the request's host.</summary>
+    private static async Task<string?> ResolveTenantByDomainAsync(HttpContext context)
+    {
+        var services = context.RequestServices;
+        using var uow = services.GetRequiredService<IUnitOfWorkManager>().Begin(requiresNew: true);
+        var result = await services.GetRequiredService<ITenantDomainResolver>().ResolveAsync(context.Request.Host.Value ?? string.Empty, context.RequestAborted);
+        return result.Found ? result.TenantId.ToString() : null;
     }
 
     /// <summary>A cookie whose session was removed (signed out or forced out) is no longer accepted; an accepted one keeps its heartbeat alive.</summary>
@@ -108,10 +120,7 @@ public class RenraTiaHttpApiHostModule : AbpModule
         var services = context.ServiceProvider;
         using var scope = services.CreateScope();
         var connectionString = services.GetRequiredService<Microsoft.Extensions.Configuration.IConfiguration>().GetConnectionString(ConnectionStrings.DefaultConnectionStringName)!;
-        await using (var dbContext = UnitOfWorkDbContextProvider<RenraTiaDbContext>.CreateDbContext(scope.ServiceProvider, connectionString))
-        {
-            await dbContext.Database.EnsureCreatedAsync();
-        }
+        await scope.ServiceProvider.GetRequiredService<RenraTiaSchemaCreator>().EnsureCreatedAsync(connectionString);
         await scope.ServiceProvider.GetRequiredService<RenraTiaIdentityDataSeeder>().SeedAsync(null);
     }
 }
