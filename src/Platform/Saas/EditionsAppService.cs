@@ -11,7 +11,9 @@ using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Authorization;
 using Volo.Abp;
+using Volo.Abp.Data;
 using Volo.Abp.Domain.Repositories;
+using Volo.Abp.MultiTenancy;
 
 namespace RenraTia.Platform.Saas;
 
@@ -102,6 +104,8 @@ public class EditionsAppService : RenraTiaAppService, IEditionsAppService
     [Authorize("RenraTia.TenantEditions.Manage")]
     public virtual async Task DeleteAsync(Guid id)
     {
+        // Subscriptions belong to tenants, so the tenant filter is lifted to count them all.
+        using var _ = DataFilter.Disable<IMultiTenant>();
         var query = await _subscriptionRepository.GetQueryableAsync();
         // With 3 subscriptions on this edition the call throws EditionInUse carrying count 3, and
         // nothing is deleted.

@@ -107,7 +107,7 @@ public class MonthlyBillingStatementService : IMonthlyBillingStatementService, I
             using (_dataFilter.Disable<IMultiTenant>())
             {
                 paidOrders = await _orderRepository.GetListAsync(x =>
-                    x.Status == PlatformOrderStatus.Paid
+                    x.Status == SubscriptionOrderStatus.Paid
                     && x.PaidTime != null
                     && x.PaidTime >= start
                     && x.PaidTime < end

@@ -420,7 +420,7 @@ public class ReconciliationAppService : RenraTiaAppService, IReconciliationAppSe
     /// </summary>
     private static string StatusLabel(SubscriptionOrderStatus status) => status switch
     {
-        SubscriptionOrderStatus.PendingPayment => "待收款",
+        SubscriptionOrderStatus.Pending => "待收款",
         SubscriptionOrderStatus.Paid => "已收款",
         SubscriptionOrderStatus.Cancelled => "已取消",
         _ => "已退款"

@@ -294,11 +294,11 @@ public class TenantSubscriptionsAppService : RenraTiaAppService, ITenantSubscrip
     }
 
     /// <summary>
-    /// The second argument is true only when no tenant id is given.
+    /// The quota report of the given tenant (the current one when null), with its usage counts.
     /// </summary>
     public virtual async Task<TenantQuotaSnapshotDto> GetQuotaAsync(Guid? tenantId)
     {
-        var snapshot = await _quotaService.GetSnapshotAsync(tenantId, !tenantId.HasValue);
+        var snapshot = await _quotaService.GetSnapshotAsync(tenantId, true);
         return new TenantQuotaSnapshotDto
         {
             TenantId = snapshot.TenantId,

@@ -37,6 +37,7 @@ namespace Volo.Abp.Application.Services
         protected IGuidGenerator GuidGenerator => LazyServiceProvider.LazyGetRequiredService<IGuidGenerator>();
         protected IAsyncQueryableExecuter AsyncExecuter => LazyServiceProvider.LazyGetRequiredService<IAsyncQueryableExecuter>();
         protected ICurrentTenant CurrentTenant => LazyServiceProvider.LazyGetRequiredService<ICurrentTenant>();
+        protected Volo.Abp.Data.IDataFilter DataFilter => LazyServiceProvider.LazyGetRequiredService<Volo.Abp.Data.IDataFilter>();
         protected ICurrentUser CurrentUser => LazyServiceProvider.LazyGetRequiredService<ICurrentUser>();
         protected ISettingProvider SettingProvider => LazyServiceProvider.LazyGetRequiredService<ISettingProvider>();
         protected IClock Clock => LazyServiceProvider.LazyGetRequiredService<IClock>();
