@@ -3,7 +3,8 @@
  * vendors (Aliyun SendSms, Tencent Cloud SendSms, a generic HTTP gateway), an SMTP server and the
  * WeCom group robot webhook. It checks each request as the vendor would (keys, signatures, phone
  * numbers, message shape), answers in the vendor's format, and keeps what it accepted:
- * GET /received/sms, /received/mail, /received/wecom; and the AI chat-completions API (/received/ai).
+ * GET /received/sms, /received/mail, /received/wecom; the AI chat-completions API (/received/ai)
+ * and the invoice OCR gateway (/received/ocr).
  */
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -242,6 +243,30 @@ app.MapPost("/v1/chat/completions", async (HttpRequest request) =>
         choices = new[] { new { index = 0, message = new { role = "assistant", content = reply }, finish_reason = finish } },
         usage = new { prompt_tokens = promptTokens, completion_tokens = reply.Length, total_tokens = promptTokens + reply.Length }
     });
+});
+
+// Invoice OCR gateway: the image in multipart field "file" (header X-Api-Key); the answer is the
+// text it reads from the image, here the PNG's text chunks (tEXt, iTXt) one per line.
+app.MapPost("/ocr/invoice", async (HttpRequest request) =>
+{
+    if (!config.GetSection("Ocr:ApiKeys").Get<string[]>()!.Contains(request.Headers["X-Api-Key"].ToString()))
+    {
+        return Results.Json(new { error = "invalid api key" }, statusCode: 401);
+    }
+    var file = request.HasFormContentType ? (await request.ReadFormAsync()).Files["file"] : null;
+    if (file == null || file.Length == 0)
+    {
+        return Results.Json(new { error = "file is required" }, statusCode: 400);
+    }
+    using var memory = new MemoryStream();
+    await file.CopyToAsync(memory);
+    var text = PngText.Read(memory.ToArray());
+    if (text == null)
+    {
+        return Results.Json(new { error = "unsupported image format" }, statusCode: 415);
+    }
+    received.Add("ocr", new { fileName = file.FileName, size = file.Length, text });
+    return Results.Json(new { text, pageCount = 1 });
 });
 
 app.Run();
