@@ -63,7 +63,7 @@ public class ExportCenterTests(RenraTiaTestFixture fixture)
     {
         var admin = await fixture.LoginAsync();
         var providers = await admin.GetJsonAsync("/api/app/export/get-providers");
-        Assert.Equal(new[] { "audit-logs", "message-logs", "tenants" },
+        Assert.Equal(new[] { "audit-logs", "message-logs", "subscription-orders", "tenants" },
             providers.EnumerateArray().Select(p => p.GetProperty("key").GetString()).Order());
 
         var csv = await ExportAsync(admin, "audit-logs", (int)ExportFileFormat.Csv, "export/get-providers");

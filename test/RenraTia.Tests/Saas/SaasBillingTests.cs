@@ -118,6 +118,24 @@ public class SaasBillingTests(RenraTiaTestFixture fixture)
     }
 
     [Fact]
+    public async Task A_tenant_exports_its_subscription_orders_in_the_export_center()
+    {
+        var admin = await fixture.LoginAsync();
+        var edition = await SaasTestKit.CreateEditionAsync(admin, "csv" + SaasTestKit.Tag(), 20);
+        var tenant = await fixture.CreateTenantAsync("RenraTia.MySubscription", "RenraTia.ExportCenter");
+        var order = await tenant.Owner.PostJsonAsync("/api/app/tenant-billing/place-order", new { editionId = edition, months = 1 });
+
+        var job = await tenant.Owner.PostJsonAsync("/api/app/export/create", new
+        {
+            providerKey = "subscription-orders", format = (int)Platform.Exporting.ExportFileFormat.Csv, startTime = DateTime.Now.Date, endTime = DateTime.Now.Date
+        });
+        await fixture.Services.GetRequiredService<Platform.Exporting.ExportJobWorker>().DoWorkInScopeAsync();
+        var csv = await tenant.Owner.GetStringAsync($"/api/app/export/{job.GetProperty("id")}/get-download");
+        Assert.Contains($"{order.GetProperty("orderNo").GetString()},{tenant.Name},套餐csv", csv);
+        Assert.Contains("待支付", csv);
+    }
+
+    [Fact]
     public async Task Editions_keep_codes_unique_and_are_not_deleted_while_subscribed()
     {
         var admin = await fixture.LoginAsync();
