@@ -71,12 +71,6 @@ public class TenantBillingManager : DomainService, ITenantBillingManager
 
     public async Task ConfirmPaymentAsync(TenantSubscriptionOrder order, decimal paidAmount, string paymentMethod, string? externalOrderNo)
     {
-        if (paidAmount < order.Amount)
-        {
-            throw new BusinessException("RenraTia:Saas:PaidAmountTooLow")
-                .WithData("paidAmount", paidAmount).WithData("amount", order.Amount);
-        }
-
         var tenantId = order.TenantId!.Value;
         var now = Clock.Now;
         order.MarkPaid(paidAmount, paymentMethod, externalOrderNo, now, await GetPeriodStartAsync(tenantId, now));

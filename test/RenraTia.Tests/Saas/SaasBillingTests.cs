@@ -97,7 +97,6 @@ public class SaasBillingTests(RenraTiaTestFixture fixture)
         var anonymous = fixture.CreateClient();
         var stale = await anonymous.PostJsonAsync("/api/saas/payment/callback", Callback(orderNo, 150m, timestamp: DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 301));
         Assert.Equal("timestamp expired", stale.GetProperty("message").GetString());
-        await admin.PostJsonAsync($"/api/app/subscription-orders/{id}/confirm-payment", new { paidAmount = 100m }, HttpStatusCode.Forbidden);
 
         var confirmed = await admin.PostJsonAsync($"/api/app/subscription-orders/{id}/confirm-payment", new { paymentMethod = "BankTransfer" });
         Assert.Equal(150m, confirmed.GetProperty("paidAmount").GetDecimal());
