@@ -1,6 +1,7 @@
 /*
  * A student's place in a class with its purchased and remaining balance (sessions and amount).
  */
+using Volo.Abp;
 using Volo.Abp.Domain.Entities.Auditing;
 using Volo.Abp.MultiTenancy;
 
@@ -51,4 +52,30 @@ public class ClassEnrollment : FullAuditedAggregateRoot<Guid>, IMultiTenant
     }
 
     public virtual void Complete() => Status = EnrollmentStatus.Completed;
+
+    public virtual void Suspend() => MoveTo(EnrollmentStatus.Suspended, EnrollmentStatus.Active);
+
+    public virtual void Resume() => MoveTo(EnrollmentStatus.Active, EnrollmentStatus.Suspended);
+
+    public virtual void Withdraw()
+    {
+        MoveTo(EnrollmentStatus.Withdrawn, EnrollmentStatus.Applied, EnrollmentStatus.Active, EnrollmentStatus.Suspended);
+        ExitTime = DateTime.Now;
+    }
+
+    /// <summary>Adds to (or, negative, takes from) the session balance.</summary>
+    public virtual void AdjustSessions(int delta) => RemainingSessions += delta;
+
+    /// <summary>Adds to (or, negative, takes from) the amount balance.</summary>
+    public virtual void AdjustAmount(decimal delta) => RemainingAmount += delta;
+
+    private void MoveTo(EnrollmentStatus target, params EnrollmentStatus[] from)
+    {
+        if (!from.Contains(Status))
+        {
+            throw new BusinessException("RenraTia:Education:EnrollmentStatusInvalid")
+                .WithData("studentName", StudentName).WithData("status", Status.ToString()).WithData("target", target.ToString());
+        }
+        Status = target;
+    }
 }

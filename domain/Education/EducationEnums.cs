@@ -56,7 +56,11 @@ public enum EnrollmentStatus
     Active = 1,
     Studying = Active,
     Enrolled = Active,
-    Completed = 2
+    Completed = 2,
+    /// <summary>停课。</summary>
+    Suspended = 3,
+    /// <summary>退学。</summary>
+    Withdrawn = 4
 }
 
 public enum Gender

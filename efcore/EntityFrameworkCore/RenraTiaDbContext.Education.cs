@@ -1,6 +1,6 @@
 /*
  * Education tables: terms, courses, classes and lessons, teachers, students and guardians,
- * enrollments and orders.
+ * enrollments, orders with their payments, refunds and daily closings.
  */
 using Microsoft.EntityFrameworkCore;
 using RenraTia.Education;
@@ -18,4 +18,7 @@ public partial class RenraTiaDbContext
     public DbSet<Guardian> Guardians { get; set; } = null!;
     public DbSet<ClassEnrollment> ClassEnrollments { get; set; } = null!;
     public DbSet<EnrollmentOrder> EnrollmentOrders { get; set; } = null!;
+    public DbSet<EnrollmentPayment> EnrollmentPayments { get; set; } = null!;
+    public DbSet<EnrollmentRefund> EnrollmentRefunds { get; set; } = null!;
+    public DbSet<EnrollmentDailyClosing> EnrollmentDailyClosings { get; set; } = null!;
 }
