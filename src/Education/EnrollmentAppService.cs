@@ -14,7 +14,7 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Authorization;
 using Volo.Abp.Domain.Repositories;
 using Volo.Abp.Guids;
-using RenraTia.Education.Permissions;
+using RenraTia.Permissions;
 
 namespace RenraTia.Education;
 

@@ -67,7 +67,10 @@ public class EnrollmentRefundReviewHandler : IReviewHandler, ITransientDependenc
             return;
         }
 
-        await _refundManager.ExecuteRefundAsync(refund.Id, ticket.TicketNo, cancellationToken);
+        using (_currentTenant.Change(refund.TenantId))
+        {
+            await _refundManager.ExecuteRefundAsync(refund.Id, ticket.TicketNo, cancellationToken);
+        }
     }
 
     public async Task OnRejectedAsync(ReviewTicket ticket, string? remark, CancellationToken cancellationToken = default)

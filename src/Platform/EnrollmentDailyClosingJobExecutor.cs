@@ -115,7 +115,7 @@ public class EnrollmentDailyClosingJobExecutor : IScheduledJobExecutor, ITransie
             using (var uow = _unitOfWorkManager.Begin(requiresNew: true))
             {
                 var snapshot = await _calculator.BuildAsync(date, ct);
-                await _calculator.CloseAsync(snapshot, systemUserId: null, remark: "系统日结", ct);
+                await _calculator.CloseAsync(snapshot, operatorId: null, operatorName: "系统日结", ct);
                 await uow.CompleteAsync(ct);
                 return (true, snapshot.IssueCount);
             }
