@@ -3,7 +3,6 @@
  * building a numbered order from class drafts, taking a payment, and making the enrollments of a
  * paid order.
  */
-using Volo.Abp;
 using Volo.Abp.Domain.Repositories;
 using Volo.Abp.Domain.Services;
 using RenraTia.Platform.Numbering;
@@ -73,18 +72,10 @@ public class EnrollmentOrderManager : DomainService
         return order;
     }
 
-    /// <summary>
-    /// Takes a payment on an open order (the amount must be positive and at most what is due); once
-    /// the order is paid in full its enrollments are made.
-    /// </summary>
+    /// <summary>Takes a payment on an open order; once the order is paid in full its enrollments are made.</summary>
     public virtual async Task<(bool BecamePaid, List<ClassEnrollment> Enrollments)> ConfirmPaymentAsync(EnrollmentOrder order, decimal amount,
         EnrollmentPayMethod method, string? externalTransactionId, Guid? payerUserId, string? operatorRemark, DateTime now, string? remark)
     {
-        var due = order.PayableAmount - order.PaidAmount;
-        if (order.IsPayable && (amount <= 0 || amount > due))
-        {
-            throw new BusinessException("RenraTia:Education:PaymentAmountInvalid").WithData("due", due.ToString("0.00"));
-        }
         if (!order.AddPayment(GuidGenerator.Create(), amount, method, externalTransactionId, payerUserId, operatorRemark, now, remark))
         {
             return (false, []);

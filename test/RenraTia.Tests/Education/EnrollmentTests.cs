@@ -159,8 +159,6 @@ public class EnrollmentTests(RenraTiaTestFixture fixture)
         var pay = $"/api/app/enrollment-order/{other}/confirm-payment";
         var part = await school.Admin.PostJsonAsync(pay, new { amount = 200, method = EnrollmentPayMethod.BankTransfer });
         Assert.Equal(((int)EnrollmentOrderStatus.PartiallyPaid, 300m), (Status(part), part.GetProperty("dueAmount").GetDecimal()));
-        Assert.Equal("收款金额须大于 0 且不超过欠费 300.00 元", Message(await school.Admin.PostJsonAsync(pay,
-            new { amount = 400, method = EnrollmentPayMethod.Cash }, HttpStatusCode.Forbidden)));
         var cancelled = await school.Admin.PostJsonAsync($"/api/app/enrollment-order/{other}/cancel", new { reason = "家长放弃" });
         Assert.Equal(((int)EnrollmentOrderStatus.Closed, "家长放弃"), (Status(cancelled), cancelled.GetProperty("cancelReason").GetString()));
         Assert.Equal("RenraTia:Education:OrderNotPayable", Code(await school.Admin.PostJsonAsync(pay,
