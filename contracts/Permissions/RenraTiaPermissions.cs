@@ -5,6 +5,7 @@
 using RenraTia.Localization;
 using Volo.Abp.Authorization.Permissions;
 using Volo.Abp.Localization;
+using Volo.Abp.MultiTenancy;
 
 namespace RenraTia.Permissions;
 
@@ -52,13 +53,23 @@ public abstract class RenraTiaPermissionDefinitionProviderBase : PermissionDefin
 
     protected static LocalizableString L(string name) => LocalizableString.Create<RenraTiaResource>(name);
 
+    /// <summary>The platform's own pages, which act across tenants: only the host holds them.</summary>
+    private static readonly string[] HostOnly =
+    [
+        "TenantDomains", "TenantDatabases", "ContentPublish", "TenantProfiles", "TenantCodeSettings", "TenantEditions",
+        "TenantSubscriptions", "SubscriptionOrders", "InvoiceRequests", "BillingReconciliation", "InvoiceOcrSettings",
+        "SystemMonitor", "CodeGenerator", "AiSettings", "SmsSettings", "FileStorage", "OnlineUsers", "ScheduledJobs", "Caches"
+    ];
+
     /// <summary>Adds a permission with the given child permissions (e.g. Create, Edit, Delete).</summary>
     protected static PermissionDefinition AddWithChildren(PermissionGroupDefinition group, string name, params string[] children)
     {
-        var permission = group.AddPermission(name, L("Permission:" + name[(RenraTiaPermissions.GroupName.Length + 1)..]));
+        var feature = name[(RenraTiaPermissions.GroupName.Length + 1)..].Split('.')[0];
+        var side = HostOnly.Contains(feature) ? MultiTenancySides.Host : MultiTenancySides.Both;
+        var permission = group.AddPermission(name, L("Permission:" + name[(RenraTiaPermissions.GroupName.Length + 1)..]), side);
         foreach (var child in children)
         {
-            permission.AddChild(child, L("Permission:" + child[(child.LastIndexOf('.') + 1)..]));
+            permission.AddChild(child, L("Permission:" + child[(child.LastIndexOf('.') + 1)..]), side);
         }
         return permission;
     }

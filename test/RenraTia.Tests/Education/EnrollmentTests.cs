@@ -85,6 +85,24 @@ public class EnrollmentTests(RenraTiaTestFixture fixture)
     }
 
     [Fact]
+    public async Task The_host_inspects_a_schools_operations_snapshot()
+    {
+        var school = await SchoolAsync();
+        await EnrollAsync(school, await StudentAsync(school, "甲"));
+        await OrderAsync(school, await StudentAsync(school, "乙"));
+
+        var host = await fixture.LoginAsync();
+        var snapshot = await host.GetJsonAsync($"/api/app/tenant-inspection/get-snapshot?tenantId={school.TenantId}");
+        Assert.Equal(2, snapshot.GetProperty("studentCount").GetInt32());
+        Assert.Equal(1, snapshot.GetProperty("classCount").GetInt32());
+        Assert.Equal(2, snapshot.GetProperty("orderCountThisMonth").GetInt32());
+        Assert.Equal(1000m, snapshot.GetProperty("paidAmountThisMonth").GetDecimal());
+        Assert.Equal(500m, snapshot.GetProperty("outstandingAmount").GetDecimal());
+        // Inspection acts across tenants: a school's own admin does not hold it.
+        await school.Admin.GetJsonAsync($"/api/app/tenant-inspection/get-snapshot?tenantId={school.TenantId}", HttpStatusCode.Forbidden);
+    }
+
+    [Fact]
     public async Task A_student_enrolled_at_the_counter_pays_in_cash_and_the_enrollment_changes_state_by_the_rules()
     {
         var school = await SchoolAsync(capacity: 2);
