@@ -69,6 +69,22 @@ public class ClassEnrollment : FullAuditedAggregateRoot<Guid>, IMultiTenant
     /// <summary>Adds to (or, negative, takes from) the amount balance.</summary>
     public virtual void AdjustAmount(decimal delta) => RemainingAmount += delta;
 
+    /// <summary>Takes one lesson's deduction from the balances (they may go below zero).</summary>
+    public virtual void Consume(int sessions, decimal amount)
+    {
+        RemainingSessions -= sessions;
+        RemainingAmount -= amount;
+    }
+
+    /// <summary>Zeroes what is left of an expired balance and returns what was cleared.</summary>
+    public virtual (int Sessions, decimal Amount) ClearForExpiry()
+    {
+        var cleared = (Math.Max(0, RemainingSessions), Math.Max(0m, RemainingAmount));
+        RemainingSessions -= cleared.Item1;
+        RemainingAmount -= cleared.Item2;
+        return cleared;
+    }
+
     private void MoveTo(EnrollmentStatus target, params EnrollmentStatus[] from)
     {
         if (!from.Contains(Status))

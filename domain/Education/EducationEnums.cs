@@ -34,8 +34,10 @@ public enum CourseBillingType
     /// <summary>储值（按金额）。</summary>
     Recharge = 2,
     TopUp = Recharge,
+    Quantity = Session,
     /// <summary>课次 + 金额。</summary>
     Mixed = 3,
+    QuantityAndAmount = Mixed,
     McPrepaid = 4,
     McPostpaid = 5
 }

@@ -1,6 +1,7 @@
 /*
  * Education tables: terms, courses, classes and lessons, teachers, students and guardians,
- * enrollments, orders with their payments, refunds and daily closings.
+ * enrollments, orders with their payments, refunds and daily closings; attendance, consumption and
+ * its adjustments, leaves with their approval steps, lesson reviews and teacher pay rates.
  */
 using Microsoft.EntityFrameworkCore;
 using RenraTia.Education;
@@ -21,4 +22,11 @@ public partial class RenraTiaDbContext
     public DbSet<EnrollmentPayment> EnrollmentPayments { get; set; } = null!;
     public DbSet<EnrollmentRefund> EnrollmentRefunds { get; set; } = null!;
     public DbSet<EnrollmentDailyClosing> EnrollmentDailyClosings { get; set; } = null!;
+    public DbSet<AttendanceRecord> AttendanceRecords { get; set; } = null!;
+    public DbSet<ConsumptionLog> ConsumptionLogs { get; set; } = null!;
+    public DbSet<ConsumptionAdjustRequest> ConsumptionAdjustRequests { get; set; } = null!;
+    public DbSet<StudentLeave> StudentLeaves { get; set; } = null!;
+    public DbSet<LeaveApprovalStep> LeaveApprovalSteps { get; set; } = null!;
+    public DbSet<LessonReview> LessonReviews { get; set; } = null!;
+    public DbSet<TeacherPayRate> TeacherPayRates { get; set; } = null!;
 }
