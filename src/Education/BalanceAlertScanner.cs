@@ -168,7 +168,7 @@ public class BalanceAlertScanner : IBalanceAlertScanner, ITransientDependency
             // Enrollments whose sessions and amount are both already zero are excluded, so a later
             // run does not clear them again or write a second log entry.
             var expired = await _enrollmentRepository.GetListAsync(x =>
-                x.Status == StudentEnrollmentStatus.Enrolled &&
+                x.Status == EnrollmentStatus.Enrolled &&
                 x.ValidTo != null && x.ValidTo!.Value.Date < today &&
                 (x.RemainingSessions > 0 || x.RemainingAmount > 0));
 
@@ -197,8 +197,8 @@ public class BalanceAlertScanner : IBalanceAlertScanner, ITransientDependency
             // not. No record of earlier alerts is kept, so every scan alerts again while the
             // balance stays low.
             var low = await _enrollmentRepository.GetListAsync(x =>
-                x.Status == StudentEnrollmentStatus.Enrolled &&
-                (x.BillingType == BillingType.Quantity || x.BillingType == BillingType.QuantityAndAmount) &&
+                x.Status == EnrollmentStatus.Enrolled &&
+                (x.BillingType == CourseBillingType.Quantity || x.BillingType == CourseBillingType.QuantityAndAmount) &&
                 x.RemainingSessions <= rules.BalanceAlertThreshold);
 
             foreach (var enrollment in low)

@@ -113,7 +113,7 @@ public class EducationDashboardAppService : RenraTiaAppService, IEducationDashbo
                 .Count()
             : 0;
 
-        var openClasses = await _classRepository.GetListAsync(x => x.Status == CourseClassStatus.Open);
+        var openClasses = await _classRepository.GetListAsync(x => x.Status == ClassStatus.Open);
         dto.OpenClassCount = openClasses.Count;
 
         var pendingLeaves = await _leaveRepository.GetListAsync(x => x.Status == StudentLeaveStatus.Pending);

@@ -8,8 +8,6 @@
  * orders, then leaves the matching to RenewalMatcher.
  */
 using System.Linq.Expressions;
-using RenraTia.Domain.Shared.Education;
-using RenraTia.Education.Dtos;
 using Volo.Abp.DependencyInjection;
 using Volo.Abp.Domain.Repositories;
 using Volo.Abp.Linq;
@@ -127,7 +125,7 @@ public class EducationReportCalculator(
     {
         var lessonQuery = await lessonRepository.GetQueryableAsync();
         var lessons = await asyncExecuter.ToListAsync(lessonQuery
-            .Where(l => l.Status == LessonStatus.Scheduled &&
+            .Where(l => l.Status != LessonStatus.Cancelled &&
                         l.TeacherId != null &&
                         l.LessonDate >= start &&
                         l.LessonDate < endExclusive &&
@@ -314,8 +312,8 @@ public class EducationReportCalculator(
                         o.CreationTime >= windowStart &&
                         o.CreationTime < windowEnd &&
                         o.PaidAmount > 0 &&
-                        o.Status != OrderStatus.Refunded &&
-                        o.Status != OrderStatus.Cancelled));
+                        o.Status != EnrollmentOrderStatus.FullyRefunded &&
+                        o.Status != EnrollmentOrderStatus.Closed));
 
         // Order items without an EnrollmentId are dropped before matching.
         var match = RenewalMatcher.Match(

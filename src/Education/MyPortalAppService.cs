@@ -421,7 +421,7 @@ public class MyPortalAppService : RenraTiaAppService, IMyPortalAppService
             ?? throw new BusinessException("RenraTia:Portal:BindCodeInvalid");
 
         guardian.Bind(userId, input.BindCode);
-        await _guardianRepository.UpdateAsync(guardian);
+        await _guardianRepository.UpdateAsync(guardian, autoSave: true);
 
         return await GetMyStudentsAsync();
     }
@@ -547,7 +547,7 @@ public class MyPortalAppService : RenraTiaAppService, IMyPortalAppService
             CurrentUser.Id,
             CurrentUser.UserName);
 
-        await _refundRepository.InsertAsync(refund);
+        await _refundRepository.InsertAsync(refund, autoSave: true);
 
         // 为该退款自动发起一张审核单，并回填单号。
         var ticket = await _reviewManager.CreateAsync(

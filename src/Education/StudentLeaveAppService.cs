@@ -304,7 +304,7 @@ public class StudentLeaveAppService(
             EnrollmentId = x.EnrollmentId,
             FromDate = x.FromDate,
             ToDate = x.ToDate,
-            Days = (int)(x.ToDate - x.FromDate).TotalDays + 1,
+            Days = (int)(x.ToDate.Date - x.FromDate.Date).TotalDays + 1,
             Reason = x.Reason,
             Status = x.Status,
             ApproverUserName = x.ApproverUserName,
