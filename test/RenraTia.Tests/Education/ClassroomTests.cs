@@ -11,9 +11,11 @@ using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
 using RenraTia.Data;
 using RenraTia.Platform;
+using RenraTia.Platform.Ai;
 using RenraTia.Platform.Exporting;
 using Volo.Abp.Domain.Repositories;
 using Volo.Abp.Identity;
+using Volo.Abp.SettingManagement;
 using Volo.Abp.TenantManagement;
 
 namespace RenraTia.Education;
@@ -221,6 +223,7 @@ public class ClassroomTests(RenraTiaTestFixture fixture)
         Assert.Contains("小丁", draft.GetProperty("content").GetString());
         Assert.Contains("计算题全对", draft.GetProperty("content").GetString());
         Assert.Equal("stand-in-chat", draft.GetProperty("model").GetString());
+        await fixture.WithUnitOfWorkAsync(sp => sp.GetRequiredService<ISettingManager>().SetGlobalAsync(AiSettingsStore.SettingName, null));
         Assert.Equal("RenraTia:Education:ReviewLessonNotCompleted", Code(await school.Admin.PostJsonAsync("/api/app/lesson-review/create",
             new { lessonId = lessons[1], studentId = student, rating = 5, content = "好" }, HttpStatusCode.Forbidden)));
         var review = await school.Admin.PostJsonAsync("/api/app/lesson-review/create",
