@@ -11,6 +11,12 @@ public static class TestHttp
 {
     public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 
+    public static Guid Id(JsonElement e) => e.GetProperty("id").GetGuid();
+
+    public static string Code(JsonElement error) => error.GetProperty("error").GetProperty("code").GetString()!;
+
+    public static string Message(JsonElement error) => error.GetProperty("error").GetProperty("message").GetString()!;
+
     public static async Task<JsonElement> SendJsonAsync(this HttpClient client, HttpMethod method, string url, object? body = null,
         HttpStatusCode expected = HttpStatusCode.OK)
     {

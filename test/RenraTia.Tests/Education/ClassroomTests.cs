@@ -17,6 +17,7 @@ using Volo.Abp.Domain.Repositories;
 using Volo.Abp.Identity;
 using Volo.Abp.SettingManagement;
 using Volo.Abp.TenantManagement;
+using static RenraTia.TestHttp;
 
 namespace RenraTia.Education;
 
@@ -26,9 +27,7 @@ public class ClassroomTests(RenraTiaTestFixture fixture)
     private static readonly HttpClient StandIn = new() { BaseAddress = new Uri("http://localhost:5199") };
     private static readonly DateTime Today = DateTime.Today;
 
-    private static Guid Id(JsonElement e) => e.GetProperty("id").GetGuid();
     private static int Int(JsonElement e, string name) => e.GetProperty(name).GetInt32();
-    private static string Code(JsonElement error) => error.GetProperty("error").GetProperty("code").GetString()!;
     private static string NewPhone() => "137" + Random.Shared.Next(10000000, 99999999);
 
     private record School(HttpClient Admin, string Name, Guid AdminId, Guid CourseId, Guid ClassId);

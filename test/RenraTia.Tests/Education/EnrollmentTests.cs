@@ -16,16 +16,14 @@ using RenraTia.Platform.Exporting;
 using Volo.Abp.Domain.Repositories;
 using Volo.Abp.Identity;
 using Volo.Abp.TenantManagement;
+using static RenraTia.TestHttp;
 
 namespace RenraTia.Education;
 
 [Collection(RenraTiaCollection.Name)]
 public class EnrollmentTests(RenraTiaTestFixture fixture)
 {
-    private static Guid Id(JsonElement e) => e.GetProperty("id").GetGuid();
     private static int Status(JsonElement e) => e.GetProperty("status").GetInt32();
-    private static string Code(JsonElement error) => error.GetProperty("error").GetProperty("code").GetString()!;
-    private static string Message(JsonElement error) => error.GetProperty("error").GetProperty("message").GetString()!;
 
     private record School(HttpClient Admin, Guid TenantId, Guid AdminId, Guid ClassId);
 

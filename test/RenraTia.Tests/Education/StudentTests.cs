@@ -6,14 +6,13 @@
 using System.Net;
 using System.Text.Json;
 using MiniExcelLibs;
+using static RenraTia.TestHttp;
 
 namespace RenraTia.Education;
 
 [Collection(RenraTiaCollection.Name)]
 public class StudentTests(RenraTiaTestFixture fixture)
 {
-    private static Guid Id(JsonElement e) => e.GetProperty("id").GetGuid();
-    private static string Message(JsonElement error) => error.GetProperty("error").GetProperty("message").GetString()!;
 
     [Fact]
     public async Task Two_students_get_numbers_and_guardians_with_one_primary_and_unique_phones()

@@ -8,15 +8,13 @@ using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
 using Volo.Abp.Domain.Repositories;
 using Volo.Abp.Identity;
+using static RenraTia.TestHttp;
 
 namespace RenraTia.Education;
 
 [Collection(RenraTiaCollection.Name)]
 public class TeachingTests(RenraTiaTestFixture fixture)
 {
-    private static Guid Id(JsonElement e) => e.GetProperty("id").GetGuid();
-    private static string Code(JsonElement error) => error.GetProperty("error").GetProperty("code").GetString()!;
-    private static string Message(JsonElement error) => error.GetProperty("error").GetProperty("message").GetString()!;
 
     private Task<Guid> UserIdAsync(string userName) => fixture.WithUnitOfWorkAsync(async sp =>
         (await sp.GetRequiredService<IIdentityUserRepository>().FindByNormalizedUserNameAsync(userName.ToUpperInvariant()))!.Id);

@@ -5,13 +5,13 @@
 using System.Net;
 using Microsoft.Extensions.DependencyInjection;
 using Volo.Abp.TenantManagement;
+using static RenraTia.TestHttp;
 
 namespace RenraTia.MultiTenancy;
 
 [Collection(RenraTiaCollection.Name)]
 public class TenantDomainTests(RenraTiaTestFixture fixture)
 {
-    private static string Code(System.Text.Json.JsonElement e) => e.GetProperty("error").GetProperty("code").GetString()!;
 
     [Fact]
     public async Task Domains_are_bound_once_listed_as_entry_links_resolved_to_their_tenant_and_deleted()

@@ -14,13 +14,13 @@ using RenraTia.Platform.Reporting;
 using Volo.Abp;
 using Volo.Abp.Domain.Repositories;
 using Volo.Abp.TenantManagement;
+using static RenraTia.TestHttp;
 
 namespace RenraTia.Platform;
 
 [Collection(RenraTiaCollection.Name)]
 public class ExportCenterTests(RenraTiaTestFixture fixture)
 {
-    private static string Code(JsonElement error) => error.GetProperty("error").GetProperty("code").GetString()!;
 
     private Task RunExportWorkerAsync() => fixture.Services.GetRequiredService<ExportJobWorker>().DoWorkInScopeAsync();
 

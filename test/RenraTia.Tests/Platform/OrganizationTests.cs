@@ -3,13 +3,13 @@
  * rules themselves.
  */
 using System.Net;
+using static RenraTia.TestHttp;
 
 namespace RenraTia.Platform;
 
 [Collection(RenraTiaCollection.Name)]
 public class OrganizationTests(RenraTiaTestFixture fixture)
 {
-    private static string Code(System.Text.Json.JsonElement error) => error.GetProperty("error").GetProperty("code").GetString()!;
 
     [Fact]
     public async Task Departments_form_a_tree_with_member_counts_and_guard_their_deletion()

@@ -5,13 +5,13 @@
 using System.Net;
 using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
+using static RenraTia.TestHttp;
 
 namespace RenraTia.Security;
 
 [Collection(RenraTiaCollection.Name)]
 public class SecurityAndLogTests(RenraTiaTestFixture fixture)
 {
-    private static string Code(JsonElement error) => error.GetProperty("error").GetProperty("code").GetString()!;
 
     [Fact]
     public async Task A_failed_request_is_in_the_system_log_and_every_call_in_the_audit_log()
