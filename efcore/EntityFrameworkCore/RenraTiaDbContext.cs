@@ -18,6 +18,11 @@ public partial class RenraTiaDbContext : AbpDbContext<RenraTiaDbContext>
     {
     }
 
+    protected RenraTiaDbContext(DbContextOptions options)
+        : base(options)
+    {
+    }
+
     protected override void OnModelCreating(ModelBuilder builder)
     {
         base.OnModelCreating(builder);

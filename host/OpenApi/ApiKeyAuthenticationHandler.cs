@@ -50,8 +50,10 @@ public class ApiKeyAuthenticationHandler(IOptionsMonitor<AuthenticationSchemeOpt
                 : null;
             if (failReason == null)
             {
+                // The bound user is the client's tenant's, in that tenant's database.
+                using var tenant = services.GetRequiredService<ICurrentTenant>().Change(client!.TenantId);
                 var users = services.GetRequiredService<IIdentityUserRepository>();
-                var user = await users.FindAsync(client!.BoundUserId);
+                var user = await users.FindAsync(client.BoundUserId);
                 if (user is not { IsActive: true })
                 {
                     failReason = "UserNotAllowed";

@@ -61,8 +61,10 @@ public class ConsumptionAdjustReviewHandler(
 
     public async Task OnApprovedAsync(ReviewTicket ticket, string? remark, CancellationToken cancellationToken = default)
     {
-        // A missing request is silently ignored here, whereas BuildSummaryAsync throws
-        // BizNotFound.
+        // The request, its enrollment and the log are the school's: read and written in the
+        // ticket's tenant, whoever approves. A missing request is silently ignored here, whereas
+        // BuildSummaryAsync throws BizNotFound.
+        using var tenant = currentTenant.Change(ticket.TenantId);
         var request = await FindByRequestNoAsync(ticket.BizKey);
         if (request == null) return;
         if (!request.MarkApproved(ticket.TicketNo, clock.Now)) return; // 已非待审核状态（幂等，防重复写账）
@@ -98,6 +100,7 @@ public class ConsumptionAdjustReviewHandler(
 
     public async Task OnRejectedAsync(ReviewTicket ticket, string? remark, CancellationToken cancellationToken = default)
     {
+        using var tenant = currentTenant.Change(ticket.TenantId);
         var request = await FindByRequestNoAsync(ticket.BizKey);
         if (request == null) return;
         // The result of MarkRejected is not checked, so the request is saved whatever its prior
@@ -108,6 +111,7 @@ public class ConsumptionAdjustReviewHandler(
 
     public async Task OnWithdrawnAsync(ReviewTicket ticket, CancellationToken cancellationToken = default)
     {
+        using var tenant = currentTenant.Change(ticket.TenantId);
         var request = await FindByRequestNoAsync(ticket.BizKey);
         if (request == null) return;
         request.MarkCancelled(clock.Now);

@@ -61,6 +61,7 @@ public class EnrollmentRefundReviewHandler : IReviewHandler, ITransientDependenc
 
     public async Task OnApprovedAsync(ReviewTicket ticket, string? remark, CancellationToken cancellationToken = default)
     {
+        using var tenant = _currentTenant.Change(ticket.TenantId);
         var refund = await FindByRefundNoAsync(ticket.BizKey, cancellationToken);
         if (refund == null)
         {
@@ -75,6 +76,7 @@ public class EnrollmentRefundReviewHandler : IReviewHandler, ITransientDependenc
 
     public async Task OnRejectedAsync(ReviewTicket ticket, string? remark, CancellationToken cancellationToken = default)
     {
+        using var tenant = _currentTenant.Change(ticket.TenantId);
         var refund = await FindByRefundNoAsync(ticket.BizKey, cancellationToken);
         if (refund == null)
         {
@@ -90,6 +92,7 @@ public class EnrollmentRefundReviewHandler : IReviewHandler, ITransientDependenc
 
     public async Task OnWithdrawnAsync(ReviewTicket ticket, CancellationToken cancellationToken = default)
     {
+        using var tenant = _currentTenant.Change(ticket.TenantId);
         var refund = await FindByRefundNoAsync(ticket.BizKey, cancellationToken);
         if (refund == null)
         {

@@ -62,7 +62,7 @@ public class ReviewNotifier : ITransientDependency
 
         // The step value reads as the current level over the total, e.g. CurrentStep 2 with
         // StepCount 3 gives "2/3".
-        await SendAsync(SubmittedTemplateCode, currentStep.ApproverUserId.Value, new()
+        await SendAsync(SubmittedTemplateCode, ticket.TenantId, currentStep.ApproverUserId.Value, new()
         {
             ["ticketNo"] = ticket.TicketNo,
             ["bizType"] = ticket.BizType,
@@ -87,7 +87,7 @@ public class ReviewNotifier : ITransientDependency
             .OrderByDescending(x => x.CreationTime)
             .FirstOrDefault();
 
-        await SendAsync(templateCode, ticket.SubmitterId, new()
+        await SendAsync(templateCode, ticket.TenantId, ticket.SubmitterId, new()
         {
             ["ticketNo"] = ticket.TicketNo,
             ["bizType"] = ticket.BizType,
@@ -97,15 +97,16 @@ public class ReviewNotifier : ITransientDependency
         });
     }
 
-    private async Task SendAsync(string templateCode, Guid receiverUserId, System.Collections.Generic.Dictionary<string, object> model)
+    private async Task SendAsync(string templateCode, Guid? tenantId, Guid receiverUserId, System.Collections.Generic.Dictionary<string, object> model)
     {
         // Every failure, in the lookup or the dispatch, is caught and logged here, so neither
         // notify method ever throws.
         try
         {
             IdentityUser receiver;
-            // The tenant filter is off only for this lookup, so a receiver in any tenant, or in
-            // the host, can be found by id.
+            // The receiver is looked up by id in the ticket's tenant (its own database), with the
+            // tenant filter off only for this lookup.
+            using (_currentTenant.Change(tenantId))
             using (_dataFilter.Disable<IMultiTenant>())
             {
                 receiver = await _userRepository.FindAsync(receiverUserId);

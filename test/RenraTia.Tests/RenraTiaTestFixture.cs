@@ -47,11 +47,26 @@ public class RenraTiaTestFixture : WebApplicationFactory<Program>, IAsyncLifetim
     async Task IAsyncLifetime.DisposeAsync()
     {
         await DisposeAsync();
+        // Schools provisioned during the run have databases of their own, named by their connection strings.
+        var databases = new List<string> { DatabaseName };
+        await using (var host = new NpgsqlConnection(ConnectionString))
+        {
+            await host.OpenAsync();
+            await using var select = new NpgsqlCommand("SELECT \"Value\" FROM \"AbpTenantConnectionStrings\"", host);
+            await using var reader = await select.ExecuteReaderAsync();
+            while (await reader.ReadAsync())
+            {
+                databases.Add(new NpgsqlConnectionStringBuilder(reader.GetString(0)).Database!);
+            }
+        }
         NpgsqlConnection.ClearAllPools();
         await using var connection = new NpgsqlConnection(PostgresServer + ";Database=postgres");
         await connection.OpenAsync();
-        await using var command = new NpgsqlCommand($"DROP DATABASE IF EXISTS \"{DatabaseName}\" WITH (FORCE)", connection);
-        await command.ExecuteNonQueryAsync();
+        foreach (var database in databases.Distinct())
+        {
+            await using var command = new NpgsqlCommand($"DROP DATABASE IF EXISTS \"{database}\" WITH (FORCE)", connection);
+            await command.ExecuteNonQueryAsync();
+        }
     }
 
     /// <summary>The host admin as a principal (role admin holds every permission).</summary>

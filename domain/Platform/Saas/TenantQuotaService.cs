@@ -107,6 +107,8 @@ public class TenantQuotaService : DomainService, ITenantQuotaService
 
             if (includeCounts)
             {
+                // Usage is the school's own data, counted in its database.
+                using var tenant = CurrentTenant.Change(tenantId);
                 snapshot.CurrentUsers = await _userRepository.CountAsync(x => x.TenantId == tenantId);
                 snapshot.CurrentOrganizationUnits = await _organizationUnitRepository.CountAsync(x => x.TenantId == tenantId);
                 snapshot.CurrentTextbooks = await _textbookGrantRepository.CountAsync(x => x.TenantId == tenantId);

@@ -119,8 +119,9 @@ public class InvoiceNotifier : IInvoiceNotifier, ITransientDependency
 
     private async Task<IdentityUser> FindReceiverAsync(Guid tenantId)
     {
-        // The multi-tenant filter is turned off so the query is not limited to the current tenant.
-        // The explicit TenantId predicate then selects the target tenant's users.
+        // The query runs in the target tenant (its own database) with the multi-tenant filter
+        // off; the explicit TenantId predicate then selects the target tenant's users.
+        using (_currentTenant.Change(tenantId))
         using (_dataFilter.Disable<IMultiTenant>())
         {
             var users = await _userRepository.GetListAsync(x => x.TenantId == tenantId);

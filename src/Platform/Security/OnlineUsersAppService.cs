@@ -3,7 +3,7 @@
  * client ids for a filter, and deletes single session records. Each method turns off the
  * multi-tenant data filter for its whole body, so the caller's tenant never narrows what is seen
  * or deleted. Listing filters and pages the sessions first, then fetches user names for just that
- * page in one batch query.
+ * page, one batch query per tenant.
  */
 using System;
 using System.Collections.Generic;
@@ -76,14 +76,18 @@ public class OnlineUsersAppService : RenraTiaAppService, IOnlineUsersAppService
                     .Skip(input.SkipCount)
                     .Take(input.MaxResultCount));
 
-            // 用户名仅作展示用的关联，没有导航属性，单独批量查一次。
-            var userIds = sessions.Select(x => x.UserId).Distinct().ToList();
-            // An empty page skips the user query; the query still runs with the filter off, so
-            // users of other tenants are found.
-            var users = userIds.Count == 0
-                ? new List<IdentityUser>()
-                : await AsyncExecuter.ToListAsync(
-                    (await _userRepository.GetQueryableAsync()).Where(x => userIds.Contains(x.Id)));
+            // 用户名仅作展示用的关联，没有导航属性，按租户各批量查一次（用户在各自租户的库里）。
+            // An empty page skips the user query; the query still runs with the filter off.
+            var users = new List<IdentityUser>();
+            foreach (var tenantSessions in sessions.GroupBy(x => x.TenantId))
+            {
+                var userIds = tenantSessions.Select(x => x.UserId).Distinct().ToList();
+                using (CurrentTenant.Change(tenantSessions.Key))
+                {
+                    users.AddRange(await AsyncExecuter.ToListAsync(
+                        (await _userRepository.GetQueryableAsync()).Where(x => userIds.Contains(x.Id))));
+                }
+            }
             var userMap = users.ToDictionary(x => x.Id, x => x.UserName);
 
             var items = sessions.Select(x => new OnlineUserDto

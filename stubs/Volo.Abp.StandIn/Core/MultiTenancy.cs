@@ -25,6 +25,10 @@ namespace Volo.Abp.MultiTenancy
         Both = Tenant | Host
     }
 
+    /// <summary>On a DbContext: its connection string is the host's whatever the current tenant (the tenant filter still applies).</summary>
+    [AttributeUsage(AttributeTargets.Class)]
+    public class IgnoreMultiTenancyAttribute : Attribute { }
+
     public class BasicTenantInfo
     {
         public Guid? TenantId { get; }

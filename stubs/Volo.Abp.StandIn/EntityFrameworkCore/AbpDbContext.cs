@@ -2,7 +2,7 @@
  * Stand-in for Volo.Abp.EntityFrameworkCore: the DbContext base (audit properties, concurrency
  * stamps, tenant ids, soft delete, IMultiTenant/ISoftDelete filters switchable through IDataFilter,
  * extra properties as JSON, local entity events) and the unit-of-work DbContext provider that uses
- * the current tenant's connection string.
+ * the current tenant's connection string, or the host's for a DbContext marked [IgnoreMultiTenancy].
  */
 using System.Linq.Expressions;
 using System.Text.Json;
@@ -29,6 +29,7 @@ namespace Volo.Abp.EntityFrameworkCore
     {
         IServiceProvider? ServiceProvider { get; set; }
         void ApplyAbpConventions(ModelBuilder modelBuilder);
+        void BeginTransaction(System.Data.IsolationLevel? isolationLevel);
     }
 
     public abstract class AbpDbContext<TDbContext> : DbContext, IAbpEfCoreDbContext, IUnitOfWorkResource
@@ -46,6 +47,9 @@ namespace Volo.Abp.EntityFrameworkCore
         protected bool IsSoftDeleteFilterEnabled => DataFilter?.IsEnabled<ISoftDelete>() ?? false;
 
         protected AbpDbContext(DbContextOptions<TDbContext> options) : base(options) { }
+
+        /// <summary>For a context derived from TDbContext (same model, its own options).</summary>
+        protected AbpDbContext(DbContextOptions options) : base(options) { }
 
         protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
         {
@@ -345,7 +349,12 @@ namespace Volo.Abp.EntityFrameworkCore
         {
             var uow = _unitOfWorkManager.Current as UnitOfWork
                       ?? throw new AbpException("A DbContext can only be created inside a unit of work!");
-            var connectionString = await _serviceProvider.GetRequiredService<IConnectionStringResolver>().ResolveAsync();
+            string connectionString;
+            using (typeof(TDbContext).IsDefined(typeof(IgnoreMultiTenancyAttribute), true)
+                       ? _serviceProvider.GetRequiredService<ICurrentTenant>().Change(null) : null)
+            {
+                connectionString = await _serviceProvider.GetRequiredService<IConnectionStringResolver>().ResolveAsync();
+            }
             var key = $"{typeof(TDbContext).FullName}_{connectionString}";
             if (uow.FindResource(key) is TDbContext existing)
             {
@@ -353,7 +362,7 @@ namespace Volo.Abp.EntityFrameworkCore
             }
 
             var dbContext = CreateDbContext(_serviceProvider, connectionString);
-            if (uow.Options.IsTransactional && dbContext is AbpDbContext<TDbContext> abpDbContext)
+            if (uow.Options.IsTransactional && dbContext is IAbpEfCoreDbContext abpDbContext)
             {
                 abpDbContext.BeginTransaction(uow.Options.IsolationLevel);
             }

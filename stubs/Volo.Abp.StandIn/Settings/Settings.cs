@@ -286,8 +286,12 @@ namespace Volo.Abp.SettingManagement
             return _configuration["Settings:" + name] ?? _definitions.GetOrNull(name)?.DefaultValue;
         }
 
+        /// <summary>Global values are the host's: read and written in the host's database whatever the current tenant.</summary>
+        private IDisposable? HostForGlobal(string provider) => provider == SettingProviderNames.Global ? _currentTenant.Change(null) : null;
+
         private async Task<Setting?> FindAsync(string name, string provider, string? key)
         {
+            using var host = HostForGlobal(provider);
             var query = await _repository.GetQueryableAsync();
             return await _repository.AsyncExecuter.FirstOrDefaultAsync(
                 query.Where(s => s.Name == name && s.ProviderName == provider && s.ProviderKey == key));
@@ -296,6 +300,7 @@ namespace Volo.Abp.SettingManagement
         public async Task SetAsync(string name, string? value, string providerName, string? providerKey, bool forceToSet = false)
         {
             using var uow = _unitOfWorkManager.Begin();
+            using var host = HostForGlobal(providerName);
             var stored = await FindAsync(name, providerName, providerKey);
             if (value == null)
             {

@@ -1,22 +1,21 @@
 /*
- * Teaching in a school (tenant) over HTTP: attendance taking sessions off two balances, manual
- * adjustments direct and through review, a leave through a two-step chain, an AI-drafted review
- * sent to a guardian by SMS, the parent portal after binding, teacher pay, class fill and renewal
- * reports with the teacher's portal and the exports, and the balance alert job; the consumption
- * rules and the renewal matching on their own.
+ * Teaching in a school (a tenant with a database of its own) over HTTP: attendance taking sessions
+ * off two balances, manual adjustments direct and through the host's review, a leave through a
+ * two-step chain, an AI-drafted review (the host's AI settings) sent to a guardian by SMS, the
+ * parent portal after binding, teacher pay, class fill and renewal reports with the teacher's
+ * portal and the exports, and the balance alert job; the consumption rules and the renewal
+ * matching on their own.
  */
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
-using RenraTia.Data;
 using RenraTia.Platform;
 using RenraTia.Platform.Ai;
 using RenraTia.Platform.Exporting;
 using Volo.Abp.Domain.Repositories;
 using Volo.Abp.Identity;
 using Volo.Abp.SettingManagement;
-using Volo.Abp.TenantManagement;
 using static RenraTia.TestHttp;
 
 namespace RenraTia.Education;
@@ -32,13 +31,10 @@ public class ClassroomTests(RenraTiaTestFixture fixture)
 
     private record School(HttpClient Admin, string Name, Guid AdminId, Guid CourseId, Guid ClassId);
 
-    /// <summary>A new tenant with its admin signed in, teaching an open class of a per-session course (100 a session).</summary>
+    /// <summary>A new school with a database of its own and its admin signed in, teaching an open class of a per-session course (100 a session).</summary>
     private async Task<School> SchoolAsync()
     {
-        var name = "cls" + Guid.NewGuid().ToString("N")[..8];
-        var tenantId = await fixture.WithUnitOfWorkAsync(async sp =>
-            (await sp.GetRequiredService<ITenantRepository>().InsertAsync(await sp.GetRequiredService<ITenantManager>().CreateAsync(name), autoSave: true)).Id);
-        await fixture.WithUnitOfWorkAsync(sp => sp.GetRequiredService<RenraTiaIdentityDataSeeder>().SeedAsync(tenantId));
+        var (tenantId, name, _, _) = await MultiTenancy.TenantDatabases.ProvisionAsync(await fixture.LoginAsync());
         var adminId = await fixture.WithUnitOfWorkAsync(async sp =>
             (await sp.GetRequiredService<IIdentityUserRepository>().FindByNormalizedUserNameAsync("ADMIN"))!.Id, tenantId: tenantId);
         var admin = await fixture.LoginAsync("admin", RenraTiaTestFixture.AdminPassword, name);
@@ -113,11 +109,12 @@ public class ClassroomTests(RenraTiaTestFixture fixture)
         Assert.Equal("RenraTia:Education:ManualAdjustApprovalRequired", Code(await school.Admin.PostJsonAsync("/api/app/consumption/adjust",
             new { enrollmentId = firstEnrollment, sessionsDelta = 2 }, HttpStatusCode.Forbidden)));
         var request = await school.Admin.PostJsonAsync("/api/app/consumption/submit-adjust-request",
-            new { enrollmentId = firstEnrollment, sessionsDelta = 2, remark = "补赠", approverUserId = school.AdminId, approverName = "admin" });
+            new { enrollmentId = firstEnrollment, sessionsDelta = 2, remark = "补赠" });
         Assert.StartsWith("JTA", request.GetProperty("requestNo").GetString());
-        var ticket = (await school.Admin.GetJsonAsync("/api/app/review/get-pending-for-me?maxResultCount=10")).GetProperty("items").EnumerateArray()
-            .Single(t => t.GetProperty("ticketNo").GetString() == request.GetProperty("reviewTicketNo").GetString());
-        await school.Admin.PostJsonAsync($"/api/app/review/{Id(ticket)}/approve", new { remark = "同意" });
+        // The host approves the school's ticket; the change is applied in the school's database.
+        var host = await fixture.LoginAsync();
+        var ticket = (await host.GetJsonAsync($"/api/app/review/get-list?filterText={request.GetProperty("reviewTicketNo").GetString()}")).GetProperty("items")[0];
+        await host.PostJsonAsync($"/api/app/review/{Id(ticket)}/approve", new { remark = "同意" });
         Assert.Equal(11, await RemainingAsync(school, firstEnrollment));
         var requests = await school.Admin.GetJsonAsync($"/api/app/consumption/get-adjust-request-list?enrollmentId={firstEnrollment}");
         Assert.Equal(ConsumptionAdjustStatus.Approved, (ConsumptionAdjustStatus)Int(requests.GetProperty("items")[0], "status"));

@@ -171,16 +171,17 @@ public class ExportCenterTests(RenraTiaTestFixture fixture)
     }
 
     [Fact]
-    public async Task Cleanup_removes_expired_files_from_run_now_and_from_the_worker()
+    public async Task Cleanup_removes_a_schools_expired_files_from_run_now_and_from_the_worker()
     {
-        var admin = await fixture.LoginAsync();
+        var host = await fixture.LoginAsync();
+        var admin = await fixture.LoginAsync(tenant: (await MultiTenancy.TenantDatabases.ProvisionAsync(host)).Name);
         var first = (await ExportAsync(admin, "audit-logs", 0, "cleanup")).GetProperty("id").GetGuid();
         var second = (await ExportAsync(admin, "audit-logs", 1, "cleanup")).GetProperty("id").GetGuid();
         await RunExportWorkerAsync();
 
         await ExpireAsync(first);
-        var cleanup = await CreateScheduledJobAsync(admin, "export-job-cleanup");
-        Assert.Equal("清理过期导出任务 1 个，删除文件 1 个", (await admin.PostJsonAsync($"/api/app/scheduled-jobs/{cleanup}/run-now")).GetString());
+        var cleanup = await CreateScheduledJobAsync(host, "export-job-cleanup");
+        Assert.Equal("清理过期导出任务 1 个，删除文件 1 个", (await host.PostJsonAsync($"/api/app/scheduled-jobs/{cleanup}/run-now")).GetString());
         var expired = await admin.GetJsonAsync($"/api/app/export/{first}/get");
         Assert.Equal((int)ExportJobStatus.Expired, expired.GetProperty("status").GetInt32());
         Assert.Equal("RenraTia:020005", Code(await admin.GetJsonAsync($"/api/app/export/{first}/get-download", HttpStatusCode.Forbidden)));

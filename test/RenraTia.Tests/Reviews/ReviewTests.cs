@@ -8,7 +8,6 @@ using System.Collections.Concurrent;
 using System.Net;
 using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
-using Volo.Abp.TenantManagement;
 
 namespace RenraTia.Reviews;
 
@@ -165,16 +164,11 @@ public class ReviewTests(RenraTiaTestFixture fixture)
     [Fact]
     public async Task The_host_sees_and_acts_on_every_tenants_tickets_while_a_tenant_sees_its_own()
     {
-        var name = "rvt" + Guid.NewGuid().ToString("N")[..8];
-        var tenantId = await fixture.WithUnitOfWorkAsync(async sp =>
-        {
-            var tenant = await sp.GetRequiredService<ITenantManager>().CreateAsync(name);
-            return (await sp.GetRequiredService<ITenantRepository>().InsertAsync(tenant, autoSave: true)).Id;
-        });
+        var admin = await fixture.LoginAsync();
+        var (tenantId, name, _, _) = await MultiTenancy.TenantDatabases.ProvisionAsync(admin);
         var key = NewKey();
         var ticketId = await fixture.WithUnitOfWorkAsync(async sp => (await sp.GetRequiredService<ReviewManager>()
             .CreateAsync(tenantId, TestReviewHandler.Type, key, Guid.NewGuid(), "租户用户", [(null, null)])).Id, tenantId: tenantId);
-        var admin = await fixture.LoginAsync();
         var hostTicket = (await admin.PostJsonAsync("/api/app/review/submit", Submit(NewKey(), new { }))).GetProperty("id").GetGuid();
 
         var all = await admin.GetJsonAsync("/api/app/review/get-list?maxResultCount=1000");

@@ -72,7 +72,7 @@ public class InvoiceTests(RenraTiaTestFixture fixture)
         var issued = await admin.PostJsonAsync($"/api/app/invoice/{id}/issue", new { invoiceNo = "24110000000012345678", invoiceFileId = fileId, expressCompany = "顺丰" });
         Assert.Equal((int)InvoiceStatus.Issued, issued.GetProperty("status").GetInt32());
         Assert.Equal(invoicePdf, await PostBytesAsync(tenant.Owner, $"/api/app/tenant-invoice/{id}/download-my-invoice-file"));
-        var inbox = await tenant.Owner.GetJsonAsync("/api/app/notices/get-my");
+        var inbox = await (await fixture.LoginAsync(tenant: tenant.Name)).GetJsonAsync("/api/app/notices/get-my"); // the school's first account
         Assert.Contains(inbox.GetProperty("items").EnumerateArray(), n => n.GetProperty("title").GetString() == "发票已开具：" + requestNo);
 
         // Rejected through its ticket: the order can be claimed again.

@@ -76,7 +76,8 @@ public class SaasBillingTests(RenraTiaTestFixture fixture)
         Assert.Equal((int)BillingStatementStatus.Sent, statement.GetProperty("status").GetInt32());
         Assert.Equal(orderNo, statement.GetProperty("orderNos").GetString());
         Assert.Single((await tenant.Owner.GetJsonAsync("/api/app/tenant-billing/get-my-statements")).EnumerateArray());
-        var inbox = await tenant.Owner.GetJsonAsync("/api/app/notices/get-my");
+        // Statements and reminders go to the school's first account, its admin.
+        var inbox = await (await fixture.LoginAsync(tenant: tenant.Name)).GetJsonAsync("/api/app/notices/get-my");
         Assert.Contains(inbox.GetProperty("items").EnumerateArray(), n => n.GetProperty("title").GetString() == $"{month} 月度账单");
     }
 
@@ -183,7 +184,8 @@ public class SaasBillingTests(RenraTiaTestFixture fixture)
         Assert.Equal(System.Text.Json.JsonValueKind.Null, downgraded.GetProperty("endTime").ValueKind);
         var reminders = await admin.GetJsonAsync($"/api/app/tenant-subscriptions/get-list?filterText={expiring.Name}");
         Assert.Equal(3, reminders.GetProperty("items")[0].GetProperty("remainingDays").GetInt32());
-        Assert.Single((await expiring.Owner.GetJsonAsync("/api/app/notices/get-my")).GetProperty("items").EnumerateArray());
+        var expiringAdmin = await fixture.LoginAsync(tenant: expiring.Name);
+        Assert.Single((await expiringAdmin.GetJsonAsync("/api/app/notices/get-my")).GetProperty("items").EnumerateArray());
 
         foreach (var key in new[] { "subscription-expiry-scan", "subscription-monthly-bill" })
         {
@@ -197,22 +199,22 @@ public class SaasBillingTests(RenraTiaTestFixture fixture)
             Assert.Equal(2, (await admin.GetJsonAsync($"/api/app/scheduled-jobs/{jobId}/get")).GetProperty("runCount").GetInt32());
         }
         // Reminded once a day only.
-        Assert.Single((await expiring.Owner.GetJsonAsync("/api/app/notices/get-my")).GetProperty("items").EnumerateArray());
+        Assert.Single((await expiringAdmin.GetJsonAsync("/api/app/notices/get-my")).GetProperty("items").EnumerateArray());
     }
 
     [Fact]
     public async Task Users_beyond_the_edition_limit_are_refused_and_the_quota_report_counts_them()
     {
         var admin = await fixture.LoginAsync();
-        var edition = await SaasTestKit.CreateEditionAsync(admin, "two" + SaasTestKit.Tag(), 10, maxUsers: 2);
-        var tenant = await fixture.CreateTenantAsync();
+        var edition = await SaasTestKit.CreateEditionAsync(admin, "three" + SaasTestKit.Tag(), 10, maxUsers: 3);
+        var tenant = await fixture.CreateTenantAsync(); // its admin and owner
         await SaasTestKit.SubscribeAsync(admin, tenant.Id, edition, null);
-        await SaasTestKit.CreateUserAsync(tenant.Owner, "second");
-        var refused = await SaasTestKit.CreateUserAsync(tenant.Owner, "third", HttpStatusCode.Forbidden);
-        Assert.Contains("最多 2 个", refused.GetProperty("error").GetProperty("message").GetString());
+        await SaasTestKit.CreateUserAsync(tenant.Owner, "third");
+        var refused = await SaasTestKit.CreateUserAsync(tenant.Owner, "fourth", HttpStatusCode.Forbidden);
+        Assert.Contains("最多 3 个", refused.GetProperty("error").GetProperty("message").GetString());
 
         var quota = await admin.GetJsonAsync($"/api/app/tenant-subscriptions/get-quota?tenantId={tenant.Id}");
-        Assert.Equal(2, quota.GetProperty("currentUsers").GetInt32());
+        Assert.Equal(3, quota.GetProperty("currentUsers").GetInt32());
         Assert.Equal(100, quota.GetProperty("userUsagePercent").GetInt32());
     }
 }

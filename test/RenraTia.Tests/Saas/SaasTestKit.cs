@@ -1,7 +1,7 @@
 /*
- * Shared steps of the SaaS tests: a tenant with an owner holding the given permissions (no job
- * creates tenants yet, so the tenant, role and owner are made through the services), and editions
- * and subscriptions made through the program's own services over HTTP.
+ * Shared steps of the SaaS tests: a school provisioned with a database of its own, with an owner
+ * holding the given permissions (role and owner made through the services in the school), and
+ * editions and subscriptions made through the program's own services over HTTP.
  */
 using System.Text.Json;
 using RenraTia.Data;
@@ -9,7 +9,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Volo.Abp.Domain.Repositories;
 using Volo.Abp.Identity;
 using Volo.Abp.PermissionManagement;
-using Volo.Abp.TenantManagement;
 
 namespace RenraTia.Saas;
 
@@ -19,15 +18,10 @@ public static class SaasTestKit
 {
     public static string Tag() => Guid.NewGuid().ToString("N")[..8];
 
-    /// <summary>A tenant and its owner (role "owner" with the permissions, and the right to create users), signed in.</summary>
+    /// <summary>A school (made by create-tenant-with-databases) and its owner (role "owner" with the permissions, and the right to create users), signed in.</summary>
     public static async Task<SaasTenant> CreateTenantAsync(this RenraTiaTestFixture fixture, params string[] permissions)
     {
-        var name = "saas" + Tag();
-        var id = await fixture.WithUnitOfWorkAsync(async sp =>
-        {
-            var tenant = await sp.GetRequiredService<ITenantManager>().CreateAsync(name);
-            return (await sp.GetRequiredService<ITenantRepository>().InsertAsync(tenant, autoSave: true)).Id;
-        });
+        var (id, name, _, _) = await MultiTenancy.TenantDatabases.ProvisionAsync(await fixture.LoginAsync());
         await fixture.WithUnitOfWorkAsync(async sp =>
         {
             await sp.GetRequiredService<IIdentityRoleRepository>().InsertAsync(new IdentityRole(Guid.NewGuid(), "owner", id), autoSave: true);

@@ -1,6 +1,6 @@
 /*
- * Open API clients: a key acts as its bound user, is refused when wrong, disabled or expired, and
- * each call is logged; the cleanup job removes old call logs.
+ * Open API clients: a key acts as its bound user (a school's key as the school's user), is refused
+ * when wrong, disabled or expired, and each call is logged; the cleanup job removes old call logs.
  */
 using System.Net;
 using Microsoft.AspNetCore.Mvc.Testing;
@@ -69,6 +69,21 @@ public class OpenApiTests(RenraTiaTestFixture fixture)
         await admin.DeleteJsonAsync($"/api/app/api-clients/{id}/delete");
         await KeyClient(reset.GetProperty("apiKey").GetString()!).GetJsonAsync("/api/app/positions/get-list", HttpStatusCode.Unauthorized);
         Assert.Equal(6, (await admin.GetJsonAsync($"/api/app/api-call-logs/get-list?filterText=ERP{suffix}&success=false")).GetProperty("totalCount").GetInt32());
+    }
+
+    [Fact]
+    public async Task A_schools_api_key_acts_as_the_schools_user()
+    {
+        var school = await MultiTenancy.TenantDatabases.ProvisionAsync(await fixture.LoginAsync());
+        var admin = await fixture.LoginAsync(tenant: school.Name);
+        var userId = (await admin.GetJsonAsync("/api/app/api-clients/get-users")).EnumerateArray()
+            .Single(u => u.GetProperty("userName").GetString() == "admin").GetProperty("id").GetGuid();
+        var created = await admin.PostJsonAsync("/api/app/api-clients/create", new { name = "ERP", boundUserId = userId });
+
+        var quota = await KeyClient(created.GetProperty("apiKey").GetString()!).GetJsonAsync("/api/app/tenant-billing/get-overview");
+        Assert.Equal(school.Id, quota.GetProperty("quota").GetProperty("tenantId").GetGuid());
+        var logs = await admin.GetJsonAsync($"/api/app/api-call-logs/get-list?keyId={created.GetProperty("keyId").GetString()}");
+        Assert.True(Assert.Single(logs.GetProperty("items").EnumerateArray()).GetProperty("success").GetBoolean());
     }
 
     [Fact]

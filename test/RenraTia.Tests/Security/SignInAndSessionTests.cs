@@ -1,7 +1,7 @@
 /*
  * Sign-in as the program records it: two-factor sign-in with a code computed from the setup key,
- * security and login logs, online sessions with their heartbeat, force logout, closing sessions
- * (one, and stale ones by the login-session-timeout job).
+ * security and login logs, online sessions with their heartbeat, force logout (a school's user by
+ * the host too), closing sessions (one, and stale ones by the login-session-timeout job).
  */
 using System.Net;
 using System.Net.Http.Json;
@@ -119,6 +119,23 @@ public class SignInAndSessionTests(RenraTiaTestFixture fixture)
         Assert.False((await admin.PostJsonAsync($"/api/app/login-log-admin/{loginId}/close-session")).GetBoolean());
         var closed = (await admin.GetJsonAsync($"/api/app/login-log-admin/get-list?keyword={name}&result=Success")).GetProperty("items")[0];
         Assert.Equal("Timeout", closed.GetProperty("closeReason").GetString());
+    }
+
+    [Fact]
+    public async Task The_host_lists_a_schools_signed_in_user_and_forces_it_out()
+    {
+        var host = await fixture.LoginAsync();
+        var school = await MultiTenancy.TenantDatabases.ProvisionAsync(host);
+        var user = await fixture.LoginAsync(tenant: school.Name);
+
+        var online = (await host.GetJsonAsync("/api/app/login-log-admin/get-online?keyword=admin&maxResultCount=1000")).GetProperty("items")
+            .EnumerateArray().Single(x => x.GetProperty("tenantName").GetString() == school.Name);
+        Assert.True(online.GetProperty("isActive").GetBoolean());
+        var session = (await host.GetJsonAsync("/api/app/online-users/get-list?maxResultCount=1000")).GetProperty("items").EnumerateArray()
+            .Single(x => x.GetProperty("userId").GetGuid() == online.GetProperty("userId").GetGuid());
+        Assert.Equal("admin", session.GetProperty("userName").GetString());
+        await host.PostJsonAsync($"/api/app/online-users/{session.GetProperty("id").GetGuid()}/force-logout");
+        await user.GetJsonAsync("/api/app/ui-preference/get", HttpStatusCode.Unauthorized);
     }
 
     [Fact]
