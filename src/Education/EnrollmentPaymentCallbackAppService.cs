@@ -9,9 +9,8 @@ using RenraTia.Payments;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Volo.Abp;
-using Volo.Abp.Data;
 using Volo.Abp.Domain.Repositories;
-using Volo.Abp.MultiTenancy;
+using Volo.Abp.TenantManagement;
 using Volo.Abp.Timing;
 
 namespace RenraTia.Education;
@@ -19,7 +18,7 @@ namespace RenraTia.Education;
 /// <summary>
 /// 报读订单支付确认回调，不作为远程服务暴露，仅供进程内调用。
 ///   - 校验时间戳与签名，失败时返回业务失败；
-///   - 关闭多租户过滤按订单号查找订单，再切换到订单所属租户确认收款；
+///   - 依次在宿主与各租户（可有独立库）中按订单号查找订单，再切换到订单所属租户确认收款；
 ///   - 实收金额必须与订单欠款严格相等。
 /// </summary>
 [RemoteService(false)]
@@ -29,7 +28,7 @@ public class EnrollmentPaymentCallbackAppService : RenraTiaAppService, IEnrollme
 
     private readonly IRepository<EnrollmentOrder, Guid> _orderRepository;
     private readonly EnrollmentOrderManager _orderManager;
-    private readonly IDataFilter _dataFilter;
+    private readonly ITenantRepository _tenantRepository;
     private readonly IConfiguration _configuration;
     private readonly IClock _clock;
     private readonly ILogger<EnrollmentPaymentCallbackAppService> _logger;
@@ -37,14 +36,14 @@ public class EnrollmentPaymentCallbackAppService : RenraTiaAppService, IEnrollme
     public EnrollmentPaymentCallbackAppService(
         IRepository<EnrollmentOrder, Guid> orderRepository,
         EnrollmentOrderManager orderManager,
-        IDataFilter dataFilter,
+        ITenantRepository tenantRepository,
         IConfiguration configuration,
         IClock clock,
         ILogger<EnrollmentPaymentCallbackAppService> logger)
     {
         _orderRepository = orderRepository;
         _orderManager = orderManager;
-        _dataFilter = dataFilter;
+        _tenantRepository = tenantRepository;
         _configuration = configuration;
         _clock = clock;
         _logger = logger;
@@ -74,12 +73,18 @@ public class EnrollmentPaymentCallbackAppService : RenraTiaAppService, IEnrollme
             return Fail("invalid signature");
         }
 
-        // 1) 关闭多租户过滤按订单号查找订单（回调不带租户会话）；
-        EnrollmentOrder? order;
-        using (_dataFilter.Disable<IMultiTenant>())
+        // 1) 回调不带租户会话：先宿主、再逐个租户（各用其库）按订单号查找订单；
+        EnrollmentOrder? order = null;
+        foreach (var tenantId in (await _tenantRepository.GetListAsync()).Select(t => (Guid?)t.Id).Prepend(null))
         {
-            var matches = await _orderRepository.GetListAsync(x => x.OrderNo == input.OrderNo);
-            order = matches.FirstOrDefault();
+            using (CurrentTenant.Change(tenantId))
+            {
+                order = (await _orderRepository.GetListAsync(x => x.OrderNo == input.OrderNo)).FirstOrDefault();
+            }
+            if (order is not null)
+            {
+                break;
+            }
         }
 
         if (order is null)

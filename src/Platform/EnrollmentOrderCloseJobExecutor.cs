@@ -1,6 +1,6 @@
 /*
  * Cancels pending enrollment orders whose payment deadline has passed. A first unit of work lists
- * up to 200 such orders across all tenants with the tenant filter switched off. Each order is then
+ * up to 200 such orders of the host and of each tenant (in its own database). Each order is then
  * reloaded in its own tenant scope and unit of work, rechecked, closed at the payment provider
  * where possible, cancelled locally and saved. The result counts only orders actually cancelled.
  * Orders left over by the batch cap still match the query, so later runs pick them up.
@@ -13,11 +13,11 @@ using System.Threading.Tasks;
 using RenraTia.Education;
 using RenraTia.Payments;
 using Microsoft.Extensions.Logging;
-using Volo.Abp.Data;
 using Volo.Abp.DependencyInjection;
 using Volo.Abp.Domain.Repositories;
 using Volo.Abp.Linq;
 using Volo.Abp.MultiTenancy;
+using Volo.Abp.TenantManagement;
 using Volo.Abp.Timing;
 using Volo.Abp.Uow;
 
@@ -34,7 +34,7 @@ public class EnrollmentOrderCloseJobExecutor : IScheduledJobExecutor, ITransient
     private readonly IRepository<EnrollmentOrder, Guid> _orderRepository;
     private readonly ICurrentTenant _currentTenant;
     private readonly IClock _clock;
-    private readonly IDataFilter _dataFilter;
+    private readonly ITenantRepository _tenantRepository;
     private readonly IUnitOfWorkManager _unitOfWorkManager;
     private readonly IAsyncQueryableExecuter _asyncExecuter;
     private readonly PaymentGatewaySelector _gatewaySelector;
@@ -44,7 +44,7 @@ public class EnrollmentOrderCloseJobExecutor : IScheduledJobExecutor, ITransient
         IRepository<EnrollmentOrder, Guid> orderRepository,
         ICurrentTenant currentTenant,
         IClock clock,
-        IDataFilter dataFilter,
+        ITenantRepository tenantRepository,
         IUnitOfWorkManager unitOfWorkManager,
         IAsyncQueryableExecuter asyncExecuter,
         PaymentGatewaySelector gatewaySelector,
@@ -53,7 +53,7 @@ public class EnrollmentOrderCloseJobExecutor : IScheduledJobExecutor, ITransient
         _orderRepository = orderRepository;
         _currentTenant = currentTenant;
         _clock = clock;
-        _dataFilter = dataFilter;
+        _tenantRepository = tenantRepository;
         _unitOfWorkManager = unitOfWorkManager;
         _asyncExecuter = asyncExecuter;
         _gatewaySelector = gatewaySelector;
@@ -80,16 +80,20 @@ public class EnrollmentOrderCloseJobExecutor : IScheduledJobExecutor, ITransient
         var now = _clock.Now;
         var closed = 0;
 
-        // 跨租户候选扫描：禁用租户过滤 + 显式 UoW。
-        List<EnrollmentOrder> expired;
+        // 跨租户候选扫描：先宿主、再逐租户切换（各用其库）+ 显式 UoW。
+        var expired = new List<EnrollmentOrder>();
         using (var scanUow = _unitOfWorkManager.Begin(requiresNew: true))
         {
-            using (_dataFilter.Disable<IMultiTenant>())
+            var tenants = await _tenantRepository.GetListAsync(cancellationToken: cancellationToken);
+            foreach (var tenantId in tenants.Select(t => (Guid?)t.Id).Prepend(null))
             {
-                var queryable = await _orderRepository.GetQueryableAsync();
-                expired = await _asyncExecuter.ToListAsync(
-                    queryable.Where(o => o.Status == EnrollmentOrderStatus.Pending && o.ExpireTime < now).Take(200),
-                    cancellationToken);
+                using (_currentTenant.Change(tenantId))
+                {
+                    var queryable = await _orderRepository.GetQueryableAsync();
+                    expired.AddRange(await _asyncExecuter.ToListAsync(
+                        queryable.Where(o => o.Status == EnrollmentOrderStatus.Pending && o.ExpireTime < now).Take(200),
+                        cancellationToken));
+                }
             }
 
             await scanUow.CompleteAsync(cancellationToken);

@@ -1,9 +1,9 @@
 /*
  * Catches enrollment payments whose provider notification never arrived. It takes up to 100 orders
- * across all tenants that are still pending more than ten minutes after creation and asks the
- * active payment gateway for each one's trade state. For orders reported paid, it reloads the
- * order in its own tenant scope and unit of work and confirms the payment through the order
- * manager. Orders that fail to query, aren't reported paid or show a different amount are left
+ * of the host and of each tenant (in its own database) still pending more than ten minutes after
+ * creation and asks the active payment gateway for each one's trade state. For orders reported
+ * paid, it reloads the order in its own tenant scope and unit of work and confirms the payment
+ * through the order manager. Orders that fail to query, aren't reported paid or show a different amount are left
  * unchanged, so they match again on the next run. The summary gives how many orders were queried
  * and how many were confirmed.
  */
@@ -15,11 +15,11 @@ using System.Threading.Tasks;
 using RenraTia.Education;
 using RenraTia.Payments;
 using Microsoft.Extensions.Logging;
-using Volo.Abp.Data;
 using Volo.Abp.DependencyInjection;
 using Volo.Abp.Domain.Repositories;
 using Volo.Abp.Linq;
 using Volo.Abp.MultiTenancy;
+using Volo.Abp.TenantManagement;
 using Volo.Abp.Timing;
 using Volo.Abp.Uow;
 
@@ -42,7 +42,7 @@ public class EnrollmentOrderReconcileJobExecutor : IScheduledJobExecutor, ITrans
     private readonly PaymentGatewaySelector _gatewaySelector;
     private readonly ICurrentTenant _currentTenant;
     private readonly IClock _clock;
-    private readonly IDataFilter _dataFilter;
+    private readonly ITenantRepository _tenantRepository;
     private readonly IUnitOfWorkManager _unitOfWorkManager;
     private readonly IAsyncQueryableExecuter _asyncExecuter;
     private readonly ILogger<EnrollmentOrderReconcileJobExecutor> _logger;
@@ -53,7 +53,7 @@ public class EnrollmentOrderReconcileJobExecutor : IScheduledJobExecutor, ITrans
         PaymentGatewaySelector gatewaySelector,
         ICurrentTenant currentTenant,
         IClock clock,
-        IDataFilter dataFilter,
+        ITenantRepository tenantRepository,
         IUnitOfWorkManager unitOfWorkManager,
         IAsyncQueryableExecuter asyncExecuter,
         ILogger<EnrollmentOrderReconcileJobExecutor> logger)
@@ -63,7 +63,7 @@ public class EnrollmentOrderReconcileJobExecutor : IScheduledJobExecutor, ITrans
         _gatewaySelector = gatewaySelector;
         _currentTenant = currentTenant;
         _clock = clock;
-        _dataFilter = dataFilter;
+        _tenantRepository = tenantRepository;
         _unitOfWorkManager = unitOfWorkManager;
         _asyncExecuter = asyncExecuter;
         _logger = logger;
@@ -97,18 +97,22 @@ public class EnrollmentOrderReconcileJobExecutor : IScheduledJobExecutor, ITrans
         var confirmed = 0;
         var checkedCount = 0;
 
-        // 跨租户候选扫描：禁用租户过滤 + 显式 UoW。
-        List<EnrollmentOrder> candidates;
+        // 跨租户候选扫描：先宿主、再逐租户切换（各用其库）+ 显式 UoW。
+        var candidates = new List<EnrollmentOrder>();
         using (var scanUow = _unitOfWorkManager.Begin(requiresNew: true))
         {
-            using (_dataFilter.Disable<IMultiTenant>())
+            var tenants = await _tenantRepository.GetListAsync(cancellationToken: cancellationToken);
+            foreach (var tenantId in tenants.Select(t => (Guid?)t.Id).Prepend(null))
             {
-                var queryable = await _orderRepository.GetQueryableAsync();
-                candidates = await _asyncExecuter.ToListAsync(
-                    queryable
-                        .Where(o => o.Status == EnrollmentOrderStatus.Pending && o.CreationTime < threshold)
-                        .Take(100),
-                    cancellationToken);
+                using (_currentTenant.Change(tenantId))
+                {
+                    var queryable = await _orderRepository.GetQueryableAsync();
+                    candidates.AddRange(await _asyncExecuter.ToListAsync(
+                        queryable
+                            .Where(o => o.Status == EnrollmentOrderStatus.Pending && o.CreationTime < threshold)
+                            .Take(100),
+                        cancellationToken));
+                }
             }
 
             await scanUow.CompleteAsync(cancellationToken);
