@@ -1,9 +1,9 @@
 /*
- * Enrollment in a school (tenant) over HTTP: a student enrolled at the counter and moved between
- * states, a client order paid once by a signed gateway notice or by hand, expired orders closed
- * and pending ones reconciled by their jobs (in a school's own database and in the host), a refund
- * approved through review and seen in the finance reports, the day's closing and the four
- * enrollment exports.
+ * Enrollment in a school (a tenant with a database of its own) over HTTP: a student enrolled at
+ * the counter and moved between states, a client order paid once by a signed gateway notice (in a
+ * school and in the host) or by hand, expired orders closed and pending ones reconciled by their
+ * jobs (in a school and in the host), a refund approved through review and seen in the finance
+ * reports, the day's closing and the four enrollment exports.
  */
 using System.Net;
 using System.Security.Cryptography;
@@ -11,13 +11,11 @@ using System.Text;
 using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
-using RenraTia.Data;
 using RenraTia.MultiTenancy;
 using RenraTia.Platform;
 using RenraTia.Platform.Exporting;
 using Volo.Abp.Domain.Repositories;
 using Volo.Abp.Identity;
-using Volo.Abp.TenantManagement;
 using static RenraTia.TestHttp;
 
 namespace RenraTia.Education;
@@ -30,25 +28,19 @@ public class EnrollmentTests(RenraTiaTestFixture fixture)
     private record School(HttpClient Admin, Guid? TenantId, Guid AdminId, Guid ClassId, string Database);
 
     /// <summary>
-    /// A school with its seeded admin signed in, and an open class of a per-session course: a new tenant in the host's
-    /// database, the given tenant with a database of its own, or the host itself.
+    /// A school with a database of its own (made by create-tenant-with-databases) or the host itself, with its admin
+    /// signed in and an open class of a per-session course.
     /// </summary>
-    private async Task<School> SchoolAsync(int capacity = 5, ProvisionedTenant? own = null, bool host = false)
+    private async Task<School> SchoolAsync(int capacity = 5, bool host = false)
     {
-        var name = own?.Name ?? "sch" + Guid.NewGuid().ToString("N")[..8];
-        Guid? tenantId = host ? null : own?.Id ?? await fixture.WithUnitOfWorkAsync(async sp =>
-            (await sp.GetRequiredService<ITenantRepository>().InsertAsync(await sp.GetRequiredService<ITenantManager>().CreateAsync(name), autoSave: true)).Id);
-        if (own is null && !host)
-        {
-            await fixture.WithUnitOfWorkAsync(sp => sp.GetRequiredService<RenraTiaIdentityDataSeeder>().SeedAsync(tenantId));
-        }
+        var own = host ? null : await TenantDatabases.ProvisionAsync(await fixture.LoginAsync());
         var adminId = await fixture.WithUnitOfWorkAsync(async sp =>
-            (await sp.GetRequiredService<IIdentityUserRepository>().FindByNormalizedUserNameAsync("ADMIN"))!.Id, tenantId: tenantId);
-        var admin = await fixture.LoginAsync("admin", RenraTiaTestFixture.AdminPassword, host ? null : name);
+            (await sp.GetRequiredService<IIdentityUserRepository>().FindByNormalizedUserNameAsync("ADMIN"))!.Id, tenantId: own?.Id);
+        var admin = await fixture.LoginAsync("admin", RenraTiaTestFixture.AdminPassword, own?.Name);
         var course = Id(await admin.PostJsonAsync("/api/app/course/create", new { name = "数学", billingType = CourseBillingType.Session, unitPrice = 100, totalSessions = 10 }));
         var classId = Id(await admin.PostJsonAsync("/api/app/course-class/create", new { courseId = course, name = "数学一班", capacity }));
         await admin.PostJsonAsync($"/api/app/course-class/{classId}/open");
-        return new School(admin, tenantId, adminId, classId, own?.Database ?? fixture.DatabaseName);
+        return new School(admin, own?.Id, adminId, classId, own?.Database ?? fixture.DatabaseName);
     }
 
     private static async Task<Guid> StudentAsync(School school, string name)
@@ -145,94 +137,76 @@ public class EnrollmentTests(RenraTiaTestFixture fixture)
     [Fact]
     public async Task A_client_order_is_paid_once_by_a_signed_notice_in_its_schools_own_database_or_the_host_or_by_hand_and_only_open_orders_are_cancelled()
     {
-        var host = await fixture.LoginAsync();
-        var own = await TenantDatabases.ProvisionAsync(host);
-        try
-        {
-            var school = await SchoolAsync(own: own);
-            var student = await StudentAsync(school, "王五");
-            var order = await OrderAsync(school, student, 1000);
-            Assert.Equal(((int)EnrollmentOrderStatus.PendingPayment, (int)EnrollmentOrderSource.Client, 1000m),
-                (Status(order), order.GetProperty("source").GetInt32(), order.GetProperty("dueAmount").GetDecimal()));
-            Assert.Equal("请至少选择一个报读班级", Message(await school.Admin.PostJsonAsync("/api/app/enrollment-order/create", new { studentId = student, items = Array.Empty<object>() }, HttpStatusCode.Forbidden)));
-            await OrderAsync(school, student, 1000, HttpStatusCode.Forbidden);
-            var session = await school.Admin.PostJsonAsync($"/api/app/enrollment-order/{Id(order)}/create-payment?scene=0");
-            var orderNo = order.GetProperty("orderNo").GetString()!;
-            Assert.Equal(("MockWeChat", $"mockpay://wechat/{orderNo}?amount=1000.00"), (session.GetProperty("provider").GetString(), session.GetProperty("codeUrl").GetString()));
+        var school = await SchoolAsync();
+        var student = await StudentAsync(school, "王五");
+        var order = await OrderAsync(school, student, 1000);
+        Assert.Equal(((int)EnrollmentOrderStatus.PendingPayment, (int)EnrollmentOrderSource.Client, 1000m),
+            (Status(order), order.GetProperty("source").GetInt32(), order.GetProperty("dueAmount").GetDecimal()));
+        Assert.Equal("请至少选择一个报读班级", Message(await school.Admin.PostJsonAsync("/api/app/enrollment-order/create", new { studentId = student, items = Array.Empty<object>() }, HttpStatusCode.Forbidden)));
+        await OrderAsync(school, student, 1000, HttpStatusCode.Forbidden);
+        var session = await school.Admin.PostJsonAsync($"/api/app/enrollment-order/{Id(order)}/create-payment?scene=0");
+        var orderNo = order.GetProperty("orderNo").GetString()!;
+        Assert.Equal(("MockWeChat", $"mockpay://wechat/{orderNo}?amount=1000.00"), (session.GetProperty("provider").GetString(), session.GetProperty("codeUrl").GetString()));
 
-            // The gateway posts without sign-in or tenant; the sign is the proof.
-            var gateway = fixture.CreateClient();
-            var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            string Sign(decimal amount, long timestamp) => Convert.ToHexString(new HMACSHA256(Encoding.UTF8.GetBytes("renratia-pay-mock-dev-secret"))
-                .ComputeHash(Encoding.UTF8.GetBytes($"{orderNo}|{amount:0.00}|{timestamp}"))).ToLowerInvariant();
-            Task<JsonElement> NotifyAsync(decimal amount, long timestamp, string sign) => gateway.PostJsonAsync("/api/enrollment/payment/callback",
-                new { orderNo, paidAmount = amount, timestamp, sign, externalTransactionId = "wx-" + orderNo });
-            string Answer(JsonElement result) => $"{result.GetProperty("success").GetBoolean()} {result.GetProperty("message").GetString()}";
-            Assert.Equal("False invalid signature", Answer(await NotifyAsync(1000, now, Sign(1000, now)[1..] + "0")));
-            Assert.Equal("False timestamp expired", Answer(await NotifyAsync(1000, now - 600, Sign(1000, now - 600))));
-            Assert.Equal("False amount mismatch: due 1000.00", Answer(await NotifyAsync(999, now, Sign(999, now))));
-            Assert.Equal("True paid", Answer(await NotifyAsync(1000, now, Sign(1000, now))));
-            Assert.Equal("True order already paid", Answer(await NotifyAsync(1000, now, Sign(1000, now))));
+        // The gateway posts without sign-in or tenant; the sign is the proof.
+        var gateway = fixture.CreateClient();
+        var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        string Sign(decimal amount, long timestamp) => Convert.ToHexString(new HMACSHA256(Encoding.UTF8.GetBytes("renratia-pay-mock-dev-secret"))
+            .ComputeHash(Encoding.UTF8.GetBytes($"{orderNo}|{amount:0.00}|{timestamp}"))).ToLowerInvariant();
+        Task<JsonElement> NotifyAsync(decimal amount, long timestamp, string sign) => gateway.PostJsonAsync("/api/enrollment/payment/callback",
+            new { orderNo, paidAmount = amount, timestamp, sign, externalTransactionId = "wx-" + orderNo });
+        string Answer(JsonElement result) => $"{result.GetProperty("success").GetBoolean()} {result.GetProperty("message").GetString()}";
+        Assert.Equal("False invalid signature", Answer(await NotifyAsync(1000, now, Sign(1000, now)[1..] + "0")));
+        Assert.Equal("False timestamp expired", Answer(await NotifyAsync(1000, now - 600, Sign(1000, now - 600))));
+        Assert.Equal("False amount mismatch: due 1000.00", Answer(await NotifyAsync(999, now, Sign(999, now))));
+        Assert.Equal("True paid", Answer(await NotifyAsync(1000, now, Sign(1000, now))));
+        Assert.Equal("True order already paid", Answer(await NotifyAsync(1000, now, Sign(1000, now))));
 
-            var paid = await school.Admin.GetJsonAsync($"/api/app/enrollment-order/{Id(order)}/get");
-            Assert.Equal(((int)EnrollmentOrderStatus.Paid, 1, (int)EnrollmentPayMethod.WeChat, "wx-" + orderNo),
-                (Status(paid), paid.GetProperty("payments").GetArrayLength(), paid.GetProperty("payments")[0].GetProperty("method").GetInt32(),
-                 paid.GetProperty("payments")[0].GetProperty("externalTransactionId").GetString()));
-            var enrollmentId = paid.GetProperty("items")[0].GetProperty("enrollmentId").GetGuid();
-            Assert.Equal(5, (await school.Admin.GetJsonAsync($"/api/app/enrollment/{enrollmentId}/get")).GetProperty("purchasedSessions").GetInt32());
-            Assert.Equal("RenraTia:Education:OrderNotCancellable", Code(await school.Admin.PostJsonAsync(
-                $"/api/app/enrollment-order/{Id(order)}/cancel", new { reason = "不想上了" }, HttpStatusCode.Forbidden)));
+        var paid = await school.Admin.GetJsonAsync($"/api/app/enrollment-order/{Id(order)}/get");
+        Assert.Equal(((int)EnrollmentOrderStatus.Paid, 1, (int)EnrollmentPayMethod.WeChat, "wx-" + orderNo),
+            (Status(paid), paid.GetProperty("payments").GetArrayLength(), paid.GetProperty("payments")[0].GetProperty("method").GetInt32(),
+             paid.GetProperty("payments")[0].GetProperty("externalTransactionId").GetString()));
+        var enrollmentId = paid.GetProperty("items")[0].GetProperty("enrollmentId").GetGuid();
+        Assert.Equal(5, (await school.Admin.GetJsonAsync($"/api/app/enrollment/{enrollmentId}/get")).GetProperty("purchasedSessions").GetInt32());
+        Assert.Equal("RenraTia:Education:OrderNotCancellable", Code(await school.Admin.PostJsonAsync(
+            $"/api/app/enrollment-order/{Id(order)}/cancel", new { reason = "不想上了" }, HttpStatusCode.Forbidden)));
 
-            var other = Id(await OrderAsync(school, await StudentAsync(school, "赵六")));
-            var pay = $"/api/app/enrollment-order/{other}/confirm-payment";
-            var part = await school.Admin.PostJsonAsync(pay, new { amount = 200, method = EnrollmentPayMethod.BankTransfer });
-            Assert.Equal(((int)EnrollmentOrderStatus.PartiallyPaid, 300m), (Status(part), part.GetProperty("dueAmount").GetDecimal()));
-            var cancelled = await school.Admin.PostJsonAsync($"/api/app/enrollment-order/{other}/cancel", new { reason = "家长放弃" });
-            Assert.Equal(((int)EnrollmentOrderStatus.Closed, "家长放弃"), (Status(cancelled), cancelled.GetProperty("cancelReason").GetString()));
-            Assert.Equal("RenraTia:Education:OrderNotPayable", Code(await school.Admin.PostJsonAsync(pay,
-                new { amount = 300, method = EnrollmentPayMethod.Cash }, HttpStatusCode.Forbidden)));
+        var other = Id(await OrderAsync(school, await StudentAsync(school, "赵六")));
+        var pay = $"/api/app/enrollment-order/{other}/confirm-payment";
+        var part = await school.Admin.PostJsonAsync(pay, new { amount = 200, method = EnrollmentPayMethod.BankTransfer });
+        Assert.Equal(((int)EnrollmentOrderStatus.PartiallyPaid, 300m), (Status(part), part.GetProperty("dueAmount").GetDecimal()));
+        var cancelled = await school.Admin.PostJsonAsync($"/api/app/enrollment-order/{other}/cancel", new { reason = "家长放弃" });
+        Assert.Equal(((int)EnrollmentOrderStatus.Closed, "家长放弃"), (Status(cancelled), cancelled.GetProperty("cancelReason").GetString()));
+        Assert.Equal("RenraTia:Education:OrderNotPayable", Code(await school.Admin.PostJsonAsync(pay,
+            new { amount = 300, method = EnrollmentPayMethod.Cash }, HttpStatusCode.Forbidden)));
 
-            // A host order is found by the same notice.
-            var hostSchool = await SchoolAsync(host: true);
-            orderNo = (await OrderAsync(hostSchool, await StudentAsync(hostSchool, "钱七"))).GetProperty("orderNo").GetString()!;
-            Assert.Equal("True paid", Answer(await NotifyAsync(500, now, Sign(500, now))));
-        }
-        finally
-        {
-            await TenantDatabases.RemoveAsync(fixture, host, own);
-        }
+        // A host order is found by the same notice.
+        var hostSchool = await SchoolAsync(host: true);
+        orderNo = (await OrderAsync(hostSchool, await StudentAsync(hostSchool, "钱七"))).GetProperty("orderNo").GetString()!;
+        Assert.Equal("True paid", Answer(await NotifyAsync(500, now, Sign(500, now))));
     }
 
     [Fact]
     public async Task Expired_orders_of_a_school_with_its_own_database_and_of_the_host_are_closed_and_pending_ones_reconciled_by_their_jobs_from_run_now_and_the_worker()
     {
-        var host = await fixture.LoginAsync();
-        var own = await TenantDatabases.ProvisionAsync(host);
-        try
-        {
-            var school = await SchoolAsync(own: own);
-            var hostSchool = await SchoolAsync(host: true);
-            var first = Id(await OrderAsync(school, await StudentAsync(school, "甲")));
-            var second = Id(await OrderAsync(hostSchool, await StudentAsync(hostSchool, "乙")));
-            var fresh = Id(await OrderAsync(school, await StudentAsync(school, "丙")));
+        var school = await SchoolAsync();
+        var hostSchool = await SchoolAsync(host: true);
+        var first = Id(await OrderAsync(school, await StudentAsync(school, "甲")));
+        var second = Id(await OrderAsync(hostSchool, await StudentAsync(hostSchool, "乙")));
+        var fresh = Id(await OrderAsync(school, await StudentAsync(school, "丙")));
 
-            // The mock gateway never reports a trade paid by itself; the two aged orders are checked besides what was pending.
-            var pending = int.Parse((await RunJobNowAsync("enrollment-order-reconcile")).Split(' ', '=')[1]);
-            await AgeOrderAsync(school, first);
-            await AgeOrderAsync(hostSchool, second);
-            Assert.Equal($"checked={pending + 2} confirmed=0", await RunJobNowAsync("enrollment-order-reconcile"));
-            Assert.Matches("^closed=([2-9]|\\d\\d+)$", await RunJobNowAsync("enrollment-order-close"));
-            await AgeOrderAsync(school, fresh);
-            await RunJobByWorkerAsync("enrollment-order-close");
-            foreach (var (admin, id) in new[] { (school.Admin, first), (hostSchool.Admin, second), (school.Admin, fresh) })
-            {
-                var order = await admin.GetJsonAsync($"/api/app/enrollment-order/{id}/get");
-                Assert.Equal(((int)EnrollmentOrderStatus.Closed, "超时未支付自动关单"), (Status(order), order.GetProperty("cancelReason").GetString()));
-            }
-        }
-        finally
+        // The mock gateway never reports a trade paid by itself; the two aged orders are checked besides what was pending.
+        var pending = int.Parse((await RunJobNowAsync("enrollment-order-reconcile")).Split(' ', '=')[1]);
+        await AgeOrderAsync(school, first);
+        await AgeOrderAsync(hostSchool, second);
+        Assert.Equal($"checked={pending + 2} confirmed=0", await RunJobNowAsync("enrollment-order-reconcile"));
+        Assert.Matches("^closed=([2-9]|\\d\\d+)$", await RunJobNowAsync("enrollment-order-close"));
+        await AgeOrderAsync(school, fresh);
+        await RunJobByWorkerAsync("enrollment-order-close");
+        foreach (var (admin, id) in new[] { (school.Admin, first), (hostSchool.Admin, second), (school.Admin, fresh) })
         {
-            await TenantDatabases.RemoveAsync(fixture, host, own);
+            var order = await admin.GetJsonAsync($"/api/app/enrollment-order/{id}/get");
+            Assert.Equal(((int)EnrollmentOrderStatus.Closed, "超时未支付自动关单"), (Status(order), order.GetProperty("cancelReason").GetString()));
         }
     }
 
