@@ -94,7 +94,7 @@ public class AccountController : ControllerBase
                    ?? await _userRepository.FindByNormalizedEmailAsync(normalized);
         if (user == null)
         {
-            return await FailAsync(uow, IdentitySecurityLogActionConsts.LoginInvalidUserName, null, login.UserNameOrEmailAddress,
+            return await FailAsync(uow, IdentitySecurityLogActionConsts.LoginFailed, null, login.UserNameOrEmailAddress,
                 LoginResultType.InvalidUserNameOrPassword);
         }
         if (await _userManager.IsLockedOutAsync(user))
@@ -104,7 +104,7 @@ public class AccountController : ControllerBase
         if (!await _userManager.CheckPasswordAsync(user, login.Password))
         {
             await _userManager.AccessFailedAsync(user);
-            return await FailAsync(uow, IdentitySecurityLogActionConsts.LoginInvalidUserNameOrPassword, user, user.UserName,
+            return await FailAsync(uow, IdentitySecurityLogActionConsts.LoginFailed, user, user.UserName,
                 LoginResultType.InvalidUserNameOrPassword);
         }
         if (!user.IsActive)

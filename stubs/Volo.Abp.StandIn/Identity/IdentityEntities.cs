@@ -267,8 +267,6 @@ namespace Volo.Abp.Identity
         public const string LoginSucceeded = "LoginSucceeded";
         public const string LoginFailed = "LoginFailed";
         public const string LoginRequiresTwoFactor = "LoginRequiresTwoFactor";
-        public const string LoginInvalidUserName = "LoginInvalidUserName";
-        public const string LoginInvalidUserNameOrPassword = "LoginInvalidUserNameOrPassword";
         public const string Logout = "Logout";
     }
 

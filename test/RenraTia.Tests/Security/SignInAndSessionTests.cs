@@ -91,14 +91,16 @@ public class SignInAndSessionTests(RenraTiaTestFixture fixture)
         var name = "on" + Guid.NewGuid().ToString("N")[..8];
         var user = await fixture.CreateUserAndLoginAsync(name);
         Assert.Equal(2, (await SignInAsync(name, "wrong password")).Result);
+        Assert.Equal(2, (await SignInAsync(name + "x", "wrong password")).Result); // an unknown user name
         var admin = await fixture.LoginAsync();
 
-        var securityLogs = await admin.GetJsonAsync($"/api/app/security-logs/get-list?filterText={name}");
-        Assert.Equal("LoginInvalidUserNameOrPassword", securityLogs.GetProperty("items")[0].GetProperty("action").GetString());
+        var failed = await admin.GetJsonAsync($"/api/app/security-logs/get-list?result=Failed&filterText={name}");
+        Assert.Equal([(name, "LoginFailed"), (name + "x", "LoginFailed")], failed.GetProperty("items").EnumerateArray()
+            .Select(x => (x.GetProperty("userName").GetString(), x.GetProperty("action").GetString())).Order());
         var succeeded = await admin.GetJsonAsync($"/api/app/security-logs/get-list?result=Succeeded&filterText={name}");
         Assert.Equal("LoginSucceeded", succeeded.GetProperty("items")[0].GetProperty("action").GetString());
         var logins = await admin.GetJsonAsync($"/api/app/login-log-admin/get-list?keyword={name}");
-        Assert.Equal(["Failed", "Success"], logins.GetProperty("items").EnumerateArray().Select(x => x.GetProperty("result").GetString()).Order());
+        Assert.Equal(["Failed", "Failed", "Success"], logins.GetProperty("items").EnumerateArray().Select(x => x.GetProperty("result").GetString()).Order());
 
         var online = (await admin.GetJsonAsync($"/api/app/login-log-admin/get-online?keyword={name}")).GetProperty("items")[0];
         Assert.True(online.GetProperty("isActive").GetBoolean());
