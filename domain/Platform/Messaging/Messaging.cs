@@ -56,7 +56,8 @@ public class MessageOutboxResult
     public int Sent { get; set; }
     public int Failed { get; set; }
 
-    public override string ToString() => $"扫描 {Scanned} 条，重发成功 {Sent} 条，失败 {Failed} 条";
+    /// <summary>Names failures only when there were some: the monitor marks a job whose result holds "失败" unhealthy.</summary>
+    public override string ToString() => $"扫描 {Scanned} 条，重发成功 {Sent} 条" + (Failed > 0 ? $"，失败 {Failed} 条" : "");
 }
 
 public interface IRealtimeNotifier

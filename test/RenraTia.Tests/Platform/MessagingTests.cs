@@ -1,7 +1,8 @@
 /*
  * Messaging: test SMS through each provider read back at the stand-in (stubs/ExternalServices,
  * started by scripts/services.sh), template dispatch to inbox, mail and WeCom, a failed send
- * retried by the outbox job (run now and worker), the retry budget, and the realtime push.
+ * retried by the outbox job (run now and worker) with the job's health on the monitor, the retry
+ * budget, and the realtime push.
  */
 using System.Net.Http.Json;
 using System.Text.Json;
@@ -135,6 +136,8 @@ public class MessagingTests(RenraTiaTestFixture fixture)
         var job = await admin.PostJsonAsync("/api/app/scheduled-jobs/create",
             new { name = "消息重发", jobKey = "message-outbox-scan", cronExpression = "*/5 * * * *", isEnabled = true });
         var jobId = job.GetProperty("id").GetGuid();
+        async Task<bool> UnhealthyAsync() => (await admin.GetJsonAsync("/api/app/monitor/get")).GetProperty("jobs").EnumerateArray()
+            .Single(j => j.GetProperty("id").GetGuid() == jobId).GetProperty("unhealthy").GetBoolean();
 
         foreach (var fromWorker in new[] { false, true })
         {
@@ -149,9 +152,18 @@ public class MessagingTests(RenraTiaTestFixture fixture)
             }));
             Assert.False(result.IsSuccess);
             Assert.Equal(MessageSendStatus.Failed, (await FindLogAsync(phone)).Status);
+            // Only this send is due, so a run's counts are its own.
+            const string due = "UPDATE \"AppMessageLogs\" SET \"NextRetryTime\" = CASE WHEN \"Receiver\" = @p THEN @t END";
+            if (!fromWorker)
+            {
+                // A resend that fails again marks the job unhealthy on the monitor.
+                await ExecuteSqlAsync(due, phone);
+                Assert.Equal("扫描 1 条，重发成功 0 条，失败 1 条", (await admin.PostJsonAsync($"/api/app/scheduled-jobs/{jobId}/run-now")).GetString());
+                Assert.True(await UnhealthyAsync());
+            }
 
             await SaveSmsAsync(admin, f => f["aliyunAccessKeySecret"] = "renratia-aliyun-dev-secret");
-            await ExecuteSqlAsync("UPDATE \"AppMessageLogs\" SET \"NextRetryTime\" = @t WHERE \"Receiver\" = @p", phone);
+            await ExecuteSqlAsync(due, phone);
             if (fromWorker)
             {
                 await ExecuteSqlAsync("UPDATE \"AppScheduledJobs\" SET \"NextRunTime\" = @t WHERE \"Id\" = @p", jobId);
@@ -160,12 +172,13 @@ public class MessagingTests(RenraTiaTestFixture fixture)
             else
             {
                 var run = await admin.PostJsonAsync($"/api/app/scheduled-jobs/{jobId}/run-now");
-                Assert.Contains("重发成功 1 条", run.GetString());
+                Assert.Equal("扫描 1 条，重发成功 1 条", run.GetString());
+                Assert.False(await UnhealthyAsync());
             }
 
             var log = await FindLogAsync(phone);
             Assert.Equal(MessageSendStatus.Success, log.Status);
-            Assert.Equal(0, log.RetryCount);
+            Assert.Equal(fromWorker ? 0 : 1, log.RetryCount);
             var sms = await FindReceivedAsync("sms", x => x.GetProperty("phone").GetString() == phone);
             Assert.Equal("小明 在「钢琴一班」的剩余课时为 2 节，已低于提醒线 3 节，请及时续费。", sms!.Value.GetProperty("content").GetString());
         }
