@@ -1,11 +1,11 @@
 /*
  * The project's named caches over the distributed cache (Redis in the host). IRenraTiaCache reads
- * through a loader and records each key it stores in ICacheKeyRegistry, so the cache page can list
- * the keys and clear one key, one cache or all of them.
+ * through a loader and records each key it stores in ICacheKeyRegistry (kept in Redis too), so the
+ * cache page can list the keys and clear one key, one cache or all of them.
  */
-using System.Collections.Concurrent;
 using System.Text.Json;
 using Microsoft.Extensions.Caching.Distributed;
+using StackExchange.Redis;
 using Volo.Abp.DependencyInjection;
 using Volo.Abp.MultiTenancy;
 using Volo.Abp.Timing;
@@ -35,48 +35,65 @@ public interface IRenraTiaCache
     Task ClearAllAsync();
 }
 
-/// <summary>Keys stored through IRenraTiaCache by this process, with their creation, last access and expiry.</summary>
+/// <summary>
+/// Keys stored through IRenraTiaCache, with their creation, last access and expiry, kept in a Redis
+/// hash beside the entries (one field per entry's store key), so every host instance and a
+/// restarted host see the entries that Redis still holds.
+/// </summary>
 public class CacheKeyRegistry : ICacheKeyRegistry, ISingletonDependency
 {
-    private readonly ConcurrentDictionary<(string CacheName, string Key), (DateTime CreatedAt, DateTime LastAccessAt, DateTime? ExpiresAt)> _entries = new();
+    private const string RedisKey = "RenraTia:CacheKeyRegistry";
+
+    private record Entry(string CacheName, string Key, DateTime CreatedAt, DateTime LastAccessAt, DateTime? ExpiresAt);
+
+    private readonly IConnectionMultiplexer _redis;
     private readonly IClock _clock;
 
-    public CacheKeyRegistry(IClock clock)
+    public CacheKeyRegistry(IConnectionMultiplexer redis, IClock clock)
     {
+        _redis = redis;
         _clock = clock;
     }
+
+    private IDatabase Database => _redis.GetDatabase();
+
+    private void Save(Entry entry)
+        => Database.HashSet(RedisKey, RenraTiaCache.StoreKey(entry.CacheName, entry.Key), JsonSerializer.Serialize(entry));
 
     public void Register(string cacheName, string key, TimeSpan? ttl)
     {
         var now = _clock.Now;
-        _entries[(cacheName, key)] = (now, now, ttl.HasValue ? now + ttl.Value : null);
+        Save(new Entry(cacheName, key, now, now, ttl.HasValue ? now + ttl.Value : null));
     }
 
     public void Touch(string cacheName, string key)
     {
-        if (_entries.TryGetValue((cacheName, key), out var entry))
+        var value = Database.HashGet(RedisKey, RenraTiaCache.StoreKey(cacheName, key));
+        if (value.HasValue)
         {
-            _entries[(cacheName, key)] = entry with { LastAccessAt = _clock.Now };
+            Save(JsonSerializer.Deserialize<Entry>(value.ToString())! with { LastAccessAt = _clock.Now });
         }
     }
 
-    public void Remove(string cacheName, string key) => _entries.TryRemove((cacheName, key), out _);
+    public void Remove(string cacheName, string key) => Database.HashDelete(RedisKey, RenraTiaCache.StoreKey(cacheName, key));
 
     public IReadOnlyList<CacheEntryInfo> GetEntries()
     {
         var now = _clock.Now;
-        foreach (var expired in _entries.Where(e => e.Value.ExpiresAt <= now).Select(e => e.Key).ToList())
+        var entries = Database.HashGetAll(RedisKey).Select(e => JsonSerializer.Deserialize<Entry>(e.Value.ToString())!).ToList();
+        foreach (var expired in entries.Where(e => e.ExpiresAt <= now))
         {
-            _entries.TryRemove(expired, out _);
+            Remove(expired.CacheName, expired.Key);
         }
-        return _entries
+        return entries
+            .Where(e => !(e.ExpiresAt <= now))
             .Select(e => new CacheEntryInfo
             {
-                CacheName = e.Key.CacheName,
-                Key = e.Key.Key,
-                CreatedAt = e.Value.CreatedAt,
-                LastAccessAt = e.Value.LastAccessAt,
-                ExpiresIn = e.Value.ExpiresAt - now
+                CacheName = e.CacheName,
+                Key = e.Key,
+                CreatedAt = e.CreatedAt,
+                LastAccessAt = e.LastAccessAt,
+                ExpiresIn = e.ExpiresAt - now
             })
             .OrderBy(e => e.CacheName).ThenBy(e => e.Key)
             .ToList();
@@ -99,7 +116,7 @@ public class RenraTiaCache : IRenraTiaCache, ITransientDependency
     /// <summary>Registry key: the caller's key, prefixed by the tenant so tenants do not share entries.</summary>
     private string RegistryKey(string key) => _currentTenant.Id.HasValue ? $"t:{_currentTenant.Id}:{key}" : key;
 
-    private static string StoreKey(string cacheName, string registryKey) => $"RenraTia:{cacheName}:{registryKey}";
+    internal static string StoreKey(string cacheName, string registryKey) => $"RenraTia:{cacheName}:{registryKey}";
 
     public async Task<T> GetOrAddAsync<T>(string cacheName, string key, Func<Task<T>> factory, TimeSpan? ttl = null)
     {

@@ -1,9 +1,12 @@
 /*
- * Dictionary types and data over HTTP: CRUD with data counts, the cached enabled-item lookup,
- * Excel export through a download token, concurrency stamps, and permission refusal.
+ * Dictionary types and data over HTTP: CRUD with data counts, the cached enabled-item lookup
+ * cleared before and after a restart, Excel export through a download token, concurrency stamps,
+ * and permission refusal.
  */
 using System.Net;
+using Microsoft.Extensions.DependencyInjection;
 using MiniExcelLibs;
+using StackExchange.Redis;
 
 namespace RenraTia.Platform;
 
@@ -56,9 +59,18 @@ public class DictionaryTests(RenraTiaTestFixture fixture)
         var fresh = await admin.GetJsonAsync($"/api/app/sys-dict-data-lookup/get-enabled-items?dictType={code}");
         Assert.Equal(3, fresh.GetArrayLength());
 
-        await admin.PostJsonAsync("/api/app/cache-management/clear-all");
+        // A restarted host lists and clears the entry that Redis still holds.
+        await using var restarted = fixture.WithWebHostBuilder(_ => { });
+        var restartedAdmin = restarted.CreateClient();
+        await restartedAdmin.PostJsonAsync("/api/account/login", new { userNameOrEmailAddress = "admin", password = RenraTiaTestFixture.AdminPassword });
+        overview = await restartedAdmin.GetJsonAsync("/api/app/cache-management/get?cacheName=SysDict");
+        Assert.Contains(overview.GetProperty("entries").EnumerateArray(), e => e.GetProperty("key").GetString() == code);
+        await admin.PostJsonAsync("/api/app/sys-dict-datas/create", new { sysDictTypeId = typeId, dictSort = 10, dictLabel = "大学", dictValue = "college", dictType = code, status = "0" });
+        await restartedAdmin.PostJsonAsync("/api/app/cache-management/clear-all");
+        Assert.False(await fixture.Services.GetRequiredService<IConnectionMultiplexer>().GetDatabase().KeyExistsAsync($"RenraTia:SysDict:{code}"));
         overview = await admin.GetJsonAsync("/api/app/cache-management/get");
-        Assert.Equal(0, overview.GetProperty("totalEntries").GetInt32());
+        Assert.DoesNotContain(overview.GetProperty("entries").EnumerateArray(), e => e.GetProperty("key").GetString() == code);
+        Assert.Equal(4, (await admin.GetJsonAsync($"/api/app/sys-dict-data-lookup/get-enabled-items?dictType={code}")).GetArrayLength());
     }
 
     [Fact]
