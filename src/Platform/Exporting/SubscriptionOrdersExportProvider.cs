@@ -11,8 +11,10 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using RenraTia.Platform.Saas;
+using Volo.Abp.Data;
 using Volo.Abp.Domain.Repositories;
 using Volo.Abp.Linq;
+using Volo.Abp.MultiTenancy;
 using Volo.Abp.TenantManagement;
 
 namespace RenraTia.Platform.Exporting;
@@ -21,15 +23,21 @@ public class SubscriptionOrdersExportProvider : ExportProviderBase
 {
     private readonly IRepository<TenantSubscriptionOrder, Guid> _orderRepository;
     private readonly IRepository<Tenant, Guid> _tenantRepository;
+    private readonly IDataFilter _dataFilter;
+    private readonly ICurrentTenant _currentTenant;
 
     public SubscriptionOrdersExportProvider(
         IRepository<TenantSubscriptionOrder, Guid> orderRepository,
         IRepository<Tenant, Guid> tenantRepository,
-        IAsyncQueryableExecuter asyncExecuter)
+        IAsyncQueryableExecuter asyncExecuter,
+        IDataFilter dataFilter,
+        ICurrentTenant currentTenant)
         : base(asyncExecuter)
     {
         _orderRepository = orderRepository;
         _tenantRepository = tenantRepository;
+        _dataFilter = dataFilter;
+        _currentTenant = currentTenant;
     }
 
     public override string Key => "subscription-orders";
@@ -65,8 +73,15 @@ public class SubscriptionOrdersExportProvider : ExportProviderBase
         // 200,000-row cap.
         for (var offset = 0; offset < capRows; offset += readChunkSize)
         {
-            var chunk = await AsyncExecuter.ToListAsync(
-                query.Skip(offset).Take(readChunkSize), cancellationToken);
+            // The host reconciles every tenant's orders, so its reads lift the tenant filter; a
+            // tenant keeps it and reads its own. The filter is lifted around each read, as a
+            // yield ends the scope of an ambient change.
+            List<TenantSubscriptionOrder> chunk;
+            using (_currentTenant.IsAvailable ? null : _dataFilter.Disable<IMultiTenant>())
+            {
+                chunk = await AsyncExecuter.ToListAsync(
+                    query.Skip(offset).Take(readChunkSize), cancellationToken);
+            }
             // An empty page means the data is exhausted. A short page is emitted, and the next
             // query then returns empty.
             if (chunk.Count == 0) break;

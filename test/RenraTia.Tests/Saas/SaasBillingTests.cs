@@ -1,8 +1,9 @@
 /*
  * SaaS billing over HTTP: editions, a tenant subscribed and ordering on its own page, the order
  * paid by the gateway's signed callback (a wrong sign refused, a repeat idempotent), reconciled,
- * exported and billed in a monthly statement; the order rules; the expiry scan and both jobs from
- * run-now and the worker; the user quota of an edition.
+ * exported and billed in a monthly statement; the orders exported by a tenant (its own) and by the
+ * host (every tenant's); the order rules; the expiry scan and both jobs from run-now and the
+ * worker; the user quota of an edition.
  */
 using System.Net;
 using Microsoft.Extensions.DependencyInjection;
@@ -123,15 +124,27 @@ public class SaasBillingTests(RenraTiaTestFixture fixture)
         var edition = await SaasTestKit.CreateEditionAsync(admin, "csv" + SaasTestKit.Tag(), 20);
         var tenant = await fixture.CreateTenantAsync("RenraTia.MySubscription", "RenraTia.ExportCenter");
         var order = await tenant.Owner.PostJsonAsync("/api/app/tenant-billing/place-order", new { editionId = edition, months = 1 });
+        var other = await fixture.CreateTenantAsync();
+        var otherOrder = await admin.PostJsonAsync("/api/app/subscription-orders/create", new { tenantId = other.Id, editionId = edition, months = 1 });
 
-        var job = await tenant.Owner.PostJsonAsync("/api/app/export/create", new
+        async Task<string> ExportAsync(HttpClient client)
         {
-            providerKey = "subscription-orders", format = (int)Platform.Exporting.ExportFileFormat.Csv, startTime = DateTime.Now.Date, endTime = DateTime.Now.Date
-        });
-        await fixture.Services.GetRequiredService<Platform.Exporting.ExportJobWorker>().DoWorkInScopeAsync();
-        var csv = await tenant.Owner.GetStringAsync($"/api/app/export/{job.GetProperty("id")}/get-download");
+            var job = await client.PostJsonAsync("/api/app/export/create", new
+            {
+                providerKey = "subscription-orders", format = (int)Platform.Exporting.ExportFileFormat.Csv, startTime = DateTime.Now.Date, endTime = DateTime.Now.Date
+            });
+            await fixture.Services.GetRequiredService<Platform.Exporting.ExportJobWorker>().DoWorkInScopeAsync();
+            return await client.GetStringAsync($"/api/app/export/{job.GetProperty("id")}/get-download");
+        }
+        var csv = await ExportAsync(tenant.Owner);
         Assert.Contains($"{order.GetProperty("orderNo").GetString()},{tenant.Name},套餐csv", csv);
         Assert.Contains("待支付", csv);
+        Assert.DoesNotContain(otherOrder.GetProperty("orderNo").GetString()!, csv);
+
+        // The host's export, for reconciliation, lists every tenant's orders with the tenant's name.
+        var hostCsv = await ExportAsync(admin);
+        Assert.Contains($"{order.GetProperty("orderNo").GetString()},{tenant.Name},", hostCsv);
+        Assert.Contains($"{otherOrder.GetProperty("orderNo").GetString()},{other.Name},", hostCsv);
     }
 
     [Fact]
