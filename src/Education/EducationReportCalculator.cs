@@ -34,7 +34,7 @@ public class EducationReportCalculator(
     /// <summary>班级上座率低于这个阈值算闲置、计入闲置班级数。</summary>
     public const decimal IdleFillRateThreshold = 30m;
 
-    /// <summary>报酬报表：区间内已排课、有老师的课次，按老师折算报酬。没有计价规则的课单价按 0、计入未计价数。</summary>
+    /// <summary>报酬报表：区间内已点名（已完成）、有老师的课次，按老师折算报酬。没有计价规则的课单价按 0、计入未计价数。</summary>
     public virtual async Task<TeacherPayReportDto> BuildTeacherPayAsync(DateTime start, DateTime endExclusive,
         string? filterText, List<Guid>? classIds = null)
     {
@@ -125,7 +125,7 @@ public class EducationReportCalculator(
     {
         var lessonQuery = await lessonRepository.GetQueryableAsync();
         var lessons = await asyncExecuter.ToListAsync(lessonQuery
-            .Where(l => l.Status != LessonStatus.Cancelled &&
+            .Where(l => l.Status == LessonStatus.Completed &&
                         l.TeacherId != null &&
                         l.LessonDate >= start &&
                         l.LessonDate < endExclusive &&

@@ -296,12 +296,13 @@ public class ClassroomTests(RenraTiaTestFixture fixture)
         await school.Admin.DeleteJsonAsync($"/api/app/teacher-pay-rate/{Id(effective)}/delete");
         Assert.Equal(1, Int(await school.Admin.GetJsonAsync($"/api/app/teacher-pay-rate/get-list?teacherId={school.AdminId}&maxResultCount=10"), "totalCount"));
 
+        // Only the lesson whose attendance was taken is paid (1.5 hours at 200), not yesterday's pending one.
         var range = $"startDate={Today.AddDays(-7):yyyy-MM-dd}&endDate={Today:yyyy-MM-dd}";
         var pay = await school.Admin.GetJsonAsync($"/api/app/education-report/get-teacher-pay?{range}");
-        Assert.Equal((2, 3m, 1, 600m, 0), (Int(pay, "lessonCount"), pay.GetProperty("totalHours").GetDecimal(), Int(pay, "attendeeCount"),
+        Assert.Equal((1, 1.5m, 1, 300m, 0), (Int(pay, "lessonCount"), pay.GetProperty("totalHours").GetDecimal(), Int(pay, "attendeeCount"),
             pay.GetProperty("totalAmount").GetDecimal(), Int(pay, "unpricedLessonCount")));
         var detail = await school.Admin.GetJsonAsync($"/api/app/education-report/get-teacher-pay-detail?teacherId={school.AdminId}&{range}");
-        Assert.Equal([(0, 300m), (1, 300m)], detail.EnumerateArray().Select(x => (Int(x, "attendeeCount"), x.GetProperty("amount").GetDecimal())));
+        Assert.Equal([(lessons[0], 1, 300m)], detail.EnumerateArray().Select(x => (x.GetProperty("lessonId").GetGuid(), Int(x, "attendeeCount"), x.GetProperty("amount").GetDecimal())));
 
         // Capacity 5 in each of three classes; enrolled at the end of today: 己 in class one, one each in two and three.
         var fill = await school.Admin.GetJsonAsync($"/api/app/education-report/get-class-fill?{range}");
@@ -316,7 +317,7 @@ public class ClassroomTests(RenraTiaTestFixture fixture)
         var mine = await school.Admin.GetJsonAsync($"/api/app/teacher-portal/get-my-lessons?from={Today.AddDays(-1):yyyy-MM-dd}&to={Today:yyyy-MM-dd}");
         Assert.Equal([(1, LessonStatus.Completed), (0, LessonStatus.Scheduled)], mine.EnumerateArray().Select(x => (Int(x, "attendedCount"), (LessonStatus)Int(x, "status"))));
         Assert.False((await school.Admin.GetJsonAsync("/api/app/teacher-portal/get-my-profile")).GetProperty("isFiled").GetBoolean());
-        foreach (var (key, expected) in new Dictionary<string, string> { ["education-teacher-pay"] = "600", ["education-class-fill"] = "数学二班", ["education-renewal"] = "数学一班" })
+        foreach (var (key, expected) in new Dictionary<string, string> { ["education-teacher-pay"] = "合计,1,1.5,1,300", ["education-class-fill"] = "数学二班", ["education-renewal"] = "数学一班" })
         {
             var job = Id(await school.Admin.PostJsonAsync("/api/app/export/create", new { providerKey = key, format = ExportFileFormat.Csv, startTime = Today.AddDays(-7) }));
             await fixture.Services.GetRequiredService<ExportJobWorker>().DoWorkInScopeAsync();
