@@ -96,8 +96,13 @@ public class SubscriptionOrdersExportProvider : ExportProviderBase
                 .ToList();
             if (missingTenantIds.Count > 0)
             {
-                var tenants = await _tenantRepository.GetListAsync(
-                    x => missingTenantIds.Contains(x.Id), cancellationToken: cancellationToken);
+                // Tenants are the host's records, read as the host's whoever exports.
+                List<Tenant> tenants;
+                using (_currentTenant.Change(null))
+                {
+                    tenants = await _tenantRepository.GetListAsync(
+                        x => missingTenantIds.Contains(x.Id), cancellationToken: cancellationToken);
+                }
                 foreach (var tenant in tenants)
                 {
                     tenantNames[tenant.Id] = tenant.Name;
