@@ -36,15 +36,17 @@ public interface IRenraTiaCache
 }
 
 /// <summary>
-/// Keys stored through IRenraTiaCache, with their creation, last access and expiry, kept in a Redis
-/// hash beside the entries (one field per entry's store key), so every host instance and a
-/// restarted host see the entries that Redis still holds.
+/// Keys stored through IRenraTiaCache, with their creation, last access and expiry, kept in Redis
+/// hashes beside the entries (one field per entry's store key: the entry in one, its last access in
+/// another, so a cache hit records it with one write), so every host instance and a restarted host
+/// see the entries that Redis still holds.
 /// </summary>
 public class CacheKeyRegistry : ICacheKeyRegistry, ISingletonDependency
 {
     private const string RedisKey = "RenraTia:CacheKeyRegistry";
+    private const string AccessRedisKey = RedisKey + ":LastAccess";
 
-    private record Entry(string CacheName, string Key, DateTime CreatedAt, DateTime LastAccessAt, DateTime? ExpiresAt);
+    private record Entry(string CacheName, string Key, DateTime CreatedAt, DateTime? ExpiresAt);
 
     private readonly IConnectionMultiplexer _redis;
     private readonly IClock _clock;
@@ -57,30 +59,29 @@ public class CacheKeyRegistry : ICacheKeyRegistry, ISingletonDependency
 
     private IDatabase Database => _redis.GetDatabase();
 
-    private void Save(Entry entry)
-        => Database.HashSet(RedisKey, RenraTiaCache.StoreKey(entry.CacheName, entry.Key), JsonSerializer.Serialize(entry));
-
     public void Register(string cacheName, string key, TimeSpan? ttl)
     {
         var now = _clock.Now;
-        Save(new Entry(cacheName, key, now, now, ttl.HasValue ? now + ttl.Value : null));
+        var field = RenraTiaCache.StoreKey(cacheName, key);
+        Database.HashSet(RedisKey, field, JsonSerializer.Serialize(new Entry(cacheName, key, now, ttl.HasValue ? now + ttl.Value : null)));
+        Database.HashDelete(AccessRedisKey, field);
     }
 
     public void Touch(string cacheName, string key)
-    {
-        var value = Database.HashGet(RedisKey, RenraTiaCache.StoreKey(cacheName, key));
-        if (value.HasValue)
-        {
-            Save(JsonSerializer.Deserialize<Entry>(value.ToString())! with { LastAccessAt = _clock.Now });
-        }
-    }
+        => Database.HashSet(AccessRedisKey, RenraTiaCache.StoreKey(cacheName, key), _clock.Now.ToBinary(), flags: CommandFlags.FireAndForget);
 
-    public void Remove(string cacheName, string key) => Database.HashDelete(RedisKey, RenraTiaCache.StoreKey(cacheName, key));
+    public void Remove(string cacheName, string key)
+    {
+        var field = RenraTiaCache.StoreKey(cacheName, key);
+        Database.HashDelete(RedisKey, field);
+        Database.HashDelete(AccessRedisKey, field);
+    }
 
     public IReadOnlyList<CacheEntryInfo> GetEntries()
     {
         var now = _clock.Now;
         var entries = Database.HashGetAll(RedisKey).Select(e => JsonSerializer.Deserialize<Entry>(e.Value.ToString())!).ToList();
+        var accesses = Database.HashGetAll(AccessRedisKey).ToDictionary(e => e.Name.ToString(), e => DateTime.FromBinary((long)e.Value));
         foreach (var expired in entries.Where(e => e.ExpiresAt <= now))
         {
             Remove(expired.CacheName, expired.Key);
@@ -92,7 +93,7 @@ public class CacheKeyRegistry : ICacheKeyRegistry, ISingletonDependency
                 CacheName = e.CacheName,
                 Key = e.Key,
                 CreatedAt = e.CreatedAt,
-                LastAccessAt = e.LastAccessAt,
+                LastAccessAt = accesses.GetValueOrDefault(RenraTiaCache.StoreKey(e.CacheName, e.Key), e.CreatedAt),
                 ExpiresIn = e.ExpiresAt - now
             })
             .OrderBy(e => e.CacheName).ThenBy(e => e.Key)
