@@ -1,7 +1,7 @@
 /*
  * Serves an admin view and a maintenance operation over uploaded-file records and the blob
  * backends that hold their bytes. The overview combines provider info, configuration with the
- * access key masked, and statistics counted across all tenants, while the health check simply asks
+ * access key masked, and statistics counted over the host and every tenant, while the health check simply asks
  * each registered backend in turn. Migration picks a configured target backend and loads a bounded
  * batch of records, oldest first, that are not already on the target or marked missing. For each
  * record it finds the file by probing every configured backend, corrects the stored provider name,
@@ -20,9 +20,8 @@ using Microsoft.Extensions.Options;
 using Volo.Abp;
 using Volo.Abp.Application.Dtos;
 using Volo.Abp.Content;
-using Volo.Abp.Data;
 using Volo.Abp.Domain.Repositories;
-using Volo.Abp.MultiTenancy;
+using Volo.Abp.TenantManagement;
 
 namespace RenraTia.Storage;
 
@@ -52,23 +51,23 @@ public class FileStorageAppService
     private readonly IFileStorageProviderInfo _providerInfo;
     private readonly FileStorageOptions _options;
     /// <summary>
-    /// Used to switch off the multi-tenant filter so that migration and statistics see the records
-    /// of every tenant.
+    /// Migration and statistics read the host's records and then each tenant's, under its own
+    /// scope and so in its own database where it has one.
     /// </summary>
-    private readonly IDataFilter _dataFilter;
+    private readonly ITenantRepository _tenantRepository;
 
     public FileStorageAppService(
         IRepository<AppFileDescriptor, Guid> fileRepository,
         IEnumerable<IBlobBackend> backends,
         IFileStorageProviderInfo providerInfo,
         IOptions<FileStorageOptions> options,
-        IDataFilter dataFilter)
+        ITenantRepository tenantRepository)
     {
         _fileRepository = fileRepository;
         _backends = backends;
         _providerInfo = providerInfo;
         _options = options.Value;
-        _dataFilter = dataFilter;
+        _tenantRepository = tenantRepository;
     }
 
     public virtual async Task<FileStorageOverviewDto> GetOverviewAsync()
@@ -129,12 +128,13 @@ public class FileStorageAppService
             TargetProviderDisplayName = FileStorageProviderNames.ToDisplayName(targetName),
         };
 
-        // With the tenant filter off the query spans all tenants, so each record's own TenantId
-        // goes into its context instead.
-        using (_dataFilter.Disable<IMultiTenant>())
+        // The host's records, then each tenant's in its own scope, so its database and its backend
+        // context are the record's own; MaxItems caps the whole call.
+        foreach (var tenantId in (await GetTenantIdsAsync()).TakeWhile(_ => result.Scanned < input.MaxItems))
+        using (CurrentTenant.Change(tenantId))
         {
             // Takes records with no provider yet, or recorded on another provider and not marked
-            // missing, oldest first, capped at MaxItems; a real run moves or marks the records it
+            // missing, oldest first within each scope; a real run moves or marks the records it
             // handles, so repeated calls work through the backlog, while a dry run changes nothing
             // and sees the same batch again.
             var descriptors = await AsyncExecuter.ToListAsync(
@@ -142,7 +142,7 @@ public class FileStorageAppService
                     .Where(x => x.StorageProvider == null
                              || (x.StorageProvider != targetName && x.StorageProvider != MissingProvider))
                     .OrderBy(x => x.CreationTime)
-                    .Take(input.MaxItems));
+                    .Take(input.MaxItems - result.Scanned));
 
             foreach (var descriptor in descriptors)
             {
@@ -273,18 +273,21 @@ public class FileStorageAppService
     private async Task<FileStorageStatisticsDto> BuildStatisticsAsync()
     {
         var statistics = new FileStorageStatisticsDto();
-        using (_dataFilter.Disable<IMultiTenant>())
+        // Summed over the host's records and each tenant's, read in its own scope.
+        foreach (var tenantId in await GetTenantIdsAsync())
+        using (CurrentTenant.Change(tenantId))
         {
             var queryable = await _fileRepository.GetQueryableAsync();
 
-            statistics.TotalFiles = await AsyncExecuter.CountAsync(queryable);
-            // When there are no rows the sum query is skipped and the total is set to 0.
-            statistics.TotalBytes = statistics.TotalFiles == 0
+            var files = await AsyncExecuter.CountAsync(queryable);
+            statistics.TotalFiles += files;
+            // When there are no rows the sum query is skipped and nothing is added.
+            statistics.TotalBytes += files == 0
                 ? 0
                 : await AsyncExecuter.SumAsync(queryable, x => x.Size);
             // Counts only records with a null provider; records marked missing get their own entry
             // in ByProvider instead.
-            statistics.UnknownProviderFiles = await AsyncExecuter.CountAsync(
+            statistics.UnknownProviderFiles += await AsyncExecuter.CountAsync(
                 queryable.Where(x => x.StorageProvider == null));
 
             // Grouped in the database by provider, with null as its own group, which appears below
@@ -300,17 +303,24 @@ public class FileStorageAppService
                     }));
             foreach (var item in byProvider)
             {
-                statistics.ByProvider.Add(new FileStorageProviderStatDto
+                // One entry per provider, whichever scopes its records come from.
+                var stat = statistics.ByProvider.FirstOrDefault(x => x.Provider == (item.Provider ?? string.Empty));
+                if (stat == null)
                 {
-                    Provider = item.Provider ?? string.Empty,
-                    DisplayName = item.Provider == null
-                        ? "未标记（历史数据）"
-                        : item.Provider == MissingProvider
-                            ? "物理文件缺失"
-                            : FileStorageProviderNames.ToDisplayName(item.Provider),
-                    FileCount = item.Count,
-                    Bytes = item.Bytes,
-                });
+                    stat = new FileStorageProviderStatDto
+                    {
+                        Provider = item.Provider ?? string.Empty,
+                        DisplayName = item.Provider == null
+                            ? "未标记（历史数据）"
+                            : item.Provider == MissingProvider
+                                ? "物理文件缺失"
+                                : FileStorageProviderNames.ToDisplayName(item.Provider),
+                    };
+                    statistics.ByProvider.Add(stat);
+                }
+
+                stat.FileCount += item.Count;
+                stat.Bytes += item.Bytes;
             }
 
             // 按 BlobName 去重后再统计物理体积：多条记录可能指向同一物理文件。
@@ -322,14 +332,18 @@ public class FileStorageAppService
                 }));
             // Records sharing a BlobName count once, at their largest Size, and all names and
             // sizes are loaded into memory for this. For example, blob "a" with sizes 100 and 120
-            // plus blob "b" with size 50 gives 170.
-            statistics.PhysicalBytes = descriptorsForPhysical
+            // plus blob "b" with size 50 gives 170. Each scope's blobs are its own.
+            statistics.PhysicalBytes += descriptorsForPhysical
                 .GroupBy(x => x.BlobName ?? string.Empty)
                 .Sum(g => g.Max(x => x.Size));
         }
 
         return statistics;
     }
+
+    /// <summary>The host (null), then every tenant.</summary>
+    private async Task<List<Guid?>> GetTenantIdsAsync()
+        => (await _tenantRepository.GetListAsync()).Select(t => (Guid?)t.Id).Prepend(null).ToList();
 
     private FileStorageConfigDto BuildConfigurationDto()
     {

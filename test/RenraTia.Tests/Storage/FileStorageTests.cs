@@ -1,7 +1,8 @@
 /*
  * The file storage page over HTTP: overview (masked access key, files of every tenant), health with
  * a backend that is down, Database -> FileSystem migration (dry run, move, backfill, missing,
- * source deleted) read back after switching the provider, and a file stored and read through the
+ * source deleted) read back after switching the provider, a school with its own database counted
+ * and migrated with the host, and a file stored and read through the
  * S3 provider at the moto_server stand-in that scripts/services.sh starts on localhost:9000.
  */
 using System.Net;
@@ -181,6 +182,47 @@ public class FileStorageTests(RenraTiaTestFixture fixture)
         var container = scope.ServiceProvider.GetRequiredService<IBlobContainer<RenraTiaFileContainer>>();
         Assert.Equal(new byte[] { 1, 1, 1 }, await container.GetAllBytesAsync(recorded.BlobName!));
         Assert.Equal(new byte[] { 2, 2 }, await container.GetAllBytesAsync(unrecorded.BlobName!));
+    }
+
+    [Fact]
+    public async Task Overview_and_migration_include_a_school_with_its_own_database()
+    {
+        var admin = await fixture.LoginAsync();
+        var school = await MultiTenancy.TenantDatabases.ProvisionAsync(admin);
+        var schoolAdmin = await fixture.LoginAsync(tenant: school.Name);
+        async Task<JsonElement> StatisticsAsync() => (await admin.GetJsonAsync("/api/app/file-storage/get-overview")).GetProperty("statistics");
+        async Task<Guid> UploadAsync(HttpClient client, byte[] bytes)
+        {
+            var file = new ByteArrayContent(bytes);
+            file.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
+            var response = await client.PostAsync("/api/app/file-manager/upload", new MultipartFormDataContent { { file, "file", "a.bin" } });
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            return (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetGuid();
+        }
+        Task<string?> ProviderAsync(Guid id, Guid? tenantId) => fixture.WithUnitOfWorkAsync(async sp =>
+            (await sp.GetRequiredService<IRepository<AppFileDescriptor, Guid>>().GetAsync(id)).StorageProvider, tenantId: tenantId);
+        Task<JsonElement> MigrateAsync(object input) => admin.PostJsonAsync("/api/app/file-storage/migrate", input);
+
+        var before = await StatisticsAsync();
+        var dryBefore = await MigrateAsync(new { targetProvider = "FileSystem", dryRun = true, maxItems = 10000 });
+        var hostFile = await UploadAsync(admin, [1, 2]);
+        var schoolFile = await UploadAsync(schoolAdmin, [3, 4, 5]);
+
+        var after = await StatisticsAsync();
+        Assert.Equal(2, after.GetProperty("totalFiles").GetInt32() - before.GetProperty("totalFiles").GetInt32());
+        Assert.Equal(5, after.GetProperty("totalBytes").GetInt64() - before.GetProperty("totalBytes").GetInt64());
+        var dry = await MigrateAsync(new { targetProvider = "FileSystem", dryRun = true, maxItems = 10000 });
+        Assert.Equal(2, dry.GetProperty("migrated").GetInt32() - dryBefore.GetProperty("migrated").GetInt32());
+        Assert.Equal("Database", await ProviderAsync(schoolFile, school.Id));
+
+        await MigrateAsync(new { targetProvider = "FileSystem", deleteSource = true, maxItems = 10000 });
+        Assert.Equal("FileSystem", await ProviderAsync(hostFile, null));
+        Assert.Equal("FileSystem", await ProviderAsync(schoolFile, school.Id));
+        await MigrateAsync(new { deleteSource = true, maxItems = 10000 });
+        Assert.Equal("Database", await ProviderAsync(hostFile, null));
+        Assert.Equal("Database", await ProviderAsync(schoolFile, school.Id));
+        var download = await schoolAdmin.PostAsync($"/api/app/file-manager/{schoolFile}/download", null);
+        Assert.Equal(new byte[] { 3, 4, 5 }, await download.Content.ReadAsByteArrayAsync());
     }
 
     [Fact]
