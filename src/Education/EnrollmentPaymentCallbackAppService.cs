@@ -10,6 +10,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Volo.Abp;
 using Volo.Abp.Domain.Repositories;
+using RenraTia.MultiTenancy;
 using Volo.Abp.TenantManagement;
 using Volo.Abp.Timing;
 
@@ -75,7 +76,7 @@ public class EnrollmentPaymentCallbackAppService : RenraTiaAppService, IEnrollme
 
         // 1) 回调不带租户会话：先宿主、再逐个租户（各用其库）按订单号查找订单；
         EnrollmentOrder? order = null;
-        foreach (var tenantId in (await _tenantRepository.GetListAsync()).Select(t => (Guid?)t.Id).Prepend(null))
+        foreach (var tenantId in await _tenantRepository.GetHostAndTenantIdsAsync())
         {
             using (CurrentTenant.Change(tenantId))
             {

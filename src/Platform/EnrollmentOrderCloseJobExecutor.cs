@@ -17,6 +17,7 @@ using Volo.Abp.DependencyInjection;
 using Volo.Abp.Domain.Repositories;
 using Volo.Abp.Linq;
 using Volo.Abp.MultiTenancy;
+using RenraTia.MultiTenancy;
 using Volo.Abp.TenantManagement;
 using Volo.Abp.Timing;
 using Volo.Abp.Uow;
@@ -84,8 +85,7 @@ public class EnrollmentOrderCloseJobExecutor : IScheduledJobExecutor, ITransient
         var expired = new List<EnrollmentOrder>();
         using (var scanUow = _unitOfWorkManager.Begin(requiresNew: true))
         {
-            var tenants = await _tenantRepository.GetListAsync(cancellationToken: cancellationToken);
-            foreach (var tenantId in tenants.Select(t => (Guid?)t.Id).Prepend(null))
+            foreach (var tenantId in await _tenantRepository.GetHostAndTenantIdsAsync(cancellationToken))
             {
                 using (_currentTenant.Change(tenantId))
                 {

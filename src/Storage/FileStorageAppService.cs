@@ -21,6 +21,7 @@ using Volo.Abp;
 using Volo.Abp.Application.Dtos;
 using Volo.Abp.Content;
 using Volo.Abp.Domain.Repositories;
+using RenraTia.MultiTenancy;
 using Volo.Abp.TenantManagement;
 
 namespace RenraTia.Storage;
@@ -130,7 +131,7 @@ public class FileStorageAppService
 
         // The host's records, then each tenant's in its own scope, so its database and its backend
         // context are the record's own; MaxItems caps the whole call.
-        foreach (var tenantId in (await GetTenantIdsAsync()).TakeWhile(_ => result.Scanned < input.MaxItems))
+        foreach (var tenantId in (await _tenantRepository.GetHostAndTenantIdsAsync()).TakeWhile(_ => result.Scanned < input.MaxItems))
         using (CurrentTenant.Change(tenantId))
         {
             // Takes records with no provider yet, or recorded on another provider and not marked
@@ -274,7 +275,7 @@ public class FileStorageAppService
     {
         var statistics = new FileStorageStatisticsDto();
         // Summed over the host's records and each tenant's, read in its own scope.
-        foreach (var tenantId in await GetTenantIdsAsync())
+        foreach (var tenantId in await _tenantRepository.GetHostAndTenantIdsAsync())
         using (CurrentTenant.Change(tenantId))
         {
             var queryable = await _fileRepository.GetQueryableAsync();
@@ -340,10 +341,6 @@ public class FileStorageAppService
 
         return statistics;
     }
-
-    /// <summary>The host (null), then every tenant.</summary>
-    private async Task<List<Guid?>> GetTenantIdsAsync()
-        => (await _tenantRepository.GetListAsync()).Select(t => (Guid?)t.Id).Prepend(null).ToList();
 
     private FileStorageConfigDto BuildConfigurationDto()
     {
