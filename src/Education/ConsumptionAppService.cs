@@ -204,6 +204,11 @@ public class ConsumptionAppService : RenraTiaAppService, IConsumptionAppService
     public virtual async Task<PagedResultDto<ConsumptionAdjustRequestDto>> GetAdjustRequestListAsync(GetConsumptionAdjustRequestsInput input)
     {
         var queryable = await _adjustRequestRepository.GetQueryableAsync();
+        var scopedStudentIds = await _dataScope.ScopedStudentIdsAsync(await _dataScope.ResolveAsync());
+        if (scopedStudentIds != null)
+        {
+            queryable = queryable.Where(x => scopedStudentIds.Contains(x.StudentId));
+        }
         queryable = queryable
             .WhereIf(input.EnrollmentId.HasValue, x => x.EnrollmentId == input.EnrollmentId)
             .WhereIf(input.StudentId.HasValue, x => x.StudentId == input.StudentId)
