@@ -55,9 +55,9 @@ public class ConsumptionPolicy : IConsumptionPolicy, ITransientDependency
         // A missing or non-numeric value leaves unitMinutes at 0, which is below 5 and becomes 45.
         // For example, null gives 0 and then 45, while "90" stays 90.
         int.TryParse(await GetAsync("RenraTia.Education.Consumption.UnitMinutes"), out var unitMinutes);
-        // A missing threshold also leaves 0, but 0 lies inside 0-100 and is kept. The default of 3
-        // therefore only replaces parsed values outside the range, such as 150 or -1.
-        int.TryParse(await GetAsync("RenraTia.Education.Consumption.BalanceAlertThreshold"), out var alertThreshold);
+        // A missing or non-numeric threshold takes the default of 3, as do parsed values outside
+        // the range, such as 150 or -1. An explicit "0" is kept.
+        var alertOk = int.TryParse(await GetAsync("RenraTia.Education.Consumption.BalanceAlertThreshold"), out var alertThreshold);
         var approveRaw = await GetAsync("RenraTia.Education.Consumption.ManualAdjustRequiresApproval");
         // approveOk separates "not set or not a bool" from an explicit false. Only a readable
         // "false" turns approval off; any other value keeps approval required.
@@ -72,7 +72,7 @@ public class ConsumptionPolicy : IConsumptionPolicy, ITransientDependency
             Leave = leave,
             Makeup = makeup,
             Expiry = expiry,
-            BalanceAlertThreshold = alertThreshold >= 0 && alertThreshold <= 100 ? alertThreshold : 3,
+            BalanceAlertThreshold = alertOk && alertThreshold >= 0 && alertThreshold <= 100 ? alertThreshold : 3,
             ManualAdjustRequiresApproval = approveOk ? approveVal : true
         };
     }
