@@ -201,6 +201,9 @@ public class MyPortalAppService : RenraTiaAppService, IMyPortalAppService
         // Every review was filtered to these same student ids, so the indexer below finds each
         // name.
         var nameById = scoped.ToDictionary(x => x.StudentId, x => x.StudentName);
+        var lessonIds = reviews.Select(x => x.LessonId).Distinct().ToList();
+        var lessonDateById = (await _lessonRepository.GetListAsync(x => lessonIds.Contains(x.Id)))
+            .ToDictionary(x => x.Id, x => x.LessonDate);
         return reviews.Select(x => new MyReviewDto
         {
             ReviewId = x.Id,
@@ -209,7 +212,7 @@ public class MyPortalAppService : RenraTiaAppService, IMyPortalAppService
             LessonNo = x.LessonNo,
             ClassId = x.ClassId,
             ClassName = x.ClassName,
-            LessonDate = x.CreationTime,
+            LessonDate = lessonDateById.GetValueOrDefault(x.LessonId, x.CreationTime),
             Rating = x.Rating,
             Content = x.Content,
             ReviewerUserName = x.ReviewerUserName,
