@@ -176,7 +176,8 @@ public class StudentAppService : RenraTiaAppService, IStudentAppService
 
         var guardianCount = await _guardianRepository.CountAsync(g => g.StudentId == id);
         // 编辑后回显走编辑等价签名，与下次打开表单读到的明文一致
-        return ToDto(student, guardianCount, StudentFieldMask.All, await GetDepartmentMapAsync());
+        var mask = await ResolveFieldMaskAsync(await CanViewPlainForEditAsync());
+        return ToDto(student, guardianCount, mask, await GetDepartmentMapAsync());
     }
 
     [Authorize("RenraTia.Students.Delete")]
@@ -278,7 +279,8 @@ public class StudentAppService : RenraTiaAppService, IStudentAppService
         guardian.RegenerateBindCode(); // 旧码作废
         await _guardianRepository.UpdateAsync(guardian, autoSave: true);
 
-        return ToDto(guardian, canViewPhone: true); // 含新码，前端直接展示
+        var mask = await ResolveFieldMaskAsync(await CanViewPlainForEditAsync());
+        return ToDto(guardian, mask.GuardianPhone); // 含新码，前端直接展示
     }
 
     [Authorize("RenraTia.Students.Edit")]
