@@ -109,7 +109,15 @@ public class LocalizationTextAppService : RenraTiaAppService, ILocalizationTextA
         IOrderedEnumerable<LocalizationTextDto> ordered;
         if (!string.IsNullOrWhiteSpace(input.Sorting))
         {
-            ordered = rows.OrderBy(x => x.Name);
+            var sortParts = input.Sorting!.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            var descending = sortParts.Length > 1 && sortParts[1].Equals("desc", StringComparison.OrdinalIgnoreCase);
+            Func<LocalizationTextDto, string> sortKey = sortParts[0].ToLowerInvariant() switch
+            {
+                "value" => x => x.Value,
+                "basevalue" => x => x.BaseValue,
+                _ => x => x.Name
+            };
+            ordered = descending ? rows.OrderByDescending(sortKey) : rows.OrderBy(sortKey);
         }
         else
         {
@@ -303,12 +311,14 @@ public class LocalizationTextAppService : RenraTiaAppService, ILocalizationTextA
             }
             else
             {
-                await _textRepository.InsertAsync(new AppLocalizationText(
+                var inserted = new AppLocalizationText(
                     GuidGenerator.Create(),
                     input.ResourceName,
                     input.CultureName,
                     name,
-                    value), autoSave: true);
+                    value);
+                await _textRepository.InsertAsync(inserted, autoSave: true);
+                existingByTextKey[name] = inserted;
             }
 
             // The returned count covers only the entries that were actually written.
@@ -370,6 +380,7 @@ public class LocalizationTextAppService : RenraTiaAppService, ILocalizationTextA
             ? lr.ResourceType
             : resourceBase.GetType();
 
+        using var cultureScope = CultureHelper.Use(cultureName);
         var localizer = (IAbpStringLocalizer)_stringLocalizerFactory.Create(resourceType);
         // Reads all strings including parent cultures, but without base localizers or dynamic
         // contributors.
