@@ -142,7 +142,7 @@ public class TenantProfileAppService :
         return new TenantProfileOverviewDto
         {
             TotalTenants = tenants.Count,
-            ProfiledTenants = tenants.Count,
+            ProfiledTenants = tenants.Count(x => x.Id != Guid.Empty),
             ConsistentTenants = tenants.Count(x => x.ModesConsistent),
             SharedCount = tenants.Count(x => x.IsolationMode == TenantIsolationMode.Shared),
             DedicatedSameServerCount = tenants.Count(x => x.IsolationMode == TenantIsolationMode.DedicatedSameServer),
