@@ -252,7 +252,7 @@ public class TenantProvisioningAppService : RenraTiaAppService, ITenantProvision
         // Without an explicit database name, the slug, or else the tenant name, is prefixed: slug
         // "demo" gives "RenraTia_demo".
         var databaseName = string.IsNullOrWhiteSpace(input.DatabaseName)
-            ? $"RenraTia_{input.Slug ?? tenant.Name}"
+            ? $"RenraTia_{(string.IsNullOrWhiteSpace(input.Slug) ? tenant.Name : input.Slug)}"
             : input.DatabaseName;
 
         // Registers the database record that step 3 later reads; platform tenants pass "platform"
