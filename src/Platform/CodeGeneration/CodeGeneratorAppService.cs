@@ -234,12 +234,15 @@ public class {{ entity }}AppService : RenraTiaAppService, I{{ entity }}AppServic
     /// entity Course, Default's suffix is ".Catalog.Course".
     /// </summary>
     private const string TemplatePermissionSnippet = @"// ---- 追加到 RenraTiaPermissions ----
-public static class {{ permission_prefix }}
+public static partial class {{ module }}
 {
-    public const string Default = GroupName + "".{{ permission_prefix }}"";
-    public const string Create = Default + "".Create"";
-    public const string Edit = Default + "".Edit"";
-    public const string Delete = Default + "".Delete"";
+    public static class {{ entity }}
+    {
+        public const string Default = GroupName + "".{{ permission_prefix }}"";
+        public const string Create = Default + "".Create"";
+        public const string Edit = Default + "".Edit"";
+        public const string Delete = Default + "".Delete"";
+    }
 }
 
 // ---- 追加到 RenraTiaPermissionDefinitionProvider ----
@@ -328,7 +331,7 @@ platformGroup.AddItem(new ApplicationMenuItem(
                             <tr>
 {{~ for c in list_columns ~}}
 {{~ if c.is_bool ~}}
-                                <td>@(item.{{ c.name }} ? ""✔"" : ""-"")</td>
+                                <td>@(item.{{ c.name }} == true ? ""✔"" : ""-"")</td>
 {{~ else ~}}
                                 <td>@item.{{ c.name }}</td>
 {{~ end ~}}
@@ -353,7 +356,16 @@ platformGroup.AddItem(new ApplicationMenuItem(
             <div class=""card-body"">
                 <form method=""post"" asp-page-handler=""Save"" asp-route-EditId=""@Model.EditId"" asp-route-FilterText=""@Model.FilterText"">
 {{~ for c in edit_columns ~}}
-{{~ if c.is_bool ~}}
+{{~ if c.type == ""bool?"" ~}}
+                    <div class=""mb-3"">
+                        <label class=""form-label"">{{ c.comment }}</label>
+                        <select class=""form-select"" asp-for=""Input.{{ c.name }}"">
+                            <option value=""""></option>
+                            <option value=""true"">✔</option>
+                            <option value=""false"">-</option>
+                        </select>
+                    </div>
+{{~ else if c.is_bool ~}}
                     <div class=""form-check mb-3"">
                         <input class=""form-check-input"" type=""checkbox"" asp-for=""Input.{{ c.name }}"" />
                         <label class=""form-check-label"">{{ c.comment }}</label>
@@ -414,7 +426,7 @@ public class IndexModel : RenraTiaPageModel
 
     public PagedResultDto<{{ entity }}Dto> Items { get; private set; } = new();
 
-    public bool IsEditMode => EditId.HasValue;
+    public bool IsEditMode => EditId != null;
 
     public async Task OnGetAsync()
     {
@@ -424,9 +436,9 @@ public class IndexModel : RenraTiaPageModel
             MaxResultCount = 50
         });
 
-        if (EditId.HasValue)
+        if (EditId is {{ id_type }} editId)
         {
-            var dto = await _appService.GetAsync(EditId.Value);
+            var dto = await _appService.GetAsync(editId);
             Input = new CreateUpdate{{ entity }}Dto
             {
 {{~ for c in edit_columns ~}}
@@ -438,9 +450,9 @@ public class IndexModel : RenraTiaPageModel
 
     public async Task<IActionResult> OnPostSaveAsync()
     {
-        if (EditId.HasValue)
+        if (EditId is {{ id_type }} editId)
         {
-            await _appService.UpdateAsync(EditId.Value, Input);
+            await _appService.UpdateAsync(editId, Input);
         }
         else
         {
