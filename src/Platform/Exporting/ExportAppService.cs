@@ -155,9 +155,9 @@ public class ExportAppService : RenraTiaAppService, IExportAppService
         }
 
         var side = CurrentTenant.Id == null ? MultiTenancySides.Host : MultiTenancySides.Tenant;
-        // Repeats the side and permission checks from GetProvidersAsync, since a caller can send
-        // any key directly.
-        if ((provider.Descriptor.Side & side) != side || !await CanUseAsync(provider))
+        // Repeats the side, enabled and permission checks from GetProvidersAsync, since a caller
+        // can send any key directly.
+        if ((provider.Descriptor.Side & side) != side || provider is ExportProviderBase { Enabled: false } || !await CanUseAsync(provider))
         {
             throw new BusinessException("RenraTia:020006")
                 .WithData("ProviderKey", provider.Key);
