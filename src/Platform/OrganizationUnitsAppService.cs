@@ -137,7 +137,6 @@ public class OrganizationUnitsAppService : RenraTiaAppService, IOrganizationUnit
         // Code is known only after this call, which is why the returned Level is read from
         // unit.Code afterwards. A new unit has no members, so both counts are returned as zero.
         await _ouManager.CreateAsync(unit); // 自动分配 Code
-        await _ouRepository.InsertAsync(unit, autoSave: true);
 
         return new OrganizationUnitNodeDto
         {

@@ -338,11 +338,12 @@ namespace Volo.Abp.Identity
             _repository = repository;
         }
 
-        /// <summary>Gives the unit the next code under its parent and validates it; the caller inserts it.</summary>
+        /// <summary>Gives the unit the next code under its parent, validates it and inserts it.</summary>
         public virtual async Task CreateAsync(OrganizationUnit organizationUnit)
         {
             organizationUnit.Code = await GetNextChildCodeAsync(organizationUnit.ParentId);
             await ValidateOrganizationUnitAsync(organizationUnit);
+            await _repository.InsertAsync(organizationUnit);
         }
 
         /// <summary>Validates the changed unit; the caller saves it.</summary>
