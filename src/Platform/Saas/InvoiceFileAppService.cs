@@ -115,10 +115,10 @@ public class InvoiceFileAppService : RenraTiaAppService, IInvoiceFileAppService
             await _blobContainer.SaveAsync(blobName, blobStream, overrideExisting: true);
         }
 
-        // The client's content type is used when present; the extension-based guess applies only
-        // when it is null.
+        // The stored content type comes from the extension-based guess; the client's declared type
+        // is not used.
         var descriptor = await _descriptorManager.CreateAsync(
-            id, fileName, file.ContentType ?? GuessContentType(fileName),
+            id, fileName, GuessContentType(fileName),
             blobName, content.Length, contentHash, provider);
 
         return new InvoiceFileDto
