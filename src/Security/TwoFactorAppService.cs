@@ -113,7 +113,7 @@ public class TwoFactorAppService : RenraTiaAppService, ITwoFactorAppService
             throw new UserFriendlyException(L["TwoFactor:InvalidCode"]);
         }
 
-        await _userManager.SetTwoFactorEnabledAsync(user, true);
+        (await _userManager.SetTwoFactorEnabledAsync(user, true)).CheckErrors();
         // Recovery codes are created only after enabling succeeds and are returned just this once.
         // A null result becomes an empty list.
         var recoveryCodes = await _userManager.GenerateNewTwoFactorRecoveryCodesAsync(user, RecoveryCodeCount);
@@ -165,9 +165,12 @@ public class TwoFactorAppService : RenraTiaAppService, ITwoFactorAppService
     {
         // 2FA is switched off first. Rotating the key then makes the old app entry useless, and
         // generating zero codes leaves no valid recovery code.
-        await _userManager.SetTwoFactorEnabledAsync(user, false);
-        await _userManager.ResetAuthenticatorKeyAsync(user);
-        await _userManager.GenerateNewTwoFactorRecoveryCodesAsync(user, 0);
+        (await _userManager.SetTwoFactorEnabledAsync(user, false)).CheckErrors();
+        (await _userManager.ResetAuthenticatorKeyAsync(user)).CheckErrors();
+        if (await _userManager.GenerateNewTwoFactorRecoveryCodesAsync(user, 0) == null)
+        {
+            throw new AbpException("Recovery codes could not be cleared.");
+        }
     }
 
     private async Task<IdentityUser> GetCurrentUserAsync()

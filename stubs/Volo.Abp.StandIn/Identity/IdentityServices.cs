@@ -1,7 +1,7 @@
 /*
  * Stand-in for Volo.Abp.Identity.Domain (services): the user and role repositories, the user store
  * behind Microsoft's UserManager (passwords, roles, two-factor, authenticator keys, recovery codes),
- * IdentityUserManager and OrganizationUnitManager.
+ * IdentityUserManager, OrganizationUnitManager and IdentityResult.CheckErrors.
  */
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
@@ -375,6 +375,21 @@ namespace Volo.Abp.Identity
             if (siblings.Any(ou => ou.DisplayName == organizationUnit.DisplayName))
             {
                 throw new UserFriendlyException("There is already an organization unit with name " + organizationUnit.DisplayName);
+            }
+        }
+    }
+}
+
+namespace Microsoft.AspNetCore.Identity
+{
+    public static class AbpIdentityResultExtensions
+    {
+        /// <summary>Throws when the identity operation failed, naming its errors.</summary>
+        public static void CheckErrors(this IdentityResult identityResult)
+        {
+            if (!identityResult.Succeeded)
+            {
+                throw new Volo.Abp.UserFriendlyException(string.Join(", ", identityResult.Errors.Select(x => x.Description)));
             }
         }
     }
