@@ -328,6 +328,7 @@ public class FileStorageAppService
             var descriptorsForPhysical = await AsyncExecuter.ToListAsync(
                 queryable.Select(x => new
                 {
+                    Id = x.Id,
                     BlobName = x.BlobName,
                     Size = x.Size,
                 }));
@@ -335,7 +336,7 @@ public class FileStorageAppService
             // sizes are loaded into memory for this. For example, blob "a" with sizes 100 and 120
             // plus blob "b" with size 50 gives 170. Each scope's blobs are its own.
             statistics.PhysicalBytes += descriptorsForPhysical
-                .GroupBy(x => x.BlobName ?? string.Empty)
+                .GroupBy(x => x.BlobName ?? x.Id.ToString("N"))
                 .Sum(g => g.Max(x => x.Size));
         }
 
