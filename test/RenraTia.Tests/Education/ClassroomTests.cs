@@ -118,6 +118,11 @@ public class ClassroomTests(RenraTiaTestFixture fixture)
         Assert.Equal(11, await RemainingAsync(school, firstEnrollment));
         var requests = await school.Admin.GetJsonAsync($"/api/app/consumption/get-adjust-request-list?enrollmentId={firstEnrollment}");
         Assert.Equal(ConsumptionAdjustStatus.Approved, (ConsumptionAdjustStatus)Int(requests.GetProperty("items")[0], "status"));
+        // Another admin, whose data scope (their own rows) holds none of these students, is not shown their requests.
+        await school.Admin.PostJsonAsync("/api/identity/users",
+            new { userName = "clerk", email = "clerk@test.local", password = RenraTiaTestFixture.AdminPassword, roleNames = new[] { "admin" } });
+        var clerk = await fixture.LoginAsync("clerk", RenraTiaTestFixture.AdminPassword, school.Name);
+        Assert.Equal(0, Int(await clerk.GetJsonAsync($"/api/app/consumption/get-adjust-request-list?enrollmentId={firstEnrollment}"), "totalCount"));
 
         var settings = await school.Admin.GetJsonAsync("/api/app/consumption/get-settings");
         var form = JsonSerializer.Deserialize<Dictionary<string, object?>>(settings.GetRawText())!;

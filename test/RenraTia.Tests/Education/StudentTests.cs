@@ -95,6 +95,10 @@ public class StudentTests(RenraTiaTestFixture fixture)
         await admin.PutJsonAsync($"/api/permission-management/roles/{role}/permissions",
             new[] { "RenraTia.Students", "RenraTia.Students.Edit", "RenraTia.CourseClasses" });
         Assert.Equal("13812345678", (await clerk.GetJsonAsync($"/api/app/student/{eastStudent}/get")).GetProperty("phone").GetString());
+        await admin.PostJsonAsync("/api/app/field-security-rule/save", new { rules = new[] { new { entityName = "Student", fieldName = "Phone", roleName = role, allowView = false, allowEdit = true, isEnabled = true } } });
+        var edited = await clerk.PutJsonAsync($"/api/app/student/{eastStudent}/update", new { name = "东" + tag, phone = "13812345678" });
+        await admin.PostJsonAsync("/api/app/field-security-rule/save", new { rules = Array.Empty<object>() });
+        Assert.Equal("138****5678", edited.GetProperty("phone").GetString());
         await clerk.PostJsonAsync("/api/app/student/create", new { name = "再" + tag }, HttpStatusCode.Forbidden);
     }
 

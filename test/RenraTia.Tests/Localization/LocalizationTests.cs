@@ -119,6 +119,9 @@ public class LocalizationTests(RenraTiaTestFixture fixture)
         var json = """{"Cron:Custom":"Benutzerdefiniert","Test:New":"Neu","Test:Blank":"","  ":"x"}""";
         Assert.Equal(2, (await admin.PostJsonAsync($"{Texts}/import", new { resourceName = "RenraTia", cultureName = "de-CH", json })).GetInt32());
         Assert.Equal(1, (await admin.PostJsonAsync($"{Texts}/import", new { resourceName = "RenraTia", cultureName = "de-CH", json = """{"Test:New":"Neu!"}""" })).GetInt32());
+        Assert.Equal(2, (await admin.PostJsonAsync($"{Texts}/import", new { resourceName = "RenraTia", cultureName = "de-CH", json = """{"Test:Case":"a","TEST:CASE":"b"}""" })).GetInt32());
+        var caseVariants = await admin.GetJsonAsync($"{Texts}/get-texts?resourceName=RenraTia&cultureName=de-CH&filter=Test:Case");
+        Assert.Equal("b", caseVariants.GetProperty("items").EnumerateArray().Single().GetProperty("value").GetString());
 
         var texts = (await admin.PostJsonAsync($"{Texts}/export?resourceName=RenraTia&cultureName=de-CH")).GetProperty("texts");
         Assert.Equal("Benutzerdefiniert", texts.GetProperty("Cron:Custom").GetString());

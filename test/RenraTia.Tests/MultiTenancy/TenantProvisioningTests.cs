@@ -66,6 +66,25 @@ public class TenantProvisioningTests(RenraTiaTestFixture fixture)
     }
 
     [Fact]
+    public async Task A_blank_slug_names_the_database_after_the_tenant()
+    {
+        var admin = await fixture.LoginAsync();
+        var name = "blank" + Guid.NewGuid().ToString("N")[..10];
+        var report = await admin.PostJsonAsync("/api/app/tenant-provisioning/create-tenant-with-databases", new { tenantName = name, slug = " " });
+        var tenant = new ProvisionedTenant(report.GetProperty("tenantId").GetGuid(), name, "", "RenraTia_" + name);
+        try
+        {
+            Assert.True(report.GetProperty("success").GetBoolean(), report.ToString());
+            var record = await admin.GetJsonAsync($"/api/app/tenant-database/get-by-tenant-id?tenantId={tenant.Id}");
+            Assert.Equal(tenant.Database, record.GetProperty("databaseName").GetString());
+        }
+        finally
+        {
+            await TenantDatabases.RemoveAsync(fixture, admin, tenant);
+        }
+    }
+
+    [Fact]
     public async Task A_failing_step_is_reported_and_the_database_marked_failed_and_an_unknown_tenant_stops_at_the_check()
     {
         var admin = await fixture.LoginAsync();
