@@ -17,7 +17,7 @@ using Volo.Abp.Users;
 namespace RenraTia.Education;
 
 /// <summary>
-/// 教育侧全部的角色数据作用域查询入口（F-5）：
+/// 教育侧全部的角色数据作用域查询入口：
 /// 收口服务层的数据权限过滤，替代各用例里重复出现的 ApplyDataScope(DepartmentId, CreatorId) 判断。
 /// 只提供「把数据查询限制在当前用户有权范围内」的能力，不做写权限拦截（写权限由用例逻辑单独判断）。
 /// </summary>

@@ -22,7 +22,7 @@ using Volo.Abp.Users;
 namespace RenraTia.Education;
 
 /// <summary>
-/// 课后点评 + AI 草稿（Phase 1.31）。
+/// 课后点评 + AI 草稿。
 ///
 /// 权限：Lesson 归属教师（lesson.TeacherId == 当前用户）或具备
 /// LessonReviews.Manage 自动通过；否则 BusinessException。

@@ -31,8 +31,8 @@ using Volo.Abp.Timing;
 namespace RenraTia.MultiTenancy;
 
 /// <summary>
-/// 首期只做"画像读取 + 品牌展示字段编辑 + 模式一致性校正"（A 档）。
-/// BrandScope 持久化为 1（首期只有 TenantBrand 一种范围）；缓存剔除委派给
+/// 提供画像读取、品牌展示字段编辑与模式一致性校正。
+/// BrandScope 持久化为 1（目前只有 TenantBrand 一种范围）；缓存剔除委派给
 /// <see cref="TenantProfileCacheInvalidator"/> 共用实现。
 /// </summary>
 [Authorize("RenraTia.TenantProfiles.View")]

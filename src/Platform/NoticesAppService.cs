@@ -22,7 +22,7 @@ namespace RenraTia.Platform;
 
 /// <summary>
 /// 内部通知公告应用服务。
-/// 含管理端 CRUD / 发布撤回 + 目标命中逻辑 + 方案 A(SysNoticeRead)已读计数。
+/// 含管理端 CRUD / 发布撤回 + 目标命中逻辑 + 基于 SysNoticeRead 的已读计数。
 /// 该 App 同时负责提供「可指向的角色/组织」下拉数据(GetTargetOptionsAsync)。
 /// </summary>
 [Authorize]

@@ -167,7 +167,7 @@ public class ScheduledJobsAppService : RenraTiaAppService, IScheduledJobsAppServ
         }
 
         var execution = await _runner.ExecuteAsync(executor);
-        // Passes attempt 1 and updateJob: false, where the worker passes RetryCount + 1 and true.
+        // Passes attempt 1 and allowRetry: false, where the worker passes RetryCount + 1 and true.
         // Recording happens before the success check, so failed manual runs still appear in
         // history.
         await _runner.RecordAsync(job, execution, ScheduledJobRunTrigger.Manual, attempt: 1, allowRetry: false);

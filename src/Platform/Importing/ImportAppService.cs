@@ -170,7 +170,7 @@ public class ImportAppService : RenraTiaAppService, IImportAppService
             var failed = 0;
             var rowNumber = 1; // 表头在第 1 行，数据从第 2 行起（与 Excel 行号对齐）
 
-            // 列头容忍（#6）：首尾空格 + 全半角差异视为一致；建一次索引供逐行取值
+            // 列头容忍：首尾空格 + 全半角差异视为一致；建一次索引供逐行取值
             var headerIndex = raw[0].Keys.GroupBy(NormalizeHeader).ToDictionary(g => g.Key, g => g.First());
             // Only the first row's keys are used to build the index. This check ensures that the
             // headerIndex lookup in NormalizeCells always finds every template header.
@@ -287,7 +287,7 @@ public class ImportAppService : RenraTiaAppService, IImportAppService
         return cells;
     }
 
-    /// <summary>列头归一化（#6）：去首尾空格 + 全角/半角一致（NFKC 子集：ASCII 区 + 空格）。</summary>
+    /// <summary>列头归一化：去首尾空格 + 全角/半角一致（NFKC 子集：ASCII 区 + 空格）。</summary>
     private static string NormalizeHeader(string? header)
     {
         // Null, empty and all-whitespace headers all map to an empty key, so they group together
@@ -329,7 +329,7 @@ public class ImportAppService : RenraTiaAppService, IImportAppService
 
     private static string BuildSummary(Dictionary<string, string> cells)
     {
-        // 统一分号，避免与单元格内逗号（如#44 人名清单）冲突
+        // 统一分号，避免与单元格内逗号（如人名清单）冲突
         var summary = string.Join("；", cells.Where(kv => !string.IsNullOrWhiteSpace(kv.Value)).Select(kv => kv.Key + ":" + kv.Value));
         // The summary is cut to its first 500 characters.
         return summary.Length <= 500 ? summary : summary[..500];

@@ -21,7 +21,7 @@ using Volo.Abp.Uow;
 
 namespace RenraTia.Platform.Monitoring;
 
-/// <summary>指标阈值告警评估器（P17-1）：取最新一条采样，按每条规则评估连续 N 点超阈值（冷却期内不重复）/ 恢复。 告警 / 恢复通知走消息中心把消息落进收件人的站内信 inbox，规则配了额外接收人 / 企业微信 Webhook 时同步走次要通道。</summary>
+/// <summary>指标阈值告警评估器：取最新一条采样，按每条规则评估连续 N 点超阈值（冷却期内不重复）/ 恢复。 告警 / 恢复通知走消息中心把消息落进收件人的站内信 inbox，规则配了额外接收人 / 企业微信 Webhook 时同步走次要通道。</summary>
 public class MetricAlertEvaluator : IMetricAlertEvaluator, ITransientDependency
 {
     /// <summary>
@@ -153,7 +153,7 @@ public class MetricAlertEvaluator : IMetricAlertEvaluator, ITransientDependency
         return list.FirstOrDefault();
     }
 
-    /// <summary>消息中心发送（P17-3）：站内信进收件人 inbox，规则配了额外接收人 / 企业微信 Webhook 时走次要通道。</summary>
+    /// <summary>消息中心发送：站内信进收件人 inbox，规则配了额外接收人 / 企业微信 Webhook 时走次要通道。</summary>
     private async Task SendAsync(MetricAlertRule rule, string level, string kindName, string titleCore, string detail,
         CancellationToken cancellationToken)
     {

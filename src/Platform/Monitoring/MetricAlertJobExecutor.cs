@@ -8,7 +8,7 @@ using Volo.Abp.DependencyInjection;
 
 namespace RenraTia.Platform.Monitoring;
 
-/// <summary>指标告警作业执行器（内置 · P17-1）：以 IScheduledJobExecutor 暴露（Key = metric-alert），每轮调用告警评估器并返回结果摘要。</summary>
+/// <summary>指标告警作业执行器（内置）：以 IScheduledJobExecutor 暴露（Key = metric-alert），每轮调用告警评估器并返回结果摘要。</summary>
 [ExposeServices(typeof (IScheduledJobExecutor))]
 public class MetricAlertJobExecutor : IScheduledJobExecutor, ITransientDependency
 {

@@ -21,7 +21,7 @@ using Volo.Abp.Uow;
 
 namespace RenraTia.Platform.Monitoring;
 
-/// <summary>资源指标采样器（P16-4）：采当前进程的 CPU/内存/GC/线程 + 数据库连接/体积，库不可达时仍采进程指标。 落库后清理 7 天以前的样本，表体积有界。 多实例部署时每台独立记录，按来源进程区分。</summary>
+/// <summary>资源指标采样器：采当前进程的 CPU/内存/GC/线程 + 数据库连接/体积，库不可达时仍采进程指标。 落库后清理 7 天以前的样本，表体积有界。 多实例部署时每台独立记录，按来源进程区分。</summary>
 public class MetricSampler : IMetricSampler, ITransientDependency
 {
     private readonly IRepository<MetricSample, Guid> _repository;

@@ -8,7 +8,7 @@ using Volo.Abp.DependencyInjection;
 
 namespace RenraTia.Platform.Monitoring;
 
-/// <summary>指标采样作业执行器（内置 · P16-4）：以 IScheduledJobExecutor 暴露（Key = metric-sampling），每轮采样一次并返回简要结果。</summary>
+/// <summary>指标采样作业执行器（内置）：以 IScheduledJobExecutor 暴露（Key = metric-sampling），每轮采样一次并返回简要结果。</summary>
 [ExposeServices(typeof (IScheduledJobExecutor))]
 public class MetricSamplingJobExecutor : IScheduledJobExecutor, ITransientDependency
 {

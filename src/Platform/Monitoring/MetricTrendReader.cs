@@ -17,7 +17,7 @@ using Volo.Abp.Timing;
 
 namespace RenraTia.Platform.Monitoring;
 
-/// <summary>资源指标趋势读取器（P16-4）：拉时间窗内全部实例的样本，按来源分时序、按统计粒度分桶对齐，供监控前端画 CPU / 内存（进程 RSS + GC 托管堆）/ 数据库连接数的趋势图，每条时序标明来源实例。 数据库连接数按「采得到数的采样点」取平均，缺失不算 0，避免拉低均值。</summary>
+/// <summary>资源指标趋势读取器：拉时间窗内全部实例的样本，按来源分时序、按统计粒度分桶对齐，供监控前端画 CPU / 内存（进程 RSS + GC 托管堆）/ 数据库连接数的趋势图，每条时序标明来源实例。 数据库连接数按「采得到数的采样点」取平均，缺失不算 0，避免拉低均值。</summary>
 public class MetricTrendReader : IMetricTrendReader, ITransientDependency
 {
     private readonly IRepository<MetricSample, Guid> _repository;
