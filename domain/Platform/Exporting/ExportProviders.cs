@@ -23,9 +23,7 @@ public class ExportRequest
 }
 
 /// <summary>
-/// What the export center shows of a provider. The providers name the same eight arguments in
-/// several wordings; each wording has its constructor, told apart by a trailing marker parameter
-/// of its own type where the argument types are the same.
+/// What the export center shows of a provider.
 /// </summary>
 public class ExportProviderDescriptor
 {
@@ -40,7 +38,7 @@ public class ExportProviderDescriptor
     public string? RequiredPermission { get; }
 
     public ExportProviderDescriptor(string key, string displayName, string description, bool supportsDateRange,
-        bool supportsFilterText, string? filterTextLabel, MultiTenancySides allowedSides, string? operationName)
+        bool supportsFilterText, string? filterTextLabel, MultiTenancySides allowedSides, string? operationName = null)
     {
         Key = key;
         DisplayName = displayName;
@@ -50,36 +48,6 @@ public class ExportProviderDescriptor
         FilterPlaceholder = filterTextLabel;
         Side = allowedSides;
         RequiredPermission = operationName;
-    }
-
-    public ExportProviderDescriptor(string key, string displayName, string description, bool supportsTimeRange,
-        bool supportsFilterText, string? filterPlaceholder, MultiTenancySides side)
-        : this(key, displayName, description, supportsTimeRange, supportsFilterText, filterPlaceholder, side, null)
-    {
-    }
-
-    public ExportProviderDescriptor(string Key, string DisplayName, string Description, bool HasDateRange,
-        bool SupportsKeyword, string? KeywordHint, MultiTenancySides AllowedTenancySides, byte _ = 0)
-        : this(Key, DisplayName, Description, HasDateRange, SupportsKeyword, KeywordHint, AllowedTenancySides, null)
-    {
-    }
-
-    public ExportProviderDescriptor(string key, string displayName, string description, bool TimeField,
-        bool FilterField, string? FilterPlaceholder, MultiTenancySides ContextSide, short _ = 0)
-        : this(key, displayName, description, TimeField, FilterField, FilterPlaceholder, ContextSide, null)
-    {
-    }
-
-    public ExportProviderDescriptor(string key, string displayName, string description, bool defaultFrom,
-        bool defaultTo, string? filterHint, MultiTenancySides multiTenancySide, int _ = 0)
-        : this(key, displayName, description, defaultFrom, defaultTo, filterHint, multiTenancySide, null)
-    {
-    }
-
-    public ExportProviderDescriptor(string key, string displayName, string description, bool IsDateRangeRequired,
-        bool SupportsFilter, string? FilterDescription)
-        : this(key, displayName, description, IsDateRangeRequired, SupportsFilter, FilterDescription, MultiTenancySides.Both, null)
-    {
     }
 }
 

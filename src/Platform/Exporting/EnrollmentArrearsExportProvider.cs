@@ -39,13 +39,13 @@ public class EnrollmentArrearsExportProvider : EnrollmentFinanceExportProviderBa
     /// applies dates.
     /// </summary>
     public override ExportProviderDescriptor Descriptor => new(
-        Key: Key,
-        DisplayName: "财务-欠费明细",
-        Description: "当前仍欠费的订单快照（待支付/部分支付且欠费>0），含账龄天数与分桶。欠费为实时状态，不按日期区间过滤。",
-        HasDateRange: false,
-        SupportsKeyword: true,
-        KeywordHint: "订单号或学员姓名",
-        AllowedTenancySides: MultiTenancySides.Tenant);
+        key: Key,
+        displayName: "财务-欠费明细",
+        description: "当前仍欠费的订单快照（待支付/部分支付且欠费>0），含账龄天数与分桶。欠费为实时状态，不按日期区间过滤。",
+        supportsDateRange: false,
+        supportsFilterText: true,
+        filterTextLabel: "订单号或学员姓名",
+        allowedSides: MultiTenancySides.Tenant);
 
     public override async IAsyncEnumerable<Dictionary<string, object>> ReadAsync(
         ExportRequest request,

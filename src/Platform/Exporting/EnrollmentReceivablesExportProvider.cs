@@ -38,8 +38,8 @@ public class EnrollmentReceivablesExportProvider : EnrollmentFinanceExportProvid
     public override ExportProviderDescriptor Descriptor =>
         new("enrollment-receivables", "财务-应收明细",
             "区间内新建且未关闭的报读订单：应收、实收、欠费与课次明细。默认导出当月。",
-            TimeField: true, FilterField: true, FilterPlaceholder: "订单号或学员姓名",
-            ContextSide: MultiTenancySides.Tenant);
+            supportsDateRange: true, supportsFilterText: true, filterTextLabel: "订单号或学员姓名",
+            allowedSides: MultiTenancySides.Tenant);
 
     public override async IAsyncEnumerable<Dictionary<string, object>> ReadAsync(
         ExportRequest request, [EnumeratorCancellation] CancellationToken cancellationToken = default)

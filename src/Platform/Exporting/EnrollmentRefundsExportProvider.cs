@@ -44,10 +44,10 @@ public class EnrollmentRefundsExportProvider : EnrollmentFinanceExportProviderBa
         Key,
         "财务-退款明细",
         "区间内提交的退款单：金额、回收课次、审批与到账状态、到账时间。默认导出当月。",
-        defaultFrom: true,
-        defaultTo: true,
-        filterHint: "退款单号、订单号或学员姓名",
-        multiTenancySide: MultiTenancySides.Tenant);
+        supportsDateRange: true,
+        supportsFilterText: true,
+        filterTextLabel: "退款单号、订单号或学员姓名",
+        allowedSides: MultiTenancySides.Tenant);
 
     /// <summary>
     /// Maps each refund status to its display label; any value not listed falls back to the enum

@@ -43,7 +43,7 @@ public class SubscriptionOrdersExportProvider : ExportProviderBase
     public override string Key => "subscription-orders";
     public override ExportProviderDescriptor Descriptor => new(
         "subscription-orders", "订阅订单", "导出订单号、套餐、金额、支付状态与有效期，用于财务对账。",
-        IsDateRangeRequired: true, SupportsFilter: true, FilterDescription: "订单号或套餐名");
+        supportsDateRange: true, supportsFilterText: true, filterTextLabel: "订单号或套餐名", allowedSides: MultiTenancySides.Both);
 
     public override async IAsyncEnumerable<Dictionary<string, object?>> ReadAsync(ExportRequest request,
         [EnumeratorCancellation] CancellationToken cancellationToken = default)

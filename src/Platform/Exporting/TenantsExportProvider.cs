@@ -38,10 +38,10 @@ public class TenantsExportProvider : ExportProviderBase
         key: "tenants",
         displayName: "租户列表",
         description: "导出筛选租户：编码、名称、创建时间。仅平台管理员可用。",
-        supportsTimeRange: true,
+        supportsDateRange: true,
         supportsFilterText: true,
-        filterPlaceholder: "租户名称",
-        side: MultiTenancySides.Host);
+        filterTextLabel: "租户名称",
+        allowedSides: MultiTenancySides.Host);
 
     public override async IAsyncEnumerable<Dictionary<string, object?>> ReadAsync(
         ExportRequest request,
