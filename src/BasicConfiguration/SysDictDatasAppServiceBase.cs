@@ -153,10 +153,10 @@ public abstract class SysDictDatasAppServiceBase : RenraTiaAppService
 
         // No sorting, count or skip arguments are passed, so the export holds every row that
         // matches the filters.
-        var lookupData = await _sysDictDataRepository.GetListWithNavigationPropertiesAsync(input.FilterText, input.ParentIdMin, input.ParentIdMax, input.dictSortMin, input.dictSortMax, input.dictLabel, input.dictValue, input.dictType, input.cssClass, input.listClass, input.isDefault, input.status, input.remark, input.langKey, input.SysDictTypeId);
+        var rows = await _sysDictDataRepository.GetListWithNavigationPropertiesAsync(input.FilterText, input.ParentIdMin, input.ParentIdMax, input.dictSortMin, input.dictSortMax, input.dictLabel, input.dictValue, input.dictType, input.cssClass, input.listClass, input.isDefault, input.status, input.remark, input.langKey, input.SysDictTypeId);
         // The anonymous type sets the spreadsheet columns and their order. The type column shows
         // the type's dictType text, or null when the entry has no type.
-        var items = lookupData.Select(item => new
+        var items = rows.Select(item => new
         {
             item.SysDictData.ParentId,
             item.SysDictData.dictSort,

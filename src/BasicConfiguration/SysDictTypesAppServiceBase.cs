@@ -125,10 +125,10 @@ namespace RenraTia.BasicConfiguration
         [Microsoft.AspNetCore.Authorization.AllowAnonymous]
         public virtual async Task<IRemoteStreamContent> GetListAsExcelFileAsync(SysDictTypeExcelDownloadDto input)
         {
-            var token = await _downloadTokenCache.GetAsync(input.DownloadToken);
+            var downloadToken = await _downloadTokenCache.GetAsync(input.DownloadToken);
             // A missing or expired entry, or one whose stored token differs from the token sent,
             // is rejected with an authorization exception.
-            if (token == null || input.DownloadToken != token.Token)
+            if (downloadToken == null || input.DownloadToken != downloadToken.Token)
             {
                 throw new AbpAuthorizationException("Invalid download token: " + input.DownloadToken);
             }

@@ -96,8 +96,8 @@ public class ConsumptionAppService : RenraTiaAppService, IConsumptionAppService
     [Authorize("RenraTia.Consumptions.Manage")]
     public virtual async Task<ConsumptionLogDto> AdjustAsync(ConsumptionManualAdjustInput input)
     {
-        var policy = await _policy.ResolveAsync();
-        if (policy.ManualAdjustRequiresApproval)
+        var rules = await _policy.ResolveAsync();
+        if (rules.ManualAdjustRequiresApproval)
         {
             // 策略要求人工调整走审批；请改用 SubmitAdjustRequestAsync 提交审批单。
             throw new BusinessException("RenraTia:Education:ManualAdjustApprovalRequired");
@@ -167,8 +167,8 @@ public class ConsumptionAppService : RenraTiaAppService, IConsumptionAppService
     [Authorize("RenraTia.Consumptions.Manage")]
     public virtual async Task<ConsumptionAdjustRequestDto> SubmitAdjustRequestAsync(SubmitConsumptionAdjustInput input)
     {
-        var policy = await _policy.ResolveAsync();
-        if (!policy.ManualAdjustRequiresApproval)
+        var rules = await _policy.ResolveAsync();
+        if (!rules.ManualAdjustRequiresApproval)
         {
             throw new BusinessException("RenraTia:Education:AdjustApprovalDisabled");
         }

@@ -78,13 +78,13 @@ public class CourseAppService : RenraTiaAppService, ICourseAppService
         // instead of one count per course.
         var courseIds = courses.Select(x => x.Id).ToList();
         var classQueryable = await _classRepository.GetQueryableAsync();
-        var countMap = await AsyncExecuter.ToListAsync(
+        var classCounts = await AsyncExecuter.ToListAsync(
             classQueryable.Where(c => courseIds.Contains(c.CourseId))
                 .GroupBy(c => c.CourseId)
                 .Select(g => new { CourseId = g.Key, Count = g.Count() }));
 
         // A course with no classes has no group, so GetValueOrDefault gives it 0.
-        var countByCourseId = countMap.ToDictionary(x => x.CourseId, x => x.Count);
+        var countByCourseId = classCounts.ToDictionary(x => x.CourseId, x => x.Count);
         var dtos = courses.Select(x =>
             ToDto(x, countByCourseId.GetValueOrDefault(x.Id)))
             .ToList();

@@ -340,17 +340,17 @@ public class EducationReportCalculator(
             {
                 // A student expiring in two classes appears in both rows, so row student counts
                 // can add up to more than the header count.
-                var gStudents = g.Select(e => e.StudentId).Distinct().ToList();
-                var renewedCount = gStudents.Count(renewedStudents.Contains);
+                var classStudents = g.Select(e => e.StudentId).Distinct().ToList();
+                var renewedCount = classStudents.Count(renewedStudents.Contains);
 
                 return new RenewalRowDto
                 {
                     ClassId = g.Key,
                     ClassName = g.First().ClassName,
                     ExpiredEnrollmentCount = g.Count(),
-                    ExpiredStudentCount = gStudents.Count,
+                    ExpiredStudentCount = classStudents.Count,
                     RenewedStudentCount = renewedCount,
-                    RenewalRate = gStudents.Count == 0 ? 0 : Round2(renewedCount * 100m / gStudents.Count)
+                    RenewalRate = classStudents.Count == 0 ? 0 : Round2(renewedCount * 100m / classStudents.Count)
                 };
             })
             .Where(x => filterText.IsNullOrWhiteSpace() ||

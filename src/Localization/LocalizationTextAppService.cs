@@ -102,7 +102,7 @@ public class LocalizationTextAppService : RenraTiaAppService, ILocalizationTextA
                 BaseValue = baseValue,
                 Value = value!,
                 IsOverridden = isOverridden,
-                OverrideId = overrideIds.TryGetValue(name, out var oidEntity) ? oidEntity : null
+                OverrideId = overrideIds.TryGetValue(name, out var overrideId) ? overrideId : null
             });
         }
 

@@ -3,7 +3,7 @@
  * removes cached OpenIddict application entries by key pattern. Every public method first asks
  * TryGetDatabase for a connection and returns an empty or default result when none is available,
  * so callers never need Redis to be configured. Exact keys are built from InstanceName and the
- * tenant id, while OpenIddict keys are found by scanning one server through RemoveByPrefixAsync.
+ * tenant id, while OpenIddict keys are found by scanning one server through RemoveByPatternAsync.
  * InvalidateAsync reports what it removed through the nested Result type.
  */
 using System;
@@ -37,7 +37,7 @@ namespace RenraTia.MultiTenancy;
 public class TenantProfileCacheInvalidator : ITransientDependency
 {
     /// <summary>
-    /// Number of keys requested per page when RemoveByPrefixAsync scans the server.
+    /// Number of keys requested per page when RemoveByPatternAsync scans the server.
     /// </summary>
     private const int ScanPageSize = 500;
     private readonly IAbpLazyServiceProvider _serviceProvider;
@@ -116,7 +116,7 @@ public class TenantProfileCacheInvalidator : ITransientDependency
         {
             try
             {
-                result.OpenIddictKeysRemoved = await RemoveByPrefixAsync(database, TenantBrandCacheKey.OpenIddictScanPattern(InstanceName));
+                result.OpenIddictKeysRemoved = await RemoveByPatternAsync(database, TenantBrandCacheKey.OpenIddictScanPattern(InstanceName));
             }
             catch (Exception ex)
             {
@@ -143,7 +143,7 @@ public class TenantProfileCacheInvalidator : ITransientDependency
 
         // When no server endpoint is found the scan yields 0, but the tuple still reports
         // redisScanned true, because only the database check decides that flag.
-        var removed = await RemoveByPrefixAsync(database, TenantBrandCacheKey.OpenIddictScanPattern(InstanceName));
+        var removed = await RemoveByPatternAsync(database, TenantBrandCacheKey.OpenIddictScanPattern(InstanceName));
         return (removed, true);
     }
 
@@ -210,7 +210,7 @@ public class TenantProfileCacheInvalidator : ITransientDependency
         return value.HasValue ? value.ToString() : null;
     }
 
-    private async Task<int> RemoveByPrefixAsync(IDatabase database, string pattern)
+    private async Task<int> RemoveByPatternAsync(IDatabase database, string pattern)
     {
         var server = TryGetServer();
         if (server == null)

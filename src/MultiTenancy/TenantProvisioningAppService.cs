@@ -142,13 +142,13 @@ public class TenantProvisioningAppService : RenraTiaAppService, ITenantProvision
         var step4 = step3.Success
             ? await RunStepAsync(4, "执行迁移", async () =>
             {
-                var item = await _provisioner.MigrateAsync(tenantId, cancellationToken);
+                var migration = await _provisioner.MigrateAsync(tenantId, cancellationToken);
                 // On success the message shows the migration range, with "-" standing for a
                 // missing name on either side.
-                var message = item.Success
-                    ? $"{item.FromMigration ?? "-"} → {item.ToMigration ?? "-"}"
-                    : item.ErrorMessage;
-                return (item.Success, false, message);
+                var message = migration.Success
+                    ? $"{migration.FromMigration ?? "-"} → {migration.ToMigration ?? "-"}"
+                    : migration.ErrorMessage;
+                return (migration.Success, false, message);
             })
             : Skipped(4, "执行迁移", "上一步失败");
         report.Steps.Add(step4);

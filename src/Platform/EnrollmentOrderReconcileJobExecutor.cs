@@ -127,13 +127,13 @@ public class EnrollmentOrderReconcileJobExecutor : IScheduledJobExecutor, ITrans
             // query then throws.
             checkedCount++;
 
-            PaymentQueryResult query;
+            PaymentQueryResult queryResult;
             try
             {
                 // The gateway is called outside any tenant scope or transaction, with the order
                 // number read by the scan. If the call throws, the order is skipped for this run
                 // only.
-                query = await gateway.QueryAsync(candidate.OrderNo, cancellationToken);
+                queryResult = await gateway.QueryAsync(candidate.OrderNo, cancellationToken);
             }
             catch (Exception ex)
             {
@@ -141,7 +141,7 @@ public class EnrollmentOrderReconcileJobExecutor : IScheduledJobExecutor, ITrans
                 continue;
             }
 
-            if (query.State != PaymentTradeState.Paid)
+            if (queryResult.State != PaymentTradeState.Paid)
             {
                 // 非已支付：不动单，留待下轮。
                 continue;
@@ -167,7 +167,7 @@ public class EnrollmentOrderReconcileJobExecutor : IScheduledJobExecutor, ITrans
                 // A provider amount of 199.995 rounds to 200.00 and matches. A null provider
                 // amount counts as 0.
                 var due = decimal.Round(order.PayableAmount - order.PaidAmount, 2, MidpointRounding.AwayFromZero);
-                var paid = decimal.Round(query.PaidAmount ?? 0m, 2, MidpointRounding.AwayFromZero);
+                var paid = decimal.Round(queryResult.PaidAmount ?? 0m, 2, MidpointRounding.AwayFromZero);
                 if (paid != due)
                 {
                     _logger.LogWarning(
@@ -183,7 +183,7 @@ public class EnrollmentOrderReconcileJobExecutor : IScheduledJobExecutor, ITrans
                     order,
                     paid,
                     EnrollmentPayMethod.OnlinePay,
-                    externalTransactionId: query.ExternalTransactionId,
+                    externalTransactionId: queryResult.ExternalTransactionId,
                     payerUserId: null,
                     operatorRemark: "reconcile:" + gateway.Provider,
                     now: _clock.Now,

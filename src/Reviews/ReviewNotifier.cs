@@ -82,7 +82,7 @@ public class ReviewNotifier : ITransientDependency
 
         // Picks the newest action of the same type by CreationTime; its operator name and remark
         // fill the model. When the ticket has no such action, both fields become "-".
-        var operatorName = ticket.Actions
+        var latestAction = ticket.Actions
             .Where(x => x.ActionType == actionType)
             .OrderByDescending(x => x.CreationTime)
             .FirstOrDefault();
@@ -92,8 +92,8 @@ public class ReviewNotifier : ITransientDependency
             ["ticketNo"] = ticket.TicketNo,
             ["bizType"] = ticket.BizType,
             ["title"] = ticket.Title,
-            ["operator"] = operatorName?.OperatorName ?? "-",
-            ["reason"] = operatorName?.Remark ?? "-"
+            ["operator"] = latestAction?.OperatorName ?? "-",
+            ["reason"] = latestAction?.Remark ?? "-"
         });
     }
 

@@ -88,12 +88,12 @@ public class UnitsAppService : UnitsAppServiceBase, IUnitsAppService
         }
 
         // Get the volume's existing units to determine next sort and start number
-        var lastUnits = await _unitRepository.GetListAsync(x => x.VolumeId == volume.Id);
+        var existingUnits = await _unitRepository.GetListAsync(x => x.VolumeId == volume.Id);
         // Numbers come from the count of existing units, and sorts from the highest existing Sort.
         // With three units sorted 1, 2 and 5 and a count of 3, the names use 4, 5 and 6 and the
         // sorts are 6, 7 and 8.
-        var maxSort = lastUnits.Count != 0 ? lastUnits.Max(x => x.Sort) : 0;
-        var startNo = lastUnits.Count + 1;
+        var maxSort = existingUnits.Count != 0 ? existingUnits.Max(x => x.Sort) : 0;
+        var startNo = existingUnits.Count + 1;
 
         for (var i = 0; i < count; i++)
         {

@@ -1,7 +1,7 @@
 namespace RenraTia.Platform.CodeGeneration;
 
 /// <summary>
-/// 代码生成模板包：Scriban 模板，变量在 <see cref="CodeGenerationAppService" /> 中组装。
+/// 代码生成模板包：Scriban 模板，变量在 <see cref="CodeGeneratorAppService" /> 中组装。
 /// 模板内只用简单的 {{ }} 变量输出与 {{~ if ~}} {{~ for ~}} 条件/循环，
 /// 复杂逻辑（字段类型映射、列名后缀处理等）由 .NET 侧预先算好再传入。
 /// </summary>

@@ -36,11 +36,11 @@ public class AuditLogsExportProvider : ExportProviderBase
     {
         var (start, end) = NormalizeRange(request);
         var filter = request.FilterText;
-        var repository = await _auditLogRepository.GetQueryableAsync();
+        var queryable = await _auditLogRepository.GetQueryableAsync();
         // A blank filter adds no condition; otherwise a record matches when either its URL or its
         // user name contains the text. The ThenBy on Id keeps the paging stable when execution
         // times tie, so rows are not repeated or skipped between batches.
-        var query = repository
+        var query = queryable
             .WhereIf(!string.IsNullOrWhiteSpace(filter), x => x.Url.Contains(filter!) || x.UserName.Contains(filter!))
             .WhereIf(start.HasValue, x => x.ExecutionTime >= start!.Value)
             .WhereIf(end.HasValue, x => x.ExecutionTime <= end!.Value)

@@ -112,7 +112,7 @@ public class MetricSampler : IMetricSampler, ITransientDependency
             await Task.Delay(500);
             process.Refresh();
             // Both differences are taken with TotalSeconds, so the ratio below has no unit.
-            double cpuMs = (process.TotalProcessorTime - startCpu).TotalSeconds;
+            double cpuSeconds = (process.TotalProcessorTime - startCpu).TotalSeconds;
             double wallSeconds = (DateTime.UtcNow - startWall).TotalSeconds;
             // Guards against dividing by zero if the wall clock did not move forward.
             if (wallSeconds <= 0)
@@ -122,7 +122,7 @@ public class MetricSampler : IMetricSampler, ITransientDependency
 
             // Dividing by the core count puts full use of every core at 100, e.g. 0.2 s of CPU
             // over 0.5 s of wall time on 4 cores gives 0.2 / 2 * 100 = 10.0.
-            return Math.Round(cpuMs / (wallSeconds * Environment.ProcessorCount) * 100, 1);
+            return Math.Round(cpuSeconds / (wallSeconds * Environment.ProcessorCount) * 100, 1);
         }
         catch (Exception)
         {

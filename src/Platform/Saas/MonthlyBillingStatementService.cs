@@ -129,7 +129,7 @@ public class MonthlyBillingStatementService : IMonthlyBillingStatementService, I
                 // Switching the current tenant makes tenant-filtered queries below, such as the
                 // statement lookup by month alone, see only this tenant's rows.
                 using var change = _currentTenant.Change(tenantId);
-                using var uow2 = _unitOfWorkManager.Begin(requiresNew: true);
+                using var tenantUow = _unitOfWorkManager.Begin(requiresNew: true);
 
                 // Sorting by paid time makes orders.Last() the most recently paid order, which the
                 // edition-name fallbacks use.
@@ -214,7 +214,7 @@ public class MonthlyBillingStatementService : IMonthlyBillingStatementService, I
                     failed++;
                 }
 
-                await uow2.CompleteAsync();
+                await tenantUow.CompleteAsync();
             }
             catch (Exception ex)
             {

@@ -112,10 +112,10 @@ public class OnlineUsersAppService : RenraTiaAppService, IOnlineUsersAppService
         {
             // Loads every session of every tenant and reduces them in memory to the distinct,
             // non-blank client ids, sorted.
-            var clients = await _sessionRepository.GetListAsync();
+            var sessions = await _sessionRepository.GetListAsync();
 
             return new ListResultDto<string>(
-                clients.Where(x => !string.IsNullOrWhiteSpace(x.ClientId))
+                sessions.Where(x => !string.IsNullOrWhiteSpace(x.ClientId))
                     .Select(x => x.ClientId!)
                     .Distinct()
                     .OrderBy(x => x)

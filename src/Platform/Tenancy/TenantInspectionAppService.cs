@@ -58,13 +58,13 @@ public class TenantInspectionAppService : RenraTiaAppService, ITenantInspectionA
     public async Task<TenantInspectionSnapshotDto> GetSnapshotAsync(Guid tenantId)
     {
         // A single clock reading anchors both time windows and GeneratedAt.
-        var start = _clock.Now;
+        var now = _clock.Now;
         // The month window starts at midnight on day 1 of the clock's month. A reading of 15 March
         // 14:30 gives 1 March 00:00.
-        var monthStart = new DateTime(start.Year, start.Month, 1, 0, 0, 0, DateTimeKind.Unspecified);
+        var monthStart = new DateTime(now.Year, now.Month, 1, 0, 0, 0, DateTimeKind.Unspecified);
         // This counts back from midnight, not from the current time. A reading of 31 March 10:00
         // gives 1 March 00:00.
-        var last30Days = start.Date.AddDays(-30);
+        var last30Days = now.Date.AddDays(-30);
 
         // 租户名称在切换上下文之前从租户存储查询。
         var info = await _tenantStore.FindAsync(tenantId);
@@ -107,7 +107,7 @@ public class TenantInspectionAppService : RenraTiaAppService, ITenantInspectionA
             OutstandingAmount = await SumOrZeroAsync(
                 arrearsOrders,
                 x => x.PayableAmount - x.PaidAmount, default),
-            GeneratedAt = start
+            GeneratedAt = now
         };
 
         // This runs last because the notes are chosen from the snapshot's values.
