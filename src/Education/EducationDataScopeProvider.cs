@@ -94,9 +94,7 @@ public class EducationDataScopeProvider : ITransientDependency
             return null;
         }
         // An order is in scope exactly when its student is in scope.
-        var students = await ScopedStudentIdsAsync(scope);
-
-        var studentIds = students;
+        var studentIds = await ScopedStudentIdsAsync(scope);
         // Keeps the null-means-unrestricted convention if the student helper returns null.
         if (studentIds == null)
         {

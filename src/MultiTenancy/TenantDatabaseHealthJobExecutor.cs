@@ -162,7 +162,7 @@ public class TenantDatabaseHealthJobExecutor : IScheduledJobExecutor, ITransient
             var summary = $"巡检 {targets.Count} 个租户库：健康 {healthy}，异常 {unhealthy}";
             // Example: 5 targets with 3 healthy, 1 unhealthy and 1 failed write give the summary
             // plus the 写入失败 1 suffix; with no failed writes the summary is returned alone.
-            return unsaved == 0 ? $"{summary}" : $"{summary}，写入失败 {unsaved}（下一轮重试）";
+            return unsaved == 0 ? summary : $"{summary}，写入失败 {unsaved}（下一轮重试）";
         }
     }
 }

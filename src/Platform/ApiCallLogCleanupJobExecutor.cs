@@ -50,7 +50,7 @@ public class ApiCallLogCleanupJobExecutor : IScheduledJobExecutor, ITransientDep
         {
             // autoSave writes the deletes immediately; CompleteAsync below then commits the unit
             // of work.
-            await _logRepository.DeleteManyAsync((IEnumerable<ApiCallLog>)expired, autoSave: true, cancellationToken: cancellationToken);
+            await _logRepository.DeleteManyAsync(expired, autoSave: true, cancellationToken: cancellationToken);
         }
 
         await uow.CompleteAsync(cancellationToken);

@@ -28,8 +28,7 @@ public class AuditLogsAppService : RenraTiaAppService, IAuditLogsAppService
 
     public virtual async Task<PagedResultDto<AuditLogDto>> GetListAsync(GetAuditLogsInput input)
     {
-        var queryable = await _auditLogRepository.GetQueryableAsync();
-        var query = queryable;
+        var query = await _auditLogRepository.GetQueryableAsync();
 
         // Free text matches as a substring of the URL, user name or HTTP method. Null columns are
         // excluded before Contains is applied, and a whitespace-only filter adds no text

@@ -50,7 +50,7 @@ public class ExpiredNoticeCleanupJobExecutor : IScheduledJobExecutor, ITransient
             x => !x.IsPublished && x.CreationTime < deadline);
         if (expired.Count > 0)
         {
-            await _noticeRepository.DeleteManyAsync((IEnumerable<SysNotice>)expired, autoSave: false, cancellationToken: cancellationToken);
+            await _noticeRepository.DeleteManyAsync(expired, autoSave: false, cancellationToken: cancellationToken);
         }
 
         await uow.CompleteAsync(cancellationToken);

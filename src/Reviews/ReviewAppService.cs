@@ -441,8 +441,8 @@ public class ReviewAppService : RenraTiaAppService, IReviewAppService
     /// <summary>「全部审批单」与「待我审批」共用的过滤条件（状态/类型/关键字）。</summary>
     private async Task<IQueryable<ReviewTicket>> BuildFilteredQueryAsync(GetReviewTicketsInput input)
     {
-        IQueryable<ReviewTicket> query = (await _ticketRepository.WithDetailsAsync(
-            x => x.Steps, x => x.Actions)).AsQueryable();
+        IQueryable<ReviewTicket> query = await _ticketRepository.WithDetailsAsync(
+            x => x.Steps, x => x.Actions);
 
         // Each filter applies only when supplied; a null status or a blank type means no
         // restriction on that field.

@@ -85,7 +85,7 @@ public class LoginSessionActivityProbe : ITransientDependency
 
             // The 2000 ms limit covers the whole batch, not each read. A timeout or a cancelled
             // token throws here into the catch, so cancellation is also reported as unavailable.
-            await Task.WhenAll(activeTasks.Values.Cast<Task>().Concat(lastTasks.Values.Cast<Task>()))
+            await Task.WhenAll(activeTasks.Values.Cast<Task>().Concat(lastTasks.Values))
                 .WaitAsync(TimeSpan.FromMilliseconds(ReadTimeoutMilliseconds), cancellationToken);
 
             foreach (var key in keyList)

@@ -50,7 +50,7 @@ public class CacheManagementAppService : RenraTiaAppService, ICacheManagementApp
     {
         var all = _registry.GetEntries();
         var entries = cacheName.IsNullOrWhiteSpace()
-            ? (IReadOnlyList<CacheEntryInfo>)all
+            ? all
             : all.Where(x => x.CacheName == cacheName).ToList();
 
         // 以类型名表明当前生效的缓存提供者

@@ -123,7 +123,7 @@ public class MetricTrendReader : IMetricTrendReader, ITransientDependency
                 // The memory averages are rounded to whole MB, e.g. 150 and 151 average 150.5 and
                 // round to 150.
                 series.WorkingSetMb[i] = (long)Math.Round(bucket.Average(x => x.WorkingSetMb));
-                series.GcHeapMb[i] = (long)Math.Round(bucket.Average(x => (double)x.GcHeapMb));
+                series.GcHeapMb[i] = (long)Math.Round(bucket.Average(x => x.GcHeapMb));
                 List<int> connections = bucket.Where(x => x.DbConnections.HasValue).Select(x => x.DbConnections!.Value).ToList();
                 series.DbConnections[i] = connections.Count > 0 ? (int?)Math.Round(connections.Average()) : null;
             }

@@ -291,7 +291,7 @@ public class ReconciliationAppService : RenraTiaAppService, IReconciliationAppSe
                 Label = key,
                 OrderCount = item?.OrderCount ?? 0,
                 PaidAmount = Round(paid),
-                Share = totalPaid == 0 ? 0 : Round(paid * (decimal)100 / totalPaid)
+                Share = totalPaid == 0 ? 0 : Round(paid * 100 / totalPaid)
             });
         }
 
@@ -311,7 +311,7 @@ public class ReconciliationAppService : RenraTiaAppService, IReconciliationAppSe
                 Label = labelSelector(x.Key),
                 OrderCount = x.OrderCount,
                 PaidAmount = Round(x.PaidAmount),
-                Share = totalPaid == 0 ? 0 : Round(x.PaidAmount * (decimal)100 / totalPaid)
+                Share = totalPaid == 0 ? 0 : Round(x.PaidAmount * 100 / totalPaid)
             })
             .OrderByDescending(x => x.PaidAmount)
             .ThenBy(x => x.Key)
@@ -412,7 +412,7 @@ public class ReconciliationAppService : RenraTiaAppService, IReconciliationAppSe
     private static decimal CollectionRate(decimal paidAmount, decimal pendingAmount)
     {
         var total = paidAmount + pendingAmount;
-        return total <= 0 ? 100 : Round(paidAmount * (decimal)100 / total);
+        return total <= 0 ? 100 : Round(paidAmount * 100 / total);
     }
 
     /// <summary>
