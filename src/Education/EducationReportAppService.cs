@@ -77,7 +77,7 @@ public class EducationReportAppService : RenraTiaAppService, IEducationReportApp
         var (start, end) = EnrollmentFinanceRange.Resolve(input.StartDate, input.EndDate, Clock.Now);
         // A missing GraceDays or one outside 1 to 365 falls back to 30. For example, 0 or 400
         // becomes 30, and 90 stays 90.
-        var grace = input.GraceDays is > 0 and <= 365 ? input.GraceDays.Value : 30;
+        var grace = input.GraceDays is > 0 and <= 365 ? input.GraceDays.Value : EducationReportCalculator.DefaultGraceDays;
         return await _calculator.BuildRenewalAsync(start, end, grace, input.FilterText, await ResolveClassIdsAsync(input));
     }
 

@@ -90,7 +90,7 @@ public class ContentPublishAppService
                         "推送批次 {BatchNo} 自 {StartedAt} 起一直处于进行中（超过 {Minutes} 分钟），已自动收敛为未全覆盖并放行后续推送。",
                         stale.BatchNo,
                         stale.StartedAt,
-                        30);
+                        ContentPublishRecord.StaleAfterMinutes);
                 }
 
                 // Filters the same in-memory entities again, so batches that convergence moved off
@@ -249,7 +249,7 @@ public class ContentPublishAppService
                 Logger.LogWarning(
                     "重试前发现批次 {BatchNo} 是僵尸批次（超过 {Minutes} 分钟未收尾），已自动收敛为未全覆盖后继续重试。",
                     record.BatchNo,
-                    30);
+                    ContentPublishRecord.StaleAfterMinutes);
             }
 
             // A missing tenant and a tenant with no result in this batch both raise the same

@@ -112,7 +112,7 @@ public class MetricAlertAppService : RenraTiaAppService, IMetricAlertAppService
         // materialised.
         var logs = await AsyncExecuter.ToListAsync(
             queryable
-                .Where(x => x.TemplateCode == "Monitor.MetricAlert")
+                .Where(x => x.TemplateCode == MetricAlertEvaluator.TemplateCode)
                 .OrderByDescending(x => x.CreationTime)
                 .Take(take));
         // A null subject or content becomes empty. A subject with the recovery prefix gets the

@@ -51,7 +51,7 @@ public class EducationRenewalExportProvider : EducationReportExportProviderBase
         RenewalReportDto report = await Calculator.BuildRenewalAsync(
             start,
             end,
-            30,
+            EducationReportCalculator.DefaultGraceDays,
             request.FilterText);
 
         // The total row is yielded first, so it heads the sheet even when report.Items is empty.

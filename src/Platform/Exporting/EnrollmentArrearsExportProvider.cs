@@ -77,7 +77,7 @@ public class EnrollmentArrearsExportProvider : EnrollmentFinanceExportProviderBa
         const int pageSize = 1000;
         var emitted = 0;
 
-        for (var skip = 0; skip < 200000; skip += pageSize)
+        for (var skip = 0; skip < MaxRows; skip += pageSize)
         {
             // 与其它报表对齐：ToListAsync(queryable, ct)，避免内部 ToListAsync(CancellationToken) 二义性编译错误。
             var page = await AsyncExecuter.ToListAsync(
@@ -118,7 +118,7 @@ public class EnrollmentArrearsExportProvider : EnrollmentFinanceExportProviderBa
 
                 // The counter spans all pages, so the 200000-row cap applies to the whole export,
                 // not to each page.
-                if (++emitted >= 200000)
+                if (++emitted >= MaxRows)
                 {
                     yield break;
                 }

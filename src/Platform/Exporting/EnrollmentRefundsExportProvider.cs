@@ -104,7 +104,7 @@ public class EnrollmentRefundsExportProvider : EnrollmentFinanceExportProviderBa
         var skip = 0;
         const int pageSize = 1000;
         var total = 0;
-        while (skip < 200000)
+        while (skip < MaxRows)
         {
             // Each page is a separate query; for example, the third pass runs with skip 2000 and
             // take 1000.
@@ -135,7 +135,7 @@ public class EnrollmentRefundsExportProvider : EnrollmentFinanceExportProviderBa
                 };
 
                 // The 200,000th row is still returned before the stream ends.
-                if (++total >= 200000)
+                if (++total >= MaxRows)
                 {
                     yield break;
                 }

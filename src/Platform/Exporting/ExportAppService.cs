@@ -272,7 +272,7 @@ public class ExportAppService : RenraTiaAppService, IExportAppService
             ActiveCount = active,
             SucceededCount = succeeded,
             FailedCount = failed,
-            RemainingQuota = Math.Max(0, 3 - active)
+            RemainingQuota = Math.Max(0, ExportJobManager.MaxActiveJobsPerUser - active)
         };
     }
 

@@ -65,9 +65,9 @@ public class MessageLogsExportProvider : ExportProviderBase
         var exported = 0;
         // Example: 2500 matching rows give pages of 1000, 1000 and 500, and the page at skip 3000
         // comes back empty.
-        for (var skip = 0; skip < 200000; skip += 1000)
+        for (var skip = 0; skip < MaxRows; skip += BatchSize)
         {
-            var items = await AsyncExecuter.ToListAsync(query.Skip(skip).Take(1000), cancellationToken);
+            var items = await AsyncExecuter.ToListAsync(query.Skip(skip).Take(BatchSize), cancellationToken);
             if (items.Count == 0)
             {
                 yield break;
@@ -91,7 +91,7 @@ public class MessageLogsExportProvider : ExportProviderBase
                 };
                 // Together with the loop bound, this caps output at 200000 rows even when every
                 // page is full.
-                if (++exported >= 200000)
+                if (++exported >= MaxRows)
                 {
                     yield break;
                 }
