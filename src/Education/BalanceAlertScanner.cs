@@ -5,7 +5,7 @@
  * ScanTenantAsync. ScanTenantAsync resolves that tenant's rules, zeroes expired enrollments with a
  * matching negative consumption log entry, and messages guardians when sessions fall to or below
  * the threshold. A failure inside one tenant is caught, so the remaining tenants and the host are
- * still scanned.
+ * still scanned; an exception once the run is cancelled is not caught, so the scan stops there.
  */
 using System;
 using System.Collections.Generic;
@@ -125,7 +125,7 @@ public class BalanceAlertScanner : IBalanceAlertScanner, ITransientDependency
                     await uow.CompleteAsync(cancellationToken);
                 }
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
             {
                 // A thrown exception skips CompleteAsync, and the failure is recorded once for the
                 // whole tenant using its name.
@@ -147,7 +147,7 @@ public class BalanceAlertScanner : IBalanceAlertScanner, ITransientDependency
                 await uow.CompleteAsync(cancellationToken);
             }
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
         {
             _logger.LogWarning(ex, "余额预警扫描失败：宿主");
         }

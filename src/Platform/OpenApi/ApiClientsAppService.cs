@@ -1,6 +1,6 @@
 /*
- * Manages API client keys, each bound to an existing user. Users are looked up with the
- * multi-tenant filter disabled, so a binding may point at a user of any tenant or of the host.
+ * Manages API client keys, each bound to an existing user of the current tenant (or of the host,
+ * on the host side). Bound user names are looked up with the multi-tenant filter disabled.
  * Creating a client or resetting its secret returns the plain secret and the combined API key in
  * that one response, and the entity receives only the hash. List and single reads add the bound
  * user's name from one batched lookup and compute the expiry flag against the current clock.
@@ -159,12 +159,12 @@ public class ApiClientsAppService : RenraTiaAppService, IApiClientsAppService
 
     public virtual async Task<List<UserLookupDto>> GetUsersAsync()
     {
-        // 用户是租户共享资源，绑定目标必须跨租户可见（租户操作员也能查到宿主账号）
+        // 绑定目标只能是当前租户（宿主侧为宿主）的用户
         using (_dataFilter.Disable<IMultiTenant>())
         {
-            // Loads every user across all tenants and the host, without paging, sorted by user
-            // name; a null UserName is returned as an empty string.
-            var users = await _userRepository.GetListAsync();
+            // Loads every user of the current tenant, without paging, sorted by user name; a null
+            // UserName is returned as an empty string.
+            var users = await _userRepository.GetListAsync(x => x.TenantId == CurrentTenant.Id);
             return users.OrderBy(x => x.UserName).Select(x => new UserLookupDto
             {
                 Id = x.Id,
@@ -194,7 +194,7 @@ public class ApiClientsAppService : RenraTiaAppService, IApiClientsAppService
         using (_dataFilter.Disable<IMultiTenant>())
         {
             var user = await _userRepository.FindAsync(userId);
-            if (user == null)
+            if (user == null || user.TenantId != CurrentTenant.Id)
             {
                 throw new BusinessException("RenraTia:OpenApi:BoundUserRequired");
             }
